@@ -653,7 +653,7 @@ namespace MemGeom
             // A null sequence becomes an empty set. A HashSet passed in is used as is, without
             // copying.
             var feasible = feasibleEnum as HashSet<long> ?? new HashSet<long>(feasibleEnum ?? Array.Empty<long>());
-            return Select(feasible, now, activityScore, addBudget, swapBudget);
+            return new EnergySelector(MemoryManager.Instance.Ctx).Select(feasible, now, activityScore, addBudget, swapBudget);
         }
 
         public HashSet<long> SelectOptimal(HashSet<long> feasible, MemoryContext ctx, double now)
