@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using QuantumFlight.World;
 using System.Runtime.CompilerServices;
 
 namespace ElroTec

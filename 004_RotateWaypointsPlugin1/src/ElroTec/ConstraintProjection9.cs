@@ -1,6 +1,5 @@
 using System;
 using System.Numerics;
-using QuantumFlight.World;
 
 namespace ElroTec
 {

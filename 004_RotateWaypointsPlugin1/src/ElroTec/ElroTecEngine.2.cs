@@ -722,5 +722,26 @@ namespace ElroTec
             _path[prevIdx].East = _path[idx].East - dn * nx;
             _path[prevIdx].North = _path[idx].North - dn * ny;
         }
+
+        /// <summary>
+        /// Planar position of path point idx in the local ENU plane (x = East, y = North).
+        /// </summary>
+        private unsafe void ReadNodeProjectedENU93(int idx, out double x, out double y)
+        {
+            x = _path[idx].East;
+            y = _path[idx].North;
+        }
+
+        /// <summary>
+        /// Planar distance from (x1, y1) to (x2, y2), with the bearing clockwise from north in
+        /// [0, 360). Coincident points give distance 0 and bearing 0.
+        /// </summary>
+        private static double DistanceBearingMP93(double x1, double y1, double x2, double y2, out double bearingDeg)
+        {
+            double dx = x2 - x1;
+            double dy = y2 - y1;
+            bearingDeg = WrapDeg360(Math.Atan2(dx, dy) * 180.0 / Math.PI);
+            return Math.Sqrt(dx * dx + dy * dy);
+        }
     }
 }

@@ -88,7 +88,7 @@ namespace ElroTec
                 if (_envPtr != null && _envPtr->Data != null && _envPtr->Dimension > 7 && _envPtr->Data[6] > 0.5)
                 {
                     // 有风：沿 Data[7] 来风方位从 Home 直射 Dreq
-                    double windFrom = WrapAngleDeg180D93(_envPtr->Data[7] * 180.0 / Math.PI);
+                    double windFrom = WrapDeg180(_envPtr->Data[7] * 180.0 / Math.PI);
                     var homeGeo = _world.HomeGeo;
                     double homeLat = World9.RadToDeg(homeGeo.LatitudeRad);
                     double homeLon = World9.RadToDeg(homeGeo.LongitudeRad);
@@ -276,7 +276,7 @@ namespace ElroTec
                 ApplyTaskAltitudePreservingMode2SlopePoint93(taskAltRel);
                 if (_envPtr != null && _envPtr->Data != null && _envPtr->Dimension > 7 && _envPtr->Data[6] > 0.5)
                 {
-                    double wdLoop = WrapAngleDeg180D93(_envPtr->Data[7] * 180.0 / Math.PI);
+                    double wdLoop = WrapDeg180(_envPtr->Data[7] * 180.0 / Math.PI);
                     var hmLoop = _world.HomeGeo;
                     double hLatLoop = World9.RadToDeg(hmLoop.LatitudeRad);
                     double hLonLoop = World9.RadToDeg(hmLoop.LongitudeRad);
@@ -901,6 +901,262 @@ namespace ElroTec
             // Rounding can push cos just outside [-1, 1], which would make Acos return NaN.
             if (cosv < -1.0) cosv = -1.0; if (cosv > 1.0) cosv = 1.0;
             return Math.Acos(cosv) * 180.0 / Math.PI;
+        }
+
+        // ==================== 逐点细化（HardState93 工具集驱动） ====================
+        /// <summary>
+        /// 逐点细化：每轮做一次虚时间步 + 测量，再按 HardState93 工具集修复段长、转角、障碍、
+        /// 点间距与自交，可在 maxPoints 内插点（最多 hardInsertBudget 个）；VerifyHardAll 通过即停。
+        /// </summary>
+        public unsafe void RefineApproachUpToMaxPoints(int maxPoints = 35, double phiMinHardDeg = 90.25, double phiPrefDeg = 125.0, int iters = 8, int hardInsertBudget = 4)
+        {
+            ThrowIfDisposed();
+            if (!_modelInitialized) throw new InvalidOperationException("Model not initialized.");
+            if (_pathLength < 6)
+                throw new InvalidOperationException("RefineApproachUpToMaxPoints requires pathLen>=6 with tail (Entry, Next).");
+            if (maxPoints < 6) maxPoints = 6;
+            if (maxPoints > _pathCapacity) maxPoints = _pathCapacity;
+            if (iters < 1) iters = 1;
+
+            var a = new HardState93();
+            a.Engine = this;
+            a.entryIndex = _pathLength - 2;
+            a.nextIndex = _pathLength - 1;
+            a.entryFixed = _path[a.entryIndex];
+            a.nextFixed = _path[a.nextIndex];
+            a.taskAltRel = a.entryFixed.Up;
+            a.takeoffAltRel = _path[1].Up;
+            a.Dreq = RequiredSlopeRadius93(a.taskAltRel);
+            a.wpRadius = (_envDim > 20 && _envData != null && _envData[20] > 0.0) ? _envData[20] : 0.0;
+            a.minLenFix = MinLegLength93();
+            a.corridorWidth = 2.8 * a.minLenFix;
+            a.lambdaN = 12.0;
+            a.tolM = 0.02;
+            a.phiMinHardDeg = phiMinHardDeg;
+            a.phiPrefDeg = phiPrefDeg;
+            a.phiMaxHardDeg = Math.Min(180.0, _energyParamsPtr->PhiMax * 180.0 / Math.PI);
+            a.maxPoints = maxPoints;
+            a.hardInsertBudget = Math.Max(0, hardInsertBudget);
+            a.obstacleEnabled = _obstacles != null && _obstacleCount > 0;
+            a.windEnabled = TryGetEnvWindRad93(out a.windRad);
+            // The side of P3 from the P2→Entry axis; a point on the axis counts as the left side.
+            a.desiredSign = SignedSide(_path[3], _path[2], a.entryFixed) < 0.0 ? -1.0 : 1.0;
+
+            for (int it = 0; it < iters; it++)
+            {
+                RebuildFixedVertices93(ref a);
+                QuantumImaginaryTimeStep(0.05);
+                QuantumMeasureAndCorrect();
+                RebuildFixedVertices93(ref a);
+
+                double maxLen = Math.Max(2.8 * a.minLenFix, 0.65 * SegmentLengthM93(2, a.entryIndex, ref a));
+                EnforceSegmentLengthsNear93(_lastFocusIndex, maxLen, ref a);
+                EnforceVertexAnglesNear93(_lastFocusIndex, a.phiMinHardDeg, maxLen, ref a);
+                RepairShortSegments93(3, ref a);
+                RepairHardAngles93(3, ref a);
+                RepairObstacleClearance(2, ref a);
+                RepairMinSegment(2, ref a);
+                RepairCrossings(2, ref a);
+                RebuildFixedVertices93(ref a);
+                if (VerifyHardAll(out HardEvidence93 ev)) break;
+            }
+        }
+
+        /// <summary>
+        /// Minimum leg: 5 × Environment9.Data[20] (WP_RADIUS), or 182 m without a radius; at least
+        /// 1 m.
+        /// </summary>
+        private unsafe double MinLegLength93()
+        {
+            double wpRadius = (_envDim > 20 && _envData != null) ? _envData[20] : 0.0;
+            double minLen = wpRadius > Mode2SlopeStrictMarginFraction93 ? 5.0 * wpRadius : 182.0;
+            return minLen < 1.0 ? 1.0 : minLen;
+        }
+
+        /// <summary>
+        /// Scores an insertion on the focus edge through EvaluateInsertCandidate.
+        /// </summary>
+        private unsafe double ScoreInsertCandidate(World9.EnuVector candidate, ref World9.EnuVector entryFixed, ref World9.EnuVector nextFixed,
+            ref World9.EnuVector[] backup, int oldLen, int insertPos, double taskAltRel, int oldFocus, bool oldHardOk,
+            double phiMinDeg, double minLen, double tolM)
+        {
+            var ctx = new AngleRepairContext
+            {
+                phiMinDeg = phiMinDeg,
+                phiMaxDeg = Math.Min(180.0, _energyParamsPtr->PhiMax * 180.0 / Math.PI),
+                Engine = this,
+                minLen = minLen,
+                tolM = tolM,
+                taskAltRel = taskAltRel,
+                entryFixed = entryFixed,
+                nextFixed = nextFixed
+            };
+            var insert = new InsertUndoState { backup = backup, oldLen = oldLen, insertPos = insertPos, oldFocus = oldFocus, oldHardOk = oldHardOk };
+            return EvaluateInsertCandidate(candidate, ref ctx, ref insert);
+        }
+
+        /// <summary>
+        /// 公理修正：Home 归零、起飞点高度复位、任务高度（保留模式二坡度点）、P2 径向归一到 Dreq、
+        /// 钉住 Entry/Next，再做统一硬投影。
+        /// </summary>
+        private unsafe void AxiomFix_Entry_Home(double taskAltRel, double takeoffAltRel, double Dreq)
+        {
+            var ctx = NeuroInsertContext93(taskAltRel);
+            ctx.takeoffAltRel = takeoffAltRel;
+            ctx.Dreq = Dreq;
+            NormalizeInsertPath(ref ctx);
+        }
+
+        /// <summary>
+        /// Horizontal span from path point 'from' to path point 'to'.
+        /// </summary>
+        private unsafe double ComputeApproachObsTauMax93SQ(int from, int to)
+        {
+            if (to >= _pathLength) to = _pathLength - 1;
+            double dx = _path[to].East - _path[from].East;
+            double dy = _path[to].North - _path[from].North;
+            return Math.Sqrt(dx * dx + dy * dy);
+        }
+
+        /// <summary>
+        /// Insertion context over the current path: Entry/Next are the last two points.
+        /// </summary>
+        private unsafe InsertionContext NeuroInsertContext93(double taskAltRel)
+        {
+            var ctx = new InsertionContext();
+            ctx.Engine = this;
+            ctx.entryIndex = _pathLength - 2;
+            ctx.nextIndex = _pathLength - 1;
+            ctx.entryFixed = _path[ctx.entryIndex];
+            ctx.nextFixed = _path[ctx.nextIndex];
+            ctx.taskAltRel = taskAltRel;
+            ctx.takeoffAltRel = _path[1].Up;
+            ctx.Dreq = RequiredSlopeRadius93(taskAltRel);
+            ctx.tolM = 0.02;
+            ctx.minLenFix = MinLegLength93();
+            ctx.phiMinHardDeg = Math.Max(90.25, _energyParamsPtr->PhiMin * 180.0 / Math.PI);
+            ctx.phiPrefDeg = 125.0;
+            ctx.maxPoints = _pathCapacity;
+            ctx.neuronAlpha = 0.35;
+            ctx.entangleGamma = 0.25;
+            ctx.actS = new double[_pathCapacity];
+            ctx.rng = new Random(unchecked((int)DateTime.UtcNow.Ticks));
+            return ctx;
+        }
+
+        /// <summary>
+        /// Departure range, leg lengths and turn angles (CheckInsertHardConstraints), then no
+        /// self-crossing; on a crossing kind is None and index is its first segment.
+        /// </summary>
+        private unsafe bool Mode2SelfCrossingEntryCheck93(double maxLenFix, out BadKind kind, out int index, out double value)
+        {
+            var ctx = NeuroInsertContext93(_path[_pathLength - 2].Up);
+            if (!CheckInsertHardConstraints(maxLenFix, out kind, out index, out value, ref ctx)) return false;
+            var seg = SegmentLengthContext93(ctx.minLenFix);
+            if (FindFirstCrossing(out int segI, out _, ref seg))
+            {
+                index = segI;
+                return false;
+            }
+            return true;
+        }
+
+        /// <summary>
+        /// Task altitude (P2 keeps its Mode-2 slope altitude), then the Mode-2 slope contract.
+        /// </summary>
+        private unsafe bool SatisfyMode2DiagonalSlopeEntry93(double taskAltRel, out double actualSlopePercent)
+        {
+            ApplyTaskAltitudePreservingMode2SlopePoint93(taskAltRel);
+            return TryApplyMode2SlopeContract93(out actualSlopePercent, out _);
+        }
+
+        private unsafe bool InsertPointFromCandidatesAtBestEdge93(int edge, double taskAltRel, double maxLenFix, double T, double neuronAlpha, double entangleGamma)
+        {
+            var ctx = NeuroInsertContext93(taskAltRel);
+            ctx.neuronAlpha = neuronAlpha;
+            ctx.entangleGamma = entangleGamma;
+            return TryInsertMidpoint(edge, maxLenFix, T, ref ctx);
+        }
+
+        /// <summary>
+        /// One measurement with hard-constraint feedback, then normalisation of the free points.
+        /// </summary>
+        private unsafe void RelaxInteriorNeuro93(double maxLenFix)
+        {
+            var ctx = NeuroInsertContext93(_path[_pathLength - 2].Up);
+            bool good = CheckInsertHardConstraints(maxLenFix, out _, out _, out _, ref ctx);
+            ApplyInsertFeedback(good, ref ctx);
+        }
+
+        /// <summary>
+        /// Updates the segment activations in actS and samples a segment start by Boltzmann weight.
+        /// </summary>
+        private unsafe int SampleInsertEdgeNeuro93(double T, Random rng, double[] actS)
+        {
+            var ctx = NeuroInsertContext93(_path[_pathLength - 2].Up);
+            ctx.rng = rng;
+            ctx.actS = actS;
+            UpdateSegmentActivations(0.0, ref ctx);
+            return SampleSegmentBoltzmann(T, ref ctx);
+        }
+
+        private unsafe SegmentLengthContext SegmentLengthContext93(double minLenFix)
+        {
+            double wpRadius = (_envDim > 20 && _envData != null && _envData[20] > 0.0) ? _envData[20] : 0.0;
+            return new SegmentLengthContext { Engine = this, minLenFix = minLenFix, wpRadius = wpRadius };
+        }
+
+        /// <summary>
+        /// First self-crossing (segments i, j), else the first non-tail leg i→i+1 (before Entry)
+        /// shorter than minLen (i, i+1).
+        /// </summary>
+        private unsafe bool Ext93_FindBad2A_SelfCrossingOrShortNonTail(double minLen, out int bad1, out int bad2)
+        {
+            var c = SegmentLengthContext93(minLen);
+            if (FindFirstCrossing(out bad1, out bad2, ref c)) return true;
+            for (int i = 2; i < _pathLength - 2; i++)
+            {
+                double dx = _path[i + 1].East - _path[i].East;
+                double dy = _path[i + 1].North - _path[i].North;
+                if (Math.Sqrt(dx * dx + dy * dy) < minLen - 0.02)
+                {
+                    bad1 = i;
+                    bad2 = i + 1;
+                    return true;
+                }
+            }
+            bad1 = -1;
+            bad2 = -1;
+            return false;
+        }
+
+        /// <summary>
+        /// A range reverses the points first..last (removing the crossing); a single interior
+        /// point closing a short leg is removed while the path keeps six points.
+        /// </summary>
+        private unsafe void Ext93_TrimInteriorForward(int first, int last, double minLen)
+        {
+            var c = SegmentLengthContext93(minLen);
+            if (first < last)
+            {
+                ReversePathRange(first, last, ref c);
+                return;
+            }
+            if (first < 3 || first >= _pathLength - 2 || _pathLength <= 6) return;
+            for (int k = first; k < _pathLength - 1; k++) _path[k] = _path[k + 1];
+            _pathLength--;
+        }
+
+        private unsafe void Ext93_InsertInteriorOrChord93(int pointIdx, int lineAIdx, int lineBIdx, int refIdx, double minLen)
+        {
+            var c = SegmentLengthContext93(minLen);
+            MoveOffCrossingSegment(pointIdx, lineAIdx, lineBIdx, refIdx, ref c);
+        }
+
+        private unsafe void Ext93_CollapseMidChord93(double minLen)
+        {
+            var c = SegmentLengthContext93(minLen);
+            ReduceToSixPointPath(ref c);
         }
     }
 }

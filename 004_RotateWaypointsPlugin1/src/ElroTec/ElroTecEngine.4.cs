@@ -261,7 +261,7 @@ namespace ElroTec
 
             double alt = entryFixed.Up;
             double bx, by;
-            BearingUnit(p2BearingDeg, out bx, out by);
+            AzimuthToEastNorth(p2BearingDeg, out bx, out by);
             EnuVector p2 = new EnuVector(bx * dreq, by * dreq, alt);
 
             double prevX = p2.East - p1.East;
@@ -292,8 +292,8 @@ namespace ElroTec
             double arrivalBearing = nextBearing + arrivalTurnDeg;
 
             double dx, dy, ax, ay;
-            BearingUnit(departureBearing, out dx, out dy);
-            BearingUnit(arrivalBearing, out ax, out ay);
+            AzimuthToEastNorth(departureBearing, out dx, out dy);
+            AzimuthToEastNorth(arrivalBearing, out ax, out ay);
 
             // Both bridge legs have the same length, at least 1.3 x minLenFix.
             double bridgeLen = Math.Max(1.30 * minLenFix, legScale * minLenFix);

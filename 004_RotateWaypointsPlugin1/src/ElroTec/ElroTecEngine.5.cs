@@ -145,16 +145,16 @@ namespace ElroTec
             double entryNextEnu = SegLen2D(_path[entryIndex], _path[nextIndex]);
 
             double homeLat, homeLon, entryLat, entryLon, nextLat, nextLon;
-            PathPointToGeo93(0, out homeLat, out homeLon);
-            PathPointToGeo93(entryIndex, out entryLat, out entryLon);
-            PathPointToGeo93(nextIndex, out nextLat, out nextLon);
+            PathPointLatLon(0, out homeLat, out homeLon);
+            PathPointLatLon(entryIndex, out entryLat, out entryLon);
+            PathPointLatLon(nextIndex, out nextLat, out nextLon);
 
             double azimuth;
             // Both ENU and Vincenty distances are listed so the flat-projection error is visible.
             // The azimuth output is discarded.
-            double homeEntryGeo = VincentyDistance93(homeLat, homeLon, entryLat, entryLon, out azimuth);
-            double homeNextGeo = VincentyDistance93(homeLat, homeLon, nextLat, nextLon, out azimuth);
-            double entryNextGeo = VincentyDistance93(entryLat, entryLon, nextLat, nextLon, out azimuth);
+            double homeEntryGeo = GeodesicInverseWithFallback(homeLat, homeLon, entryLat, entryLon, out azimuth);
+            double homeNextGeo = GeodesicInverseWithFallback(homeLat, homeLon, nextLat, nextLon, out azimuth);
+            double entryNextGeo = GeodesicInverseWithFallback(entryLat, entryLon, nextLat, nextLon, out azimuth);
 
             sb.AppendLine(string.Format("dist(Home, Entry)       : ENU={0:F2} m, Vincenty={1:F2} m", homeEntryEnu, homeEntryGeo));
             sb.AppendLine(string.Format("dist(Home, Next)        : ENU={0:F2} m, Vincenty={1:F2} m", homeNextEnu, homeNextGeo));
@@ -198,9 +198,9 @@ namespace ElroTec
             {
                 double lenEnu = SegLen2D(_path[sIdx], _path[sIdx + 1]);
                 double lat0, lon0, lat1, lon1;
-                PathPointToGeo93(sIdx, out lat0, out lon0);
-                PathPointToGeo93(sIdx + 1, out lat1, out lon1);
-                double lenGeo = VincentyDistance93(lat0, lon0, lat1, lon1, out azimuth);
+                PathPointLatLon(sIdx, out lat0, out lon0);
+                PathPointLatLon(sIdx + 1, out lat1, out lon1);
+                double lenGeo = GeodesicInverseWithFallback(lat0, lon0, lat1, lon1, out azimuth);
                 if (lenGeo < minSegGeo)
                 {
                     minSegGeo = lenGeo;
@@ -335,6 +335,27 @@ namespace ElroTec
 
             // 统一 Wind Lock
             ApplyWindLockHard93();
+        }
+
+        /// <summary>
+        /// Allocates and zeroes the five native buffers that FreeUnmanagedBuffers releases: env
+        /// data, path, obstacles (at least one slot), the Environment9 header over the env data,
+        /// and the energy parameters.
+        /// </summary>
+        private void AllocateUnmanagedBuffers()
+        {
+            byte* Alloc(long bytes)
+            {
+                byte* p = (byte*)Marshal.AllocHGlobal((IntPtr)bytes);
+                for (long i = 0; i < bytes; i++) p[i] = 0;
+                return p;
+            }
+            _envData = (double*)Alloc((long)sizeof(double) * _envDim);
+            _path = (World9.EnuVector*)Alloc((long)sizeof(World9.EnuVector) * _pathCapacity);
+            _obstacles = (ConstraintOperators9.ObstacleSphere*)Alloc((long)sizeof(ConstraintOperators9.ObstacleSphere) * Math.Max(1, _obstacleCapacity));
+            _envPtr = (Environment9*)Alloc(sizeof(Environment9));
+            *_envPtr = new Environment9(_envData, _envDim);
+            _energyParamsPtr = (Energy9.Parameters*)Alloc(sizeof(Energy9.Parameters));
         }
 
         /// <summary>
@@ -1200,5 +1221,23 @@ namespace ElroTec
             return _world;
         }
 
+
+        /// <summary>
+        /// Geodesic turn angle at cur in 0..180; 180 is straight on.
+        /// </summary>
+        private double VertexAngleGeoDeg93(int prev, int cur, int next)
+        {
+            LockContext none = default(LockContext);
+            return TurnAngleDeg(prev, cur, next, ref none);
+        }
+
+        /// <summary>
+        /// Home, takeoff, P2, entry and next are fixed.
+        /// </summary>
+        private bool IsFixedPathIndex93(int idx, int entryIndex, int nextIndex)
+        {
+            LockContext c = new LockContext { hasEntryNext = true, entryIndex = entryIndex, nextIndex = nextIndex, Engine = this };
+            return IsLockedIndex(idx, ref c);
+        }
     }
 }

@@ -39,12 +39,12 @@ namespace ElroTec {
             if (angle < 0.0) angle += 360.0;
             return angle;
         }
-        private System.Boolean IsAngleWithinBounds(System.Double aDeg, ref gx ctx) {
+        private System.Boolean IsAngleWithinBounds(System.Double aDeg, ref AngleRepairContext ctx) {
 
             // The bounds are widened by 0.001° on each side.
             return aDeg >= ctx.phiMinDeg - 1e-3 && aDeg <= ctx.phiMaxDeg + 1e-3;
         }
-        private System.Boolean IsShortLegFixedIndex(System.Int32 idx, ref gx ctx) {
+        private System.Boolean IsShortLegFixedIndex(System.Int32 idx, ref AngleRepairContext ctx) {
 
             // Home, takeoff, departure, entry and next count as fixed.
             if (idx == 0 || idx == 1) return true;
@@ -53,7 +53,7 @@ namespace ElroTec {
             if (idx == ctx.nextIndex) return true;
             return false;
         }
-        private unsafe void ShortLegPointLatLon(System.Int32 idx, out System.Double latDeg, out System.Double lonDeg, ref gx ctx) {
+        private unsafe void ShortLegPointLatLon(System.Int32 idx, out System.Double latDeg, out System.Double lonDeg, ref AngleRepairContext ctx) {
 
             World9.GeoCoordinate geo; _world.EnuToGeo(_path + idx, &geo);
             latDeg = PassShortLegValue(World9.RadToDeg(geo.LatitudeRad));
@@ -71,7 +71,7 @@ namespace ElroTec {
             }
             return d;
         }
-        private unsafe void SetShortLegPointByBearing(System.Int32 idxToSet, System.Double latFrom, System.Double lonFrom, System.Double bearingDeg, System.Double distM, System.Double upRel, ref gx ctx) {
+        private unsafe void SetShortLegPointByBearing(System.Int32 idxToSet, System.Double latFrom, System.Double lonFrom, System.Double bearingDeg, System.Double distM, System.Double upRel, ref AngleRepairContext ctx) {
 
             System.Double latTo;
             System.Double lonTo;
@@ -85,7 +85,7 @@ namespace ElroTec {
             vv.Up = upRel;
             _path[idxToSet] = vv;
         }
-        private System.Double DepartureToEntryDistance(ref gx ctx) {
+        private System.Double DepartureToEntryDistance(ref AngleRepairContext ctx) {
 
             System.Double latCur;
             System.Double lonCur;
@@ -97,7 +97,7 @@ namespace ElroTec {
             System.Double az;
             return ShortLegGeodesicInverse(latCur, lonCur, latEntry, lonEntry, out az);
         }
-        private System.Boolean RepairShortLegs(ref gx ctx) {
+        private System.Boolean RepairShortLegs(ref AngleRepairContext ctx) {
 
             // Pairwise distance only; fixed points are not moved.
             ctx.entryIndex = _pathLength - 2;
@@ -156,7 +156,7 @@ namespace ElroTec {
             }
             return changed;
         }
-        private unsafe System.Double InsertCandidateCost(ref gx ctx) {
+        private unsafe System.Double InsertCandidateCost(ref AngleRepairContext ctx) {
 
             System.Double pathLen = EvaluateQ9();
             System.Double slopeE = _energy.ComputeSlopeEnergy(_path, _pathLength, _homeAlt, (*_energyParamsPtr).MaxSlope);
@@ -165,7 +165,7 @@ namespace ElroTec {
             // 1.6, so point count dominates.
             return 0.0008 * pathLen + slopeE + approachE + 12.0 * _pathLength;
         }
-        private unsafe System.Double EvaluateInsertCandidate(World9.EnuVector candidate, ref gx ctx, ref gy insert) {
+        private unsafe System.Double EvaluateInsertCandidate(World9.EnuVector candidate, ref AngleRepairContext ctx, ref InsertUndoState insert) {
 
             // Every candidate starts from the same backup, so scores are comparable. The shift
             // moves points insertPos to oldLen − 1 up one slot and needs room for oldLen + 1
@@ -205,7 +205,7 @@ namespace ElroTec {
 
             return v;
         }
-        private System.Boolean IsInsertFixedIndex(System.Int32 idx, ref ha ctx) {
+        private System.Boolean IsInsertFixedIndex(System.Int32 idx, ref InsertionContext ctx) {
 
             if (idx == 0 || idx == 1) return true;
             if (idx == 2) return true;
@@ -213,7 +213,7 @@ namespace ElroTec {
             if (idx == ctx.nextIndex) return true;
             return false;
         }
-        private unsafe void InsertPointLatLon(System.Int32 idx, out System.Double latDeg, out System.Double lonDeg, ref ha ctx) {
+        private unsafe void InsertPointLatLon(System.Int32 idx, out System.Double latDeg, out System.Double lonDeg, ref InsertionContext ctx) {
 
             World9.GeoCoordinate geo; _world.EnuToGeo(_path + idx, &geo);
             latDeg = PassInsertValue(World9.RadToDeg(geo.LatitudeRad));
@@ -231,16 +231,7 @@ namespace ElroTec {
             }
             return d;
         }
-        internal static System.Double WrapDeg180(System.Double deg) {
-
-            // The result lies from −180 to 180: 190 gives −170 and −190 gives 170, while ±180 stay
-            // unchanged.
-            System.Double d = deg % 360.0;
-            if (d > 180.0) d -= 360.0;
-            if (d < -180.0) d += 360.0;
-            return d;
-        }
-        private System.Double InsertSegmentLength(System.Int32 fromIdx, System.Int32 toIdx, ref ha ctx) {
+        private System.Double InsertSegmentLength(System.Int32 fromIdx, System.Int32 toIdx, ref InsertionContext ctx) {
 
             System.Double lat1, lon1, lat2, lon2;
             InsertPointLatLon(fromIdx, out lat1, out lon1, ref ctx);
@@ -253,7 +244,7 @@ namespace ElroTec {
         /// 180. 180 is straight on and small values are tight reversals. Bearings of 10° and 190°
         /// give 180; 10° and 40° give 30.
         /// </summary>
-        private System.Double InsertTurnAngle(System.Int32 prev, System.Int32 cur, System.Int32 next, ref ha ctx) {
+        private System.Double InsertTurnAngle(System.Int32 prev, System.Int32 cur, System.Int32 next, ref InsertionContext ctx) {
 
             System.Double lp, ltp, lc, ltc, ln, lnn;
             InsertPointLatLon(prev, out lp, out ltp, ref ctx);
@@ -265,7 +256,7 @@ namespace ElroTec {
             InsertGeodesicInverse(lc, ltc, ln, lnn, out azNext);
             return System.Math.Abs(WrapDeg180(azNext - azPrev));
         }
-        private unsafe void NormalizeInsertPath(ref ha ctx) {
+        private unsafe void NormalizeInsertPath(ref InsertionContext ctx) {
 
             // Home is pinned at the origin, and takeoff keeps its ground position at
             // takeoffAltRel. Task altitude is applied before the fixed points are written back, so
@@ -303,7 +294,7 @@ namespace ElroTec {
             ApplyHardProjections93();
             ApplyTerrainClearanceHard93();
         }
-        private unsafe System.Boolean CheckInsertHardConstraints(System.Double maxLenFix, out BadKind kind, out System.Int32 index, out System.Double value, ref ha ctx) {
+        private unsafe System.Boolean CheckInsertHardConstraints(System.Double maxLenFix, out BadKind kind, out System.Int32 index, out System.Double value, ref InsertionContext ctx) {
 
             kind = BadKind.None;
             index = -1;
@@ -340,14 +331,14 @@ namespace ElroTec {
             }
             return true;
         }
-        private unsafe void ApplyInsertFeedback(System.Boolean good, ref ha ctx) {
+        private unsafe void ApplyInsertFeedback(System.Boolean good, ref InsertionContext ctx) {
 
             // The feedback signal is 0 for a feasible path and 1 otherwise. Normalising afterwards
             // puts the fixed points back.
             _quantum.MeasureAndCorrect(_path, _pathLength, good ? 0.0 : 1.0, _pathCorrection.ApplyCorrection);
             NormalizeInsertPath(ref ctx);
         }
-        private void UpdateSegmentActivations(System.Double maxLenFix, ref ha ctx) {
+        private void UpdateSegmentActivations(System.Double maxLenFix, ref InsertionContext ctx) {
 
             for (System.Int32 i = 2; i < ctx.entryIndex; i++) {
                 System.Double badness = 0.0;
@@ -382,7 +373,7 @@ namespace ElroTec {
         /// 1, or just 2 when entryIndex ≤ 3. Example: activations 20 and 10 at T 10 give weights 1
         /// and 0.37, about 73% for the first.
         /// </summary>
-        private System.Int32 SampleSegmentBoltzmann(System.Double T, ref ha ctx) {
+        private System.Int32 SampleSegmentBoltzmann(System.Double T, ref InsertionContext ctx) {
 
             System.Int32 minSeg = 2;
             System.Int32 maxSeg = System.Math.Max(2, ctx.entryIndex - 1);
@@ -405,9 +396,9 @@ namespace ElroTec {
             }
             return maxSeg;
         }
-        private unsafe System.Boolean TryInsertMidpoint(System.Int32 segStart, System.Double maxLenFix, System.Double T, ref ha ctx) {
+        private unsafe System.Boolean TryInsertMidpoint(System.Int32 segStart, System.Double maxLenFix, System.Double T, ref InsertionContext ctx) {
 
-            hb bb = new hb(); bb.maxLenFix = maxLenFix;
+            LengthInsertUndoState bb = new LengthInsertUndoState(); bb.maxLenFix = maxLenFix;
             // The insert needs one free slot within both ctx.maxPoints and the buffer capacity.
             if (_pathLength + 1 > ctx.maxPoints) return false;
             if (_pathLength + 1 > _pathCapacity) return false;
@@ -466,7 +457,7 @@ namespace ElroTec {
             NormalizeInsertPath(ref ctx);
             return false;
         }
-        private unsafe System.Double ScoreInsertCandidate(World9.EnuVector candidate, ref ha ctx, ref hb insert) {
+        private unsafe System.Double ScoreInsertCandidate(World9.EnuVector candidate, ref InsertionContext ctx, ref LengthInsertUndoState insert) {
 
             for (System.Int32 i = 0; i < insert.oldLen; i++) _path[i] = insert.backup[i];
             _pathLength = insert.oldLen;
@@ -542,7 +533,7 @@ namespace ElroTec {
             if (b4 && WithinBounds(bx, by, cx, cy, dx, dy)) return true;
             return false;
         }
-        private unsafe System.Boolean FindFirstCrossing(out System.Int32 segI, out System.Int32 segJ, ref hc ctx) {
+        private unsafe System.Boolean FindFirstCrossing(out System.Int32 segI, out System.Int32 segJ, ref SegmentLengthContext ctx) {
 
             segI = -1;
             segJ = -1;
@@ -571,7 +562,7 @@ namespace ElroTec {
         /// <summary>
         /// Reverses the inclusive range after clamping it to the path.
         /// </summary>
-        private unsafe void ReversePathRange(System.Int32 first, System.Int32 last, ref hc ctx) {
+        private unsafe void ReversePathRange(System.Int32 first, System.Int32 last, ref SegmentLengthContext ctx) {
 
             if (first < 0) first = 0;
             if (last >= _pathLength) last = _pathLength - 1;
@@ -583,7 +574,7 @@ namespace ElroTec {
                 last--;
             }
         }
-        private unsafe void MoveOffCrossingSegment(System.Int32 pointIdx, System.Int32 lineAIdx, System.Int32 lineBIdx, System.Int32 refIdx, ref hc ctx) {
+        private unsafe void MoveOffCrossingSegment(System.Int32 pointIdx, System.Int32 lineAIdx, System.Int32 lineBIdx, System.Int32 refIdx, ref SegmentLengthContext ctx) {
 
             // Only points 3 to _pathLength − 3 are moved.
             if (pointIdx < 3 || pointIdx >= _pathLength - 2) return;
@@ -654,7 +645,7 @@ namespace ElroTec {
         /// indices 4 and 5. Everything between them is dropped. Paths under six points are left as
         /// they are.
         /// </summary>
-        private unsafe void ReduceToSixPointPath(ref hc ctx) {
+        private unsafe void ReduceToSixPointPath(ref SegmentLengthContext ctx) {
 
             if (_pathLength < 6) return;
             System.Int32 p = _pathLength - 2;
@@ -726,7 +717,7 @@ namespace ElroTec {
             east = System.Math.Sin(r);
             north = System.Math.Cos(r);
         }
-        private System.Boolean IsFanFixedIndex(System.Int32 idx, ref hf ctx) {
+        private System.Boolean IsFanFixedIndex(System.Int32 idx, ref FanContext ctx) {
 
             if (idx == 0 || idx == 1) return true;
             if (idx == 2) return true;
@@ -738,13 +729,13 @@ namespace ElroTec {
 
             return v;
         }
-        private unsafe void FanPointLatLon(System.Int32 idx, out System.Double latDeg, out System.Double lonDeg, ref hf ctx) {
+        private unsafe void FanPointLatLon(System.Int32 idx, out System.Double latDeg, out System.Double lonDeg, ref FanContext ctx) {
 
             World9.GeoCoordinate geo; _world.EnuToGeo(_path + idx, &geo);
             latDeg = PassFanValue(World9.RadToDeg(geo.LatitudeRad));
             lonDeg = PassFanValue(World9.RadToDeg(geo.LongitudeRad));
         }
-        private unsafe void SetFanPointLatLon(System.Int32 idx, System.Double latDeg, System.Double lonDeg, ref hf ctx) {
+        private unsafe void SetFanPointLatLon(System.Int32 idx, System.Double latDeg, System.Double lonDeg, ref FanContext ctx) {
 
             // Uses task altitude; Up is then forced to taskAltRel.
             World9.GeoCoordinate geo = new World9.GeoCoordinate(World9.DegToRad(latDeg), World9.DegToRad(lonDeg), _homeAlt + ctx.taskAltRel);
@@ -772,7 +763,7 @@ namespace ElroTec {
             if (d < -180.0) d += 360.0;
             return d;
         }
-        private System.Double FanTurnAngle(System.Int32 prev, System.Int32 cur, System.Int32 next, ref hf ctx) {
+        private System.Double FanTurnAngle(System.Int32 prev, System.Int32 cur, System.Int32 next, ref FanContext ctx) {
 
             System.Double lp, ltp, lc, ltc, ln, lnn;
             FanPointLatLon(prev, out lp, out ltp, ref ctx);
@@ -784,7 +775,7 @@ namespace ElroTec {
             FanGeodesicInverse(lc, ltc, ln, lnn, out an);
             return System.Math.Abs(WrapDeg180Fan(an - ap));
         }
-        private System.Double FanSegmentLength(System.Int32 fromIdx, System.Int32 toIdx, ref hf ctx) {
+        private System.Double FanSegmentLength(System.Int32 fromIdx, System.Int32 toIdx, ref FanContext ctx) {
 
             System.Double la, lta, lb, ltb;
             FanPointLatLon(fromIdx, out la, out lta, ref ctx);

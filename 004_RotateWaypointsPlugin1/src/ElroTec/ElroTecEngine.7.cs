@@ -1002,5 +1002,63 @@ namespace ElroTec
             }
             return false;
         }
+
+        private unsafe void GetVertexGeo93(int idx, out double latDeg, out double lonDeg, ref HardState93 a)
+        {
+            PathPointLatLon(idx, out latDeg, out lonDeg);
+        }
+
+        /// <summary>
+        /// Moves vertex idx to the given latitude and longitude and keeps its relative altitude.
+        /// </summary>
+        private unsafe void ApplyGeoOnlyVertex9(int idx, double latDeg, double lonDeg, ref HardState93 a)
+        {
+            double up = _path[idx].Up;
+            GeoCoordinate geo = new GeoCoordinate(DegToRad(latDeg), DegToRad(lonDeg), _homeAlt + up);
+            EnuVector v;
+            _world.GeoToEnu(&geo, &v);
+            v.Up = up;
+            _path[idx] = v;
+        }
+
+        internal static double NormalizeGeoDeg93(double deg) { return KeepDegrees(deg); }
+
+        internal static double NormalizeBearing93(double deg) { return WrapDeg360(deg); }
+
+        internal static double BearingFromEnu93(double east, double north) { return AzimuthFromEastNorth(east, north); }
+
+        internal static void InitialBearingDeg93(double lat1, double lon1, double lat2, double lon2, out double bearingDeg)
+        {
+            GeodesicInverseWithFallback(lat1, lon1, lat2, lon2, out bearingDeg);
+        }
+
+        private double SegmentLengthM93(int i, int j, ref HardState93 a)
+        {
+            GetVertexGeo93(i, out double lat1, out double lon1, ref a);
+            GetVertexGeo93(j, out double lat2, out double lon2, ref a);
+            return GeodesicInverseWithFallback(lat1, lon1, lat2, lon2, out _);
+        }
+
+        /// <summary>
+        /// Turn angle at cur in 0..180 from the geodesic bearings to prev and to next; 180 is
+        /// straight on.
+        /// </summary>
+        private double VertexAngleDeg93(int prev, int cur, int next, ref HardState93 a)
+        {
+            GetVertexGeo93(prev, out double latP, out double lonP, ref a);
+            GetVertexGeo93(cur, out double latC, out double lonC, ref a);
+            GetVertexGeo93(next, out double latN, out double lonN, ref a);
+            GeodesicInverseWithFallback(latC, lonC, latP, lonP, out double bPrev);
+            GeodesicInverseWithFallback(latC, lonC, latN, lonN, out double bNext);
+            return Abs(WrapDeg180(bNext - bPrev));
+        }
+
+        /// <summary>
+        /// Home, takeoff, P2, entry and next are locked.
+        /// </summary>
+        private bool IsLockedVertex93(int idx, ref HardState93 a)
+        {
+            return idx == 0 || idx == 1 || idx == 2 || idx == a.entryIndex || idx == a.nextIndex;
+        }
     }
 }

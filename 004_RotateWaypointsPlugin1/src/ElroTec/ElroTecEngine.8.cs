@@ -55,10 +55,10 @@ namespace ElroTec
                 ((o3 > 0 && o4 < 0) || (o3 < 0 && o4 > 0)))
                 return true;
 
-            if (Math.Abs(o1) < Mode2SlopeStrictMarginFraction93 && WithinBounds(ax, ay, bx, by, cx, cy)) return true;
-            if (Math.Abs(o2) < Mode2SlopeStrictMarginFraction93 && WithinBounds(ax, ay, bx, by, dx, dy)) return true;
-            if (Math.Abs(o3) < Mode2SlopeStrictMarginFraction93 && WithinBounds(cx, cy, dx, dy, ax, ay)) return true;
-            if (Math.Abs(o4) < Mode2SlopeStrictMarginFraction93 && WithinBounds(cx, cy, dx, dy, bx, by)) return true;
+            if (Math.Abs(o1) < Mode2SlopeStrictMarginFraction93 && WithinBoundsPointLast(ax, ay, bx, by, cx, cy)) return true;
+            if (Math.Abs(o2) < Mode2SlopeStrictMarginFraction93 && WithinBoundsPointLast(ax, ay, bx, by, dx, dy)) return true;
+            if (Math.Abs(o3) < Mode2SlopeStrictMarginFraction93 && WithinBoundsPointLast(cx, cy, dx, dy, ax, ay)) return true;
+            if (Math.Abs(o4) < Mode2SlopeStrictMarginFraction93 && WithinBoundsPointLast(cx, cy, dx, dy, bx, by)) return true;
 
             return false;
         }
@@ -76,7 +76,7 @@ namespace ElroTec
         /// Bounding-box test only. It acts as an on-segment test only when the caller already knows
         /// the point is nearly collinear.
         /// </summary>
-        internal static bool WithinBounds(double x1, double y1, double x2, double y2, double x, double y)
+        internal static bool WithinBoundsPointLast(double x1, double y1, double x2, double y2, double x, double y)
         {
             return Math.Min(x1, x2) - Mode2SlopeStrictMarginFraction93 <= x && x <= Math.Max(x1, x2) + Mode2SlopeStrictMarginFraction93
                 && Math.Min(y1, y2) - Mode2SlopeStrictMarginFraction93 <= y && y <= Math.Max(y1, y2) + Mode2SlopeStrictMarginFraction93;
@@ -84,7 +84,7 @@ namespace ElroTec
 
         // -------------------------
         // Mode 2: push route points out of obstacle clearance spheres
-        private unsafe bool RepairObstacleClearance(int passes, ref Mode2RepairContext a)
+        private unsafe bool RepairObstacleClearance(int passes, ref HardState93 a)
         {
             // When obstacles are disabled or absent there is nothing to check, and that counts as
             // success.
@@ -98,17 +98,17 @@ namespace ElroTec
 
             for (int pass = 0; pass < passes; pass++)
             {
-                aba(ref a);
+                RebuildFixedVertices93(ref a);
 
                 int badSeg = -1;
                 int badObs = -1;
                 double worstViol = 0.0;
 
-                // Only indices 2 through entryIndex are scanned, and points for which aal returns
+                // Only indices 2 through entryIndex are scanned, and points for which IsLockedVertex93 returns
                 // true are never moved here.
                 for (int seg = 2; seg <= a.entryIndex; seg++)
                 {
-                    if (aal(seg, ref a)) continue;
+                    if (IsLockedVertex93(seg, ref a)) continue;
 
                     for (int oi = 0; oi < _obstacleCount; oi++)
                     {
@@ -166,15 +166,15 @@ namespace ElroTec
                 // refresh lat/lon/alt
                 World9.GeoCoordinate geo;
                 _world.EnuToGeo(_path + badSeg, &geo);
-                double latDeg = aam(World9.RadToDeg(geo.LatitudeRad));
-                double lonDeg = aam(World9.RadToDeg(geo.LongitudeRad));
-                aao(badSeg, latDeg, lonDeg, ref a);
+                double latDeg = NormalizeGeoDeg93(World9.RadToDeg(geo.LatitudeRad));
+                double lonDeg = NormalizeGeoDeg93(World9.RadToDeg(geo.LongitudeRad));
+                ApplyGeoOnlyVertex9(badSeg, latDeg, lonDeg, ref a);
 
                 // keep alt consistent with task plane
                 _path[badSeg].Up = a.taskAltRel;
 
-                abl(1, ref a);
-                abp(1, ref a);
+                RepairShortSegments93(1, ref a);
+                RepairHardAngles93(1, ref a);
             }
 
             // Final: still violating after all passes
@@ -184,7 +184,7 @@ namespace ElroTec
     // ------------------------------------------------------------
         // Mode 2: MIN segment length
         // If two non-adjacent points are closer than minLen, push them apart along their connecting direction.
-        private unsafe bool RepairMinSegment(int passes, ref Mode2RepairContext a)
+        private unsafe bool RepairMinSegment(int passes, ref HardState93 a)
         {
             if (passes < 1) passes = 1;
             if (passes > 3) passes = 3;
@@ -200,7 +200,7 @@ namespace ElroTec
 
             for (int pass = 0; pass < passes; pass++)
             {
-                aba(ref a);
+                RebuildFixedVertices93(ref a);
 
                 int worstA = -1;
                 int worstB = -1;
@@ -250,13 +250,13 @@ namespace ElroTec
                 // 30 and worstLen 18 give delta 12, or 6 each.
                 double delta = minSegM - worstLen;
 
-                bool aLockedWF = aal(worstA, ref a);
-                bool bLockedWF = aal(worstB, ref a);
+                bool aLockedWF = IsLockedVertex93(worstA, ref a);
+                bool bLockedWF = IsLockedVertex93(worstB, ref a);
 
                 int ia = aLockedWF ? -1 : worstA;
                 int ib = bLockedWF ? -1 : worstB;
 
-                // Both points are held by aal, so this pair cannot be fixed and the repair reports
+                // Both points are held by IsLockedVertex93, so this pair cannot be fixed and the repair reports
                 // failure without trying other pairs.
                 if (ia < 0 && ib < 0)
                     return false;
@@ -283,14 +283,14 @@ namespace ElroTec
                 if (ia >= 0) _path[ia].Up = a.taskAltRel;
                 if (ib >= 0) _path[ib].Up = a.taskAltRel;
 
-                abl(1, ref a);
-                abp(1, ref a);
+                RepairShortSegments93(1, ref a);
+                RepairHardAngles93(1, ref a);
             }
             return false;
         }
 
         // Mode 2: CROSS removal
-        private unsafe bool RepairCrossings(int passes, ref Mode2RepairContext a)
+        private unsafe bool RepairCrossings(int passes, ref HardState93 a)
         {
             if (passes < 1) passes = 1;
             if (passes > 3) passes = 3;
@@ -304,7 +304,7 @@ namespace ElroTec
 
             for (int pass = 0; pass < passes; pass++)
             {
-                aba(ref a);
+                RebuildFixedVertices93(ref a);
 
                 int badSeg1 = -1;
                 int badSeg2 = -1;
@@ -398,7 +398,7 @@ namespace ElroTec
                 ConsiderCrossCandidate(badSeg2, false, ref a, ref cross);
                 ConsiderCrossCandidate(badSeg2 + 1, false, ref a, ref cross);
 
-                // All four endpoints are held by aal or lie outside 2..entryIndex, so this pair
+                // All four endpoints are held by IsLockedVertex93 or lie outside 2..entryIndex, so this pair
                 // cannot be fixed.
                 if (cross.cand < 0)
                     return false;
@@ -466,8 +466,8 @@ namespace ElroTec
                 _path[cross.cand].North += push * dirY;
                 _path[cross.cand].Up = a.taskAltRel;
 
-                abl(1, ref a);
-                abp(1, ref a);
+                RepairShortSegments93(1, ref a);
+                RepairHardAngles93(1, ref a);
             }
             return false;
         }
@@ -510,13 +510,13 @@ namespace ElroTec
 
         /// <summary>
         /// Keeps in b the movable point nearest to the opposite segment: segment B when againstB is
-        /// true, segment A otherwise. Indices outside 2..entryIndex, or for which aal returns true,
+        /// true, segment A otherwise. Indices outside 2..entryIndex, or for which IsLockedVertex93 returns true,
         /// are ignored. On a tie the earlier candidate stays.
         /// </summary>
-        private unsafe void ConsiderCrossCandidate(int idx, bool againstB, ref Mode2RepairContext a, ref CrossCandidate b)
+        private unsafe void ConsiderCrossCandidate(int idx, bool againstB, ref HardState93 a, ref CrossCandidate b)
         {
             if (idx < 2 || idx > a.entryIndex) return;
-            if (aal(idx, ref a)) return;
+            if (IsLockedVertex93(idx, ref a)) return;
 
             double px = _path[idx].East;
             double py = _path[idx].North;
@@ -685,7 +685,7 @@ namespace ElroTec
             public double wpRadius;
         }
 
-        private struct Mode2RepairContext
+        private struct HardState93
         {
             public int entryIndex;
             public int nextIndex;
@@ -767,6 +767,13 @@ namespace ElroTec
             public int cand;
             public double candCx;
             public double candCy;
+        }
+
+        private struct FanContext
+        {
+            public int entryIndex;
+            public int nextIndex;
+            public double taskAltRel;
         }
 
         private struct LockContext

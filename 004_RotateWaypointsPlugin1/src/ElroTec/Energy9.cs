@@ -1082,5 +1082,40 @@ namespace ElroTec
 			return 1.0 / (1.0 + Math.Exp(-x));
 		}
 
+
+        /// <summary>
+        /// Local badness per path point (0 or more): the squared slope excess over MaxSlope of
+        /// each segment, added to both its end points, plus the turn-angle penalty against
+        /// [PhiMin, PhiMax] at each interior point. Only min(length, outCapacity) entries of
+        /// outPerPoint are written.
+        /// </summary>
+        public unsafe void ComputeLocalObservableProfile(World9.EnuVector* path, int length, double homeAlt, Parameters* param, double* outPerPoint, int outCapacity = int.MaxValue)
+        {
+            int n = Math.Min(length, outCapacity);
+            if (outPerPoint == null || n <= 0) return;
+            for (int i = 0; i < n; i++) outPerPoint[i] = 0.0;
+            if (path == null || param == null || length < 2) return;
+
+            double* segDist = stackalloc double[length - 1];
+            double* segSlope = stackalloc double[length - 1];
+            double* homeDist = stackalloc double[length];
+            double* homeRelH = stackalloc double[length];
+            _pathSpace.ComputeSegmentsAndHomeSlope(path, length, homeAlt, segDist, segSlope, homeDist, homeRelH);
+            for (int i = 0; i < length - 1; i++)
+            {
+                double excess = Math.Abs(segSlope[i]) - param->MaxSlope;
+                if (excess <= 0.0) continue;
+                if (i < n) outPerPoint[i] += excess * excess;
+                if (i + 1 < n) outPerPoint[i + 1] += excess * excess;
+            }
+
+            if (length < 3) return;
+            World9.EnuVector* segUnit = stackalloc World9.EnuVector[length - 1];
+            double* turn = stackalloc double[length - 2];
+            _pathSpace.ComputeTurnAngles(path, length, segUnit, turn);
+            // turn[k] is the angle at point k + 1.
+            for (int k = 0; k < length - 2 && k + 1 < n; k++)
+                outPerPoint[k + 1] += PathSpace9.AnglePenalty(turn[k], param->PhiMin, param->PhiMax);
+        }
     } // Energy9
 } // ElroTec

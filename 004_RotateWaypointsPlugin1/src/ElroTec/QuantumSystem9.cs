@@ -158,7 +158,7 @@ namespace ElroTec
                     pathLength,
                     _homeAlt,
                     _energyParam,
-                    buf);
+                    buf, bins);
             }
 
             // Bins at or beyond pathLength are zeroed after the call, so a short path cannot leave
@@ -370,7 +370,7 @@ namespace ElroTec
                     pathLength,
                     _homeAlt,
                     _energyParam,
-                    buf);
+                    buf, bins);
 
                 for (int t = 0; t < bins; ++t)
                 {

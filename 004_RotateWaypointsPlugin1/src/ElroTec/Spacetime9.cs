@@ -361,5 +361,35 @@ namespace ElroTec
             east = east / len;
             north = north / len;
         }
+
+        /// <summary>
+        /// 结构模板候选：中性、左/右切入；有障碍时加左/右避障，有风（Data[6] &gt; 0.5）时加左/右上风。
+        /// </summary>
+        public static unsafe StructureTemplate9[] Build(Environment9* env, ConstraintOperators9.ObstacleSphere* obstacles, int obstacleCount)
+        {
+            var list = new System.Collections.Generic.List<StructureTemplate9>();
+            void Add(StructureKind9 kind, double sign, double push, double upwind, bool avoid, int clockShift)
+            {
+                list.Add(new StructureTemplate9
+                {
+                    Kind = kind, NormalSign = sign, PushFactor = push, UpwindMix = upwind, AvoidObstacle = avoid,
+                    ClockShiftTimes = clockShift, UseTimeParity = sign < 0.0, UseStructParity = avoid
+                });
+            }
+            Add(StructureKind9.Neutral, 0.0, 1.0, 0.0, false, 0);
+            Add(StructureKind9.LeftCutIn, 1.0, 0.5, 0.0, false, 1);
+            Add(StructureKind9.RightCutIn, -1.0, 0.5, 0.0, false, 1);
+            if (obstacles != null && obstacleCount > 0)
+            {
+                Add(StructureKind9.ObstacleLeft, 1.0, 0.5, 0.0, true, 2);
+                Add(StructureKind9.ObstacleRight, -1.0, 0.5, 0.0, true, 2);
+            }
+            if (env != null && env->Data != null && env->Dimension > 7 && env->Data[6] > 0.5)
+            {
+                Add(StructureKind9.UpwindLeft, 1.0, 0.5, 0.5, false, 3);
+                Add(StructureKind9.UpwindRight, -1.0, 0.5, 0.5, false, 3);
+            }
+            return list.ToArray();
+        }
     }
 }

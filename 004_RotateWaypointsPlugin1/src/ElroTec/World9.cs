@@ -511,6 +511,22 @@ namespace ElroTec
             (*worldLineOut).Length = length;
         }
 
+        /// <summary>
+        /// times[i] = t0 + 3D path length from point 0 to point i / vRef. A vRef that is not above
+        /// 1e-6 (or NaN) is taken as 1 m/s.
+        /// </summary>
+        private static unsafe void BuildTimesFromEnuPath(EnuVector* enuArray, int length, double vRef, double t0, double* times)
+        {
+            if (!(vRef > 1e-6)) vRef = 1.0;
+            double along = 0.0;
+            times[0] = t0;
+            for (int i = 1; i < length; i++)
+            {
+                along += Dist3(in enuArray[i - 1], in enuArray[i]);
+                times[i] = t0 + along / vRef;
+            }
+        }
+
         // ---------- 经纬高 & 时间 → SpacetimeEvent4D ----------
 
         /// <summary>由经纬高与时间构造一个时空事件（位置转换为相对 home 的 ENU）。

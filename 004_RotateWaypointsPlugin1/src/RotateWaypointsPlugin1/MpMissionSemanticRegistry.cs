@@ -42,7 +42,7 @@ namespace RotateWaypointsPlugin1
                              lon.IndexOf("Longitude", StringComparison.OrdinalIgnoreCase) >= 0;
             usage = hasLat && hasLon
                 ? CommercialMissionCommandPolicy.Usage.Geographic
-                : CommercialMissionCommandPolicy.Usage.ParameterOnly;
+                : CommercialMissionCommandPolicy.Usage.NonGeographic;
             return true;
         }
 

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Windows.Forms;
+using MissionPlanner;
 using MissionPlanner.GCSViews;
 using MissionPlanner.Utilities;
 
@@ -220,7 +221,7 @@ namespace RotateWaypointsPlugin1
                 CommercialUndoCoordinator.RecordMpNativeStep(
                     template.Parameters != null && template.Parameters.TemplateKind == RouteTemplateKind.Captured
                         ? "RouteTemplateCaptured"
-                        : template.Parameters != null && template.Parameters.TemplateKind != RouteTemplateKind.Figure8
+                        : template.Parameters != null && template.Parameters.TemplateKind != RouteTemplateKind.FigureEight
                             ? "RouteTemplateScan"
                             : "RouteTemplateFigureEight");
             }

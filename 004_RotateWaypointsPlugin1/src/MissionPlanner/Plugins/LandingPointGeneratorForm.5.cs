@@ -799,7 +799,7 @@ ThrowIfMode2CalculationCancelled();
                     ActiveMode2CandidateAttempts(8),
                     ActiveMode2HybridCandidateBatchSize(512),
                     ActiveMode2HybridGpuEnabled(),
-                    userFacingResidualMeters: Mode2NumericalToleranceMeters,
+                    toleranceMeters: Mode2NumericalToleranceMeters,
                     cancellationToken: _mode2CancellationToken,
                     out string takeoffModelDetail);
                 bool takeoffHardReady = false;
@@ -856,7 +856,7 @@ ThrowIfMode2CalculationCancelled();
 
             // Round 4 runs first. Only if it or VerifyHardAll fails does a self-crossing pass run,
             // followed by round 2. The later repair result replaces the first.
-            bool takeoffHardReady = _engine.RepairHardBeforeWrite93(maxPointsHardTakeoff, phiMinHardDeg, phiPrefDeg, takeoffRepairRound: 4);
+            bool takeoffHardReady = _engine.RepairHardBeforeWrite93(maxPointsHardTakeoff, phiMinHardDeg, phiPrefDeg, maxRounds: 4);
             bool takeoffHardOk = _engine.VerifyHardAll(out takeoffHardEvidence);
 
             RotateWaypointsPlugin1.SaBinaryBlackBoxLog.RecordAlgorithmDecision(
@@ -867,7 +867,7 @@ ThrowIfMode2CalculationCancelled();
             if (!takeoffHardReady || !takeoffHardOk)
             {
                 _engine.ForceNoSelfCrossingBeforeWrite93(maxPointsHardTakeoff, 12);
-                takeoffHardReady = _engine.RepairHardBeforeWrite93(maxPointsHardTakeoff, phiMinHardDeg, phiPrefDeg, takeoffRepairRound: 2);
+                takeoffHardReady = _engine.RepairHardBeforeWrite93(maxPointsHardTakeoff, phiMinHardDeg, phiPrefDeg, maxRounds: 2);
             }
 
             takeoffHardOk = _engine.VerifyHardAll(out takeoffHardEvidence);

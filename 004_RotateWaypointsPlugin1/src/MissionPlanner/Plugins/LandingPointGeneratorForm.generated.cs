@@ -119,25 +119,25 @@ else
                 // Repair escalates in stages: up to 4 rounds of repair; if that fails or
                 // verification still fails, up to 12 rounds of self-crossing removal, then 2 more
                 // repair rounds.
-                int repairMaxPathPoints = TakeoffLandingParameterizedAdapter.ComputeMaximumPathPoints(null, legacyMaxPathPoints: 35);
+                int repairMaxPathPoints = TakeoffLandingParameterizedAdapter.ComputeMaximumPathPoints(null, legacyDefault: 35);
 
                 bool repairOk = _engine.RepairHardBeforeWrite93(
                     repairMaxPathPoints,
                     HardVertexAngleMinDeg,
                     PreferredVertexAngleDeg,
-                    maxHardRepairRounds: 4);
+                    maxRounds: 4);
 
                 if (!repairOk || !_engine.VerifyHardAll(out finalEvidence))
                 {
                     _engine.ForceNoSelfCrossingBeforeWrite93(
                         repairMaxPathPoints,
-                        maxHardRepairRounds: 12);
+                        maxPasses: 12);
 
                     repairOk = _engine.RepairHardBeforeWrite93(
                         repairMaxPathPoints,
                         HardVertexAngleMinDeg,
                         PreferredVertexAngleDeg,
-                        maxHardRepairRounds: 2);
+                        maxRounds: 2);
                 }
 
                 // The plan is rebuilt from the engine only after a verified repair, so the rows
