@@ -221,7 +221,9 @@ namespace SaDeviceProbeWorker
                 {
                     try
                     {
-                        parent.WaitForExit();
+                        // Polled: under Mono WaitForExit returns at once for a process that is
+                        // not this one's child.
+                        while (!parent.HasExited) Thread.Sleep(250);
                     }
                     catch
                     {

@@ -193,7 +193,9 @@ namespace SaDeviceKeyWorker
 
                 Thread watchdog = new Thread(delegate ()
                 {
-                    try { parent.WaitForExit(); } catch { }
+                    // Polled: under Mono WaitForExit returns at once for a process that is not
+                    // this one's child.
+                    try { while (!parent.HasExited) Thread.Sleep(250); } catch { }
                     try { parent.Dispose(); } catch { }
                     try
                     {
