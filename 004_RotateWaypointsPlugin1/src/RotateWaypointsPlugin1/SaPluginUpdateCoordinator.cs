@@ -362,7 +362,7 @@ namespace RotateWaypointsPlugin1
                 }
 
                 string[] required = {
-                    @"Common\RWPG.DeviceSecurityHost.exe",
+                    @"Common\SaDeviceKeyWorker.exe",
                     @"Common\RWPG.UpdateHost.exe",
                     @"x64\SaDeviceProbeWorker.exe",
                     @"x86\SaDeviceProbeWorker.exe",

@@ -154,19 +154,26 @@ namespace ZentaTia.Protect
                 if (!TryClearOrSuppressStuckWorker(out reason)) return false;
                 string workerPath;
                 if (!TryEnsureWorker(out workerPath, out reason)) return false;
+                string resultDir = Path.Combine(
+                    Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+                    "Quantum", "RalriTro", "DeviceKey", "results");
+                // A fresh name per call, as in the probe broker, so a late write from an earlier
+                // worker is never read as this call's answer.
+                string resultPath = Path.Combine(resultDir, Guid.NewGuid().ToString("N") + ".result");
                 Process process = null;
                 try
                 {
+                    Directory.CreateDirectory(resultDir);
                     // The key name is sent as Base64 of UTF-8, so spaces or quotes in it cannot
                     // split the argument list.
                     string keyArg = EncodeText(keyName);
-                    // "-" keeps the third argument present when there is no data. An empty string
+                    // "-" keeps the data argument present when there is no data. An empty string
                     // would vanish from the command line.
                     string dataArg = data == null || data.Length == 0 ? "-" : Convert.ToBase64String(data);
                     var psi = new ProcessStartInfo
                     {
                         FileName = workerPath,
-                        Arguments = operation + " " + keyArg + " " + dataArg,
+                        Arguments = operation + " " + EncodeText(Path.GetFullPath(resultPath)) + " " + keyArg + " " + dataArg + " " + Process.GetCurrentProcess().Id.ToString(System.Globalization.CultureInfo.InvariantCulture),
                         WorkingDirectory = Path.GetDirectoryName(workerPath) ?? AppDomain.CurrentDomain.BaseDirectory,
                         UseShellExecute = false,
                         CreateNoWindow = true,
@@ -180,7 +187,7 @@ namespace ZentaTia.Protect
                         reason = "TEMP_UNAVAILABLE：设备安全组件无法启动，可能被安全软件阻止。请使用官方安装器修复安装。";
                         return false;
                     }
-                    // Output is read only after the process exits. On timeout nothing is read.
+                    // The result file is read only after the process exits. On timeout nothing is read.
                     if (!process.WaitForExit(WorkerTimeoutMs))
                     {
                         timedOut = true;
@@ -200,9 +207,9 @@ namespace ZentaTia.Protect
                     }
                     string stdout = string.Empty;
                     string stderr = string.Empty;
-                    // Read failures are swallowed. Empty stdout then falls into the no-result
-                    // branch below, with stderr added to the message when present.
-                    try { stdout = process.StandardOutput.ReadToEnd().Trim(); } catch { }
+                    // Read failures are swallowed. A missing result file leaves stdout empty, which
+                    // falls into the no-result branch below, with stderr added when present.
+                    try { stdout = File.ReadAllText(resultPath, Encoding.UTF8).Trim(); } catch { }
                     try { stderr = process.StandardError.ReadToEnd().Trim(); } catch { }
                     if (string.IsNullOrWhiteSpace(stdout))
                     {
@@ -240,6 +247,7 @@ namespace ZentaTia.Protect
                 finally
                 {
                     try { process?.Dispose(); } catch { }
+                    SafeDelete(resultPath);
                 }
             }
         }
@@ -251,7 +259,7 @@ namespace ZentaTia.Protect
             lock (Sync)
             {
                 if (!SaInstalledRuntimeLocator.TryResolveVerified(
-                        "Common\\RWPG.DeviceSecurityHost.exe",
+                        "Common\\SaDeviceKeyWorker.exe",
                         out var resolvedPath,
                         out var resourceHash,
                         out reason))

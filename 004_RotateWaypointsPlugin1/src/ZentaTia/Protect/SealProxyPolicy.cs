@@ -3,21 +3,6 @@ using System.Reflection;
 namespace ZentaTia.Protect
 {
     /// <summary>
-    /// 判定策略接口。
-    /// 代理用它来判断：
-    /// 1) 是否是 Sealed() 本身（避免递归）
-    /// 2) 某个参数 / 返回值是否需要在调用前后做保护
-    /// </summary>
-    public interface ISealPolicy
-    {
-        bool ShouldSkip(MethodInfo method);                       // 是否是 Sealed 自己（方法名含 “Sealed”）
-        bool ShouldSealIn(MethodInfo method, ParameterInfo p);    // 入参从明文 → 保护（入群）
-        bool ShouldUnsealIn(MethodInfo method, ParameterInfo p);  // 入参从保护 → 明文（出群）
-        bool ShouldSealOut(MethodInfo method);                    // 返回值从明文 → 保护（出群）
-        bool ShouldUnsealOut(MethodInfo method);                  // 返回值从保护 → 明文（入群）
-    }
-
-    /// <summary>
     /// 标注：参数进入代理时封存。
     /// </summary>
     [AttributeUsage(AttributeTargets.Method | AttributeTargets.Parameter | AttributeTargets.ReturnValue)]
