@@ -131,7 +131,7 @@ namespace RotateWaypointsPlugin1
         /// </summary>
         public static bool TryRecord(ShiftUndoSnapshot snapshot, out string error)
         {
-            SaBinaryBlackBoxLog.Record("WaypointShiftUndo", "TryRecord.Begin", SaBinaryBlackBoxLog.Level.Information,
+            SaBinaryBlackBoxLog.Record("WaypointShiftUndo", "TryRecord.Begin", SaBinaryBlackBoxLog.Level.Info,
                 "label", snapshot != null ? snapshot.Label : "",
                 "rows", snapshot != null && snapshot.Rows != null ? snapshot.Rows.Count : 0,
                 "homeIncluded", snapshot != null && snapshot.Home != null && snapshot.Home.Included);
@@ -177,7 +177,7 @@ namespace RotateWaypointsPlugin1
                 // reported as a step.
                 CommercialUndoCoordinator.RecordQuantumStep(snapshot.Label ?? "CommercialShift");
 
-                SaBinaryBlackBoxLog.Record("WaypointShiftUndo", "TryRecord.Success", SaBinaryBlackBoxLog.Level.Information,
+                SaBinaryBlackBoxLog.Record("WaypointShiftUndo", "TryRecord.Success", SaBinaryBlackBoxLog.Level.Info,
                     "label", snapshot.Label,
                     "rows", snapshot.Rows != null ? snapshot.Rows.Count : 0);
 

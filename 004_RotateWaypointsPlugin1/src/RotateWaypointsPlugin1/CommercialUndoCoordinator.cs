@@ -106,7 +106,7 @@ namespace RotateWaypointsPlugin1
                         "mpNativeCount", _observedMpNativeHistoryCount);
                 }
 
-                SaBinaryBlackBoxLog.Record("UndoTimeline", "RecordMpNativeStep", SaBinaryBlackBoxLog.Level.Debug,
+                SaBinaryBlackBoxLog.Record("UndoTimeline", "RecordMpNativeStep", SaBinaryBlackBoxLog.Level.Trace,
                     "label", label ?? string.Empty,
                     "undoOwners", UndoOwners.Count,
                     "redoOwners", RedoOwners.Count,
@@ -174,7 +174,7 @@ namespace RotateWaypointsPlugin1
                 }
 
                 RedoOwners.Clear();
-                SaBinaryBlackBoxLog.Record("UndoTimeline", "RecordQuantumStep", SaBinaryBlackBoxLog.Level.Debug,
+                SaBinaryBlackBoxLog.Record("UndoTimeline", "RecordQuantumStep", SaBinaryBlackBoxLog.Level.Trace,
                     "label", label ?? string.Empty,
                     "undoOwners", UndoOwners.Count,
                     "redoOwners", RedoOwners.Count,
@@ -289,7 +289,7 @@ namespace RotateWaypointsPlugin1
                 return false;
             }
 
-            SaBinaryBlackBoxLog.Record("UndoTimeline", "Undo.Route", SaBinaryBlackBoxLog.Level.Debug,
+            SaBinaryBlackBoxLog.Record("UndoTimeline", "Undo.Route", SaBinaryBlackBoxLog.Level.Trace,
                 "source", expected.Source.ToString(),
                 "label", expected.Label ?? string.Empty,
                 "ownerId", expected.Id.ToString("N"));
@@ -520,7 +520,7 @@ namespace RotateWaypointsPlugin1
                     }
                     if (appended > 0)
                     {
-                        SaBinaryBlackBoxLog.Record("UndoTimeline", "MpNativeHistory.Appended", SaBinaryBlackBoxLog.Level.Debug,
+                        SaBinaryBlackBoxLog.Record("UndoTimeline", "MpNativeHistory.Appended", SaBinaryBlackBoxLog.Level.Trace,
                             "reason", reason ?? string.Empty,
                             "appended", appended,
                             "beforeCount", _observedMpNativeIdentities.Length,

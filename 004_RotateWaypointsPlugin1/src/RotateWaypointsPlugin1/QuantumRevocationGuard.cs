@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using MissionPlanner;
 using Timer = System.Threading.Timer;
+using FenriVan.DoodleSprayPlugin;
 
 namespace RotateWaypointsPlugin1
 {

@@ -422,7 +422,7 @@ namespace RotateWaypointsPlugin1
                     // keep an exact count, even when the action throws.
                     if (allowWhileDormant) Interlocked.Increment(ref _allowDormantDirectToolDepth);
                     try { action(f); }
-                    catch (Exception ex) { try { MissionPlanner.Log.SaBinaryBlackBoxLog.RecordException("Shortcut", "DirectToolCommand.Exception", ex); } catch { } }
+                    catch (Exception ex) { try { RotateWaypointsPlugin1.SaBinaryBlackBoxLog.RecordException("Shortcut", "DirectToolCommand.Exception", ex); } catch { } }
                     finally
                     {
                         if (allowWhileDormant) Interlocked.Decrement(ref _allowDormantDirectToolDepth);
@@ -449,7 +449,7 @@ namespace RotateWaypointsPlugin1
                 Action invoke = () =>
                 {
                     try { action(f); }
-                    catch (Exception ex) { try { MissionPlanner.Log.SaBinaryBlackBoxLog.RecordException("Shortcut", "Command.Exception", ex); } catch { } }
+                    catch (Exception ex) { try { RotateWaypointsPlugin1.SaBinaryBlackBoxLog.RecordException("Shortcut", "Command.Exception", ex); } catch { } }
                 };
                 if (f.IsHandleCreated) f.BeginInvoke(invoke);
                 else invoke();
@@ -675,9 +675,9 @@ namespace RotateWaypointsPlugin1
             {
                 // The AppDomain-wide flag allows at most one login prompt at a time across all
                 // entry points. A second caller gets false instead of a second window.
-                if ((AppDomain.CurrentDomain.GetData("SA_LOGIN_PROMPT_OPEN") as bool?) == true)
+                if ((AppDomain.CurrentDomain.GetData("QUANTUM_LOGIN_PROMPT_OPEN_GLOBAL") as bool?) == true)
                     return false;
-                AppDomain.CurrentDomain.SetData("SA_LOGIN_PROMPT_OPEN", true);
+                AppDomain.CurrentDomain.SetData("QUANTUM_LOGIN_PROMPT_OPEN_GLOBAL", true);
             }
             catch { }
 
@@ -714,7 +714,7 @@ namespace RotateWaypointsPlugin1
             {
                 // The flag is cleared in finally, so a thrown exception or a closed dialog cannot
                 // leave prompts blocked.
-                try { AppDomain.CurrentDomain.SetData("SA_LOGIN_PROMPT_OPEN", false); } catch { }
+                try { AppDomain.CurrentDomain.SetData("QUANTUM_LOGIN_PROMPT_OPEN_GLOBAL", false); } catch { }
             }
         }
 

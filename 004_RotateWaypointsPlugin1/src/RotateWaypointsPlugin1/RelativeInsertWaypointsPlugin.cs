@@ -726,9 +726,9 @@ namespace RotateWaypointsPlugin1
             {
                 // The AppDomain-wide flag allows only one login prompt at a time across every
                 // caller in the process. A second caller gets false instead of a second dialog.
-                if ((AppDomain.CurrentDomain.GetData("SA_LOGIN_PROMPT_OPEN") as bool?) ?? false)
+                if ((AppDomain.CurrentDomain.GetData("QUANTUM_LOGIN_PROMPT_OPEN_GLOBAL") as bool?) ?? false)
                     return false;
-                AppDomain.CurrentDomain.SetData("SA_LOGIN_PROMPT_OPEN", true);
+                AppDomain.CurrentDomain.SetData("QUANTUM_LOGIN_PROMPT_OPEN_GLOBAL", true);
             }
             catch { }
 
@@ -779,7 +779,7 @@ namespace RotateWaypointsPlugin1
             finally
             {
                 // 任何路径（成功/失败/取消/异常）都释放互斥，保证后续菜单点击可复开。
-                try { AppDomain.CurrentDomain.SetData("SA_LOGIN_PROMPT_OPEN", false); }
+                try { AppDomain.CurrentDomain.SetData("QUANTUM_LOGIN_PROMPT_OPEN_GLOBAL", false); }
                 catch { }
             }
         }

@@ -453,7 +453,7 @@ namespace RotateWaypointsPlugin1
                 RecordObserver(
                     "MissionObserve",
                     "OperationTrace.Begin",
-                    Level.Debug,
+                    Level.Trace,
                     "bbTraceId", context.TraceId,
                     "feature", context.Feature,
                     "observedFeature", context.Feature,
@@ -479,7 +479,7 @@ namespace RotateWaypointsPlugin1
                     RecordObserver(
                         "MissionObserve",
                         "OperationTrace.Terminal",
-                        Level.Debug,
+                        Level.Trace,
                         "bbTraceId", context.TraceId,
                         "feature", context.Feature,
                         "observedFeature", context.Feature,

@@ -417,7 +417,7 @@ private ElroTec.ElroTecEngine _engine;
 
         private void LandingPointGeneratorForm_Shown(object sender, EventArgs e)
         {
-            SaBinaryBlackBoxLog.Record("UIHealth", "LandingForm.InteractiveReady", SaBinaryBlackBoxLog.Level.Important,
+            SaBinaryBlackBoxLog.Record("UIHealth", "LandingForm.InteractiveReady", SaBinaryBlackBoxLog.Level.Info,
                 "form", Name, "lazyWorldInitialization", true,
                 "activeControl", ActiveControl != null ? ActiveControl.Name : string.Empty);
 

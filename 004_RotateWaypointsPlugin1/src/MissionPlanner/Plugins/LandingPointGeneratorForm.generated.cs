@@ -640,7 +640,7 @@ else
                 RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record(
                     "TakeoffLanding",
                     "Takeoff.Writeback.TransactionFailed",
-                    RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Warning,
+                    RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Warn,
                     "error", generatedInsertError,
                     "rollbackRefreshError", rollbackRefreshError ?? "",
                     "insertedRows", generatedRows.Count);
@@ -679,7 +679,7 @@ else
                 RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record(
                     "TakeoffLanding",
                     "Takeoff.Writeback.MapRefreshFailed",
-                    RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Warning,
+                    RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Warn,
                     "error", mapRefreshError ?? "",
                     "rollbackRefreshError", restoreRefreshError ?? "",
                     "insertedRows", generatedRows.Count);
@@ -725,7 +725,7 @@ else
                     RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record(
                         "TakeoffLanding",
                         "Mode2.TakeoffWriteback.ReadbackMismatch",
-                        RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Warning,
+                        RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Warn,
                         "error", body92CoordinateError ?? "",
                         "rollbackRefreshError", rollbackRefreshError ?? "",
                         "insertedRows", generatedRows.Count);
@@ -743,7 +743,7 @@ else
                 RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record(
                     "TakeoffLanding",
                     "Mode2.TakeoffWriteback.ReadbackVerified",
-                    RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Debug,
+                    RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Trace,
                     "contract", "LatLngAltBinary64Exact",
                     "points", (expectedTakeoffCoordinates == null
                         ? 0

@@ -373,7 +373,7 @@ namespace MissionPlanner.WaypointUndo
             {
                 string[] undoLabels = engine != null ? engine.PeekUndoLabels(Math.Min(16, Math.Max(1, registeredCount + 2))) : new string[0];
                 string[] redoLabels = engine != null ? engine.PeekRedoLabels(16) : new string[0];
-                global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record("TakeoffLandingUndo", "RegisteredRows.Audit", global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Debug, "segment", segment, "registeredCount", registeredCount, "canUndoQuantum", undoLabels != null && undoLabels.Length > 0, "canRedoQuantum", redoLabels != null && redoLabels.Length > 0, "topUndoLabels", JoinLabels(undoLabels), "topRedoLabels", JoinLabels(redoLabels));
+                global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record("TakeoffLandingUndo", "RegisteredRows.Audit", global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Trace, "segment", segment, "registeredCount", registeredCount, "canUndoQuantum", undoLabels != null && undoLabels.Length > 0, "canRedoQuantum", redoLabels != null && redoLabels.Length > 0, "topUndoLabels", JoinLabels(undoLabels), "topRedoLabels", JoinLabels(redoLabels));
             }
             catch (Exception ex)
             {
@@ -722,7 +722,7 @@ namespace MissionPlanner.WaypointUndo
             global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record(
                 "TakeoffLandingUndo",
                 "Projection.NativeStyleRefreshV48",
-                global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Debug,
+                global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Trace,
                 "segment", snapshot != null ? snapshot.Segment : "",
                 "pointTag", snapshot != null ? snapshot.PointTag : "",
                 "releaseBatchMs", releaseMs,
@@ -4546,7 +4546,7 @@ namespace MissionPlanner.WaypointUndo
                 global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record(
                     "TakeoffLandingUndo",
                     beginAction,
-                    global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Debug,
+                    global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Trace,
                     "segment", _snapshot != null ? _snapshot.Segment : "",
                     "pointTag", _snapshot != null ? _snapshot.PointTag : "",
                     "insertIndex", _snapshot != null ? _snapshot.InsertIndex : -1,
@@ -4587,7 +4587,7 @@ namespace MissionPlanner.WaypointUndo
                 global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record(
                     "TakeoffLandingUndo",
                     endAction,
-                    global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Debug,
+                    global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Trace,
                     "segment", _snapshot != null ? _snapshot.Segment : "",
                     "pointTag", _snapshot != null ? _snapshot.PointTag : "");
             }
@@ -4639,7 +4639,7 @@ namespace MissionPlanner.WaypointUndo
             public void Apply(ref UnitState state)
             {
                 RowSnapshot first = _snapshots.Count > 0 ? _snapshots[0] : null;
-                global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record("TakeoffLandingUndo", "RouteBatch.Apply.Begin", global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Debug, "label", _label, "ensurePresent", _ensurePresent, "rows", _snapshots.Count, "segment", first != null ? first.Segment : "");
+                global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Record("TakeoffLandingUndo", "RouteBatch.Apply.Begin", global::RotateWaypointsPlugin1.SaBinaryBlackBoxLog.Level.Trace, "label", _label, "ensurePresent", _ensurePresent, "rows", _snapshots.Count, "segment", first != null ? first.Segment : "");
                 bool ok = _ensurePresent
                     ? EnsureBatchPresent(_snapshots, true)
                     : EnsureBatchAbsent(_snapshots, true);

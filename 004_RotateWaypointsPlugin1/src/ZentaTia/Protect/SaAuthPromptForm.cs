@@ -187,7 +187,7 @@ namespace ZentaTia.Protect
                 // 优先使用本地离线授权与缓存的设备标识进行验证
                 try
                 {
-                    var offlineDecision = ZentaTia.Protect.SaLicenseClient.EvaluateLocalOfflineLicense();
+                    var offlineDecision = RotateWaypointsPlugin1.SaLicenseClient.EvaluateLocalOfflineLicense();
                     if (offlineDecision != null && offlineDecision.Allowed)
                     {
                         return true;
@@ -258,7 +258,7 @@ namespace ZentaTia.Protect
                             // licenseReason holding the verifier's text.
                             if (!okLicense)
                             {
-                                okLicense = SaLicenseClient.EvaluateLocalOfflineLicense()?.Allowed ?? false;
+                                okLicense = RotateWaypointsPlugin1.SaLicenseClient.EvaluateLocalOfflineLicense()?.Allowed ?? false;
                             }
                         }
                         catch (Exception ex)

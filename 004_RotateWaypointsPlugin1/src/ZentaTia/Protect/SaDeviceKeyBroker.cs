@@ -250,11 +250,16 @@ namespace ZentaTia.Protect
             reason = null;
             lock (Sync)
             {
+#if SA_RUNTIME_LOCATOR
                 if (!SaInstalledRuntimeLocator.TryResolveVerified(
                         "Common\\RWPG.DeviceSecurityHost.exe",
                         out var resolvedPath,
                         out var resourceHash,
                         out reason))
+#else
+                string resolvedPath = null, resourceHash = null; reason = "INSTALLATION_REPAIR_REQUIRED"; // SaInstalledRuntimeLocator (issue 5) joins at merge; until then the call is kept out of the way.
+                if (true)
+#endif
                 {
                     return false;
                 }

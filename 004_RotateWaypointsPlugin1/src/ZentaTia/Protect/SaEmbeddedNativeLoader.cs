@@ -77,11 +77,16 @@ namespace ZentaTia.Protect
 
                 try
                 {
+#if SA_RUNTIME_LOCATOR
                     if (!SaInstalledRuntimeLocator.TryResolveVerified(
                             SaInstalledRuntimeLocator.CurrentZentaTiaRelativePath,
                             out string runtimePath,
                             out string resourceHash,
                             out reason))
+#else
+                    string runtimePath = null, resourceHash = null; reason = "INSTALLATION_REPAIR_REQUIRED"; // SaInstalledRuntimeLocator (issue 5) joins at merge; until then the call is kept out of the way.
+                    if (true)
+#endif
                     {
                         return Fail(reason, out nativePath, out reason);
                     }
@@ -150,9 +155,13 @@ namespace ZentaTia.Protect
 
         internal static bool IsManagedNativePath(string path)
         {
+#if SA_RUNTIME_LOCATOR
             return SaInstalledRuntimeLocator.IsVerifiedRuntimePath(
                 path,
                 SaInstalledRuntimeLocator.CurrentZentaTiaRelativePath);
+#else
+            return false; // SaInstalledRuntimeLocator (issue 5) joins at merge; until then the call is kept out of the way.
+#endif
         }
 
         // Clears the "loaded" markers, records the reason and time, and returns false.

@@ -178,7 +178,7 @@ namespace ZentaTia.History.UI
             _shortcutDown = true;
             if (!_owner.CanForwardKeyboardToButtonV44(undoShortcut))
             {
-                SaBinaryBlackBoxLog.Record("UndoRedo", "KeyboardShortcut.ConsumedNoAction", SaBinaryBlackBoxLog.Level.Information,
+                SaBinaryBlackBoxLog.Record("UndoRedo", "KeyboardShortcut.ConsumedNoAction", SaBinaryBlackBoxLog.Level.Info,
                     "shortcut", undoShortcut ? "Ctrl+Z" : (key == Keys.Y ? "Ctrl+Y" : "Ctrl+Shift+Z"),
                     "reason", "UnifiedUndoButtonDisabled");
                 // Consumed even with nothing to do, so the shortcut never falls through to another
