@@ -145,6 +145,45 @@ namespace RotateWaypointsPlugin1.Tests
             Assert.DoesNotContain(records, r => r.Event == "Performance.ProbeFast.Slow");
         }
 
+        private static SaBlackBoxUploadClient.UploadStatusSnapshot UploadAndWait()
+        {
+            string detail;
+            Assert.True(SaBlackBoxUploadClient.RequestImmediateUpload(SaBinaryBlackBoxLog.LogDirectory, "test", out detail), detail);
+            for (int i = 0; i < 300 && SaBlackBoxUploadClient.GetStatusSnapshot(SaBinaryBlackBoxLog.LogDirectory).Uploading; i++) Thread.Sleep(100);
+            SaBlackBoxUploadClient.UploadStatusSnapshot snapshot = SaBlackBoxUploadClient.GetStatusSnapshot(SaBinaryBlackBoxLog.LogDirectory);
+            Assert.False(snapshot.Uploading);
+            return snapshot;
+        }
+
+        [Fact]
+        public void UploadKeepsSegmentsUntilTheServerTakesThem()
+        {
+            StartLogWithCachedKey();
+            SaBinaryBlackBoxLog.Record("Plugin", "Test.UploadCandidate", SaBinaryBlackBoxLog.Level.Info);
+            Assert.True(SaBinaryBlackBoxLog.Flush(TimeSpan.FromSeconds(20)));
+            using (LicenceServerStandIn server = new LicenceServerStandIn())
+            {
+                QuantumAuthState.ClearMemoryOnly();
+                SaBlackBoxUploadClient.UploadStatusSnapshot snapshot = UploadAndWait();
+                Assert.Equal("auth-wait", snapshot.Phase);
+                Assert.True(snapshot.PendingFileCount > 0);
+
+                try
+                {
+                    QuantumAuthState.SetLoggedIn("stand-in-session-token", "pilot@example.com");
+                    snapshot = UploadAndWait();
+                    Assert.Equal("deferred", snapshot.Phase);
+                    Assert.Contains("POST /api/client-logs/blackbox/session -> 401", server.Requests);
+                    Assert.True(snapshot.PendingFileCount > 0);
+                    Assert.Null(snapshot.LastCompletedUtc);
+                }
+                finally
+                {
+                    QuantumAuthState.ClearMemoryOnly();
+                }
+            }
+        }
+
         [Fact]
         public void RetentionPrunesPastItsLimitsAndKeepsTheNewest()
         {

@@ -81,6 +81,20 @@ namespace RotateWaypointsPlugin1.Tests
             }
         }
 
+        [Fact]
+        public void AnnouncementsAreAskedOfTheServerAndARefusalShowsNone()
+        {
+            using (LicenceServerStandIn server = new LicenceServerStandIn())
+            using (DialogDismisser dialogs = new DialogDismisser())
+            {
+                Task<int> shown = SaAnnouncementClient.CheckAsync();
+                Assert.True(shown.Wait(30000));
+                Assert.Equal(0, shown.Result);
+                Assert.Contains("POST /api/announcements/latest -> 401", server.Requests);
+                Assert.Empty(dialogs.Seen);
+            }
+        }
+
         private static string Pkcs1Pem(RSAParameters key)
         {
             Func<byte[], byte[]> integer = v =>
