@@ -423,7 +423,6 @@ namespace RotateWaypointsPlugin1
                 string targetPayloadVersion = string.IsNullOrWhiteSpace(info.PayloadVersion)
                     ? (IsLoginShellAction(action) ? "login-shell" : "authorized-payload")
                     : info.PayloadVersion.Trim();
-#if SA_PLUGIN_UPDATE
                 SaPluginUpdateCoordinator.BeginUpdate(
                     info.PayloadDownloadUrl.Trim(),
                     info.PayloadSha256.Trim(),
@@ -432,10 +431,6 @@ namespace RotateWaypointsPlugin1
                     currentVersion,
                     targetPayloadVersion
                 );
-#else
-                // SaPluginUpdateCoordinator (update issue) joins at merge; until then the directive stays Deferred.
-                throw new NotSupportedException("plug-in update not joined yet: " + currentVersion + " -> " + targetPayloadVersion);
-#endif
                 // The directive is consumed only after BeginUpdate returns. If it throws, the
                 // directive is not consumed and the result is Deferred, so it can run again.
                 MarkConsumed(info.DirectiveNonce, info.DirectiveIssuedAt, action);
