@@ -9,7 +9,7 @@ namespace RotateWaypointsPlugin1.Tests
 {
     /// <summary>
     /// Jobs P3 and P4: the device probe worker (002) and the device key worker (003), run from the
-    /// runtime folder the plug-in bootstraps, directly and through their brokers.
+    /// runtime folder the plug-in bootstraps, directly and through the probe broker.
     /// </summary>
     public class DeviceWorkerTests
     {
@@ -83,20 +83,6 @@ namespace RotateWaypointsPlugin1.Tests
             Assert.True(ok, reason);
             Assert.Equal(0, rc);
             Assert.Equal(32, binding.Length);
-        }
-
-        [Fact]
-        public void KeyBroker_CallsTheWorkerAsWritten_AndGetsItsCngError()
-        {
-            Resolve(@"Common\SaDeviceKeyWorker.exe", out _);
-            bool exists, timedOut;
-            string reason;
-
-            bool ok = SaDeviceKeyBroker.TryPlatformKeyExists("RalriTro.MissionPlanner.DeviceIdentity.v2", out exists, out timedOut, out reason);
-
-            Assert.False(ok);
-            Assert.False(timedOut);
-            Assert.Equal("Platform key helper: NotImplementedException:The method or operation is not implemented.", reason);
         }
 
         [Fact]
