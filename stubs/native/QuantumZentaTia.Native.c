@@ -5,11 +5,12 @@
  * SA_AntiDebugScore (SaDeviceIdentity) and SA_SelfCheck (SaNative). Built as an ELF shared
  * object under the DLL's file name, loaded through the kernel32 stand-in (kernel32.c).
  * This machine has no TPM, so both bindings are the software fallback: SHA-256 over
- * /etc/machine-id, stable for this machine.
+ * /etc/machine-id (else the D-Bus machine id, else the host name), stable for this machine.
  */
 #include <stdint.h>
 #include <stdio.h>
 #include <string.h>
+#include <unistd.h>
 
 #define SA_OK 0
 #define SA_NO_DEVICE_ID (-1)
@@ -83,9 +84,14 @@ static int software_binding(uint8_t *out32, uint32_t *flags)
     *flags = 0;
     memcpy(buf, label, n);
     FILE *f = fopen("/etc/machine-id", "r");
-    if (!f) return SA_NO_DEVICE_ID;
-    size_t got = fread(buf + n, 1, 128, f);
-    fclose(f);
+    if (!f) f = fopen("/var/lib/dbus/machine-id", "r");
+    size_t got = 0;
+    if (f) {
+        got = fread(buf + n, 1, 128, f);
+        fclose(f);
+    } else if (gethostname((char *)buf + n, 128) == 0) {
+        got = strnlen((const char *)buf + n, 128);
+    }
     while (got > 0 && (buf[n + got - 1] == '\n' || buf[n + got - 1] == ' ')) got--;
     if (got == 0) return SA_NO_DEVICE_ID;
     sha256(buf, n + got, out32);
