@@ -249,7 +249,7 @@ namespace RotateWaypointsPlugin1
             }
         }
 
-        private static String CurrentFirmwareSection()
+        internal static String CurrentFirmwareSection()
         {
             String firmware = String.Empty;
             try

@@ -972,7 +972,7 @@ namespace RotateWaypointsPlugin1
                     }
                     lastScreen = p;
                 }
-                else if (node.Definition.Behavior != VisualMissionBehavior.Other && !float.IsNaN(lastScreen.X))
+                else if (node.Definition.Behavior != VisualMissionBehavior.Static && !float.IsNaN(lastScreen.X))
                 {
                     // Rows without a point appear as ticks right of the last marker. The offset
                     // cycles through 4, 8, 12 and 16 px by index so nearby events do not overlap.
@@ -1038,7 +1038,7 @@ namespace RotateWaypointsPlugin1
         {
             // An explicitly set kind wins. Otherwise the firmware name decides, and an unmatched
             // name falls back to Generic, which draws the aircraft shape.
-            if (_vehicleKind != VisualMissionVehicleKind.Unknown) return _vehicleKind;
+            if (_vehicleKind != VisualMissionVehicleKind.Auto) return _vehicleKind;
             string family = _catalog.FirmwareName ?? string.Empty;
             if (string.Equals(family, "ArduPlane", StringComparison.Ordinal) || string.Equals(family, "Ateryx", StringComparison.Ordinal)) return VisualMissionVehicleKind.FixedWing;
             if (string.Equals(family, "ArduRover", StringComparison.Ordinal)) return VisualMissionVehicleKind.Rover;
