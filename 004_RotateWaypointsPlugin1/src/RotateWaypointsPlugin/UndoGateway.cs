@@ -22,7 +22,7 @@ namespace RotateWaypointsPlugin
 
             // 每次解析都从 MainV2.instance 重新查找 FlightPlanner，
             // 先在控件树中找航点表，找不到再反射其字段。
-            host = MissionPlanner.MainV2.instance?.FlightPlanner ?? mavInst;
+            host = (Control)MissionPlanner.MainV2.instance?.FlightPlanner ?? mavInst;
             grid = FindWaypointGridInTree(host);
             if (grid == null && MissionPlanner.MainV2.instance?.FlightPlanner is var fp && fp != null)
                 grid = FindWaypointGridByReflection(fp);

@@ -244,7 +244,7 @@ namespace RotateWaypointsPlugin1
         /// Writes Home first, then the rows, taking either the New or the Old side. Any failure
         /// restores the values captured at entry and rethrows.
         /// </summary>
-        private static void ApplySnapshot(ShiftUndoSnapshot snapshot, bool newState)
+        internal static void ApplySnapshot(ShiftUndoSnapshot snapshot, bool newState)
         {
             if (snapshot == null)
             {

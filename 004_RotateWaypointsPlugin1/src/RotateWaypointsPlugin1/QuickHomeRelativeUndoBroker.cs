@@ -95,18 +95,18 @@ namespace RotateWaypointsPlugin1
                     // undo: write old HOME
                     return new LambdaOp<UnitState>(
                         label: label + ":undo",
-                        coalesceKey: CoalesceKey.Create(key),
-                        onAction: (ref UnitState __) => { WriteHomeText(fp, tb, oldLat, oldLon, oldAlt); },
-                        undoAction: () => null,
+                        key: CoalesceKey.Create(key),
+                        doAction: (ref UnitState __) => { WriteHomeText(fp, tb, oldLat, oldLon, oldAlt); },
+                        undoActionFactory: () => null,
                         tryCoalesce: (LambdaOp<UnitState> _, IReversibleOperation<UnitState> __, out IReversibleOperation<UnitState> merged) => { merged = null; return false; });
                 };
 
                 // Create the op and append via engine.Apply(...) to honor the engine graph.
                 var op = new LambdaOp<UnitState>(
                     label: label,
-                    coalesceKey: CoalesceKey.Create(key),
-                    onAction: onAction,
-                    undoAction: undoAction,
+                    key: CoalesceKey.Create(key),
+                    doAction: onAction,
+                    undoActionFactory: undoAction,
                     tryCoalesce: (LambdaOp<UnitState> _, IReversibleOperation<UnitState> __, out IReversibleOperation<UnitState> merged) =>
                     {
                         // Coalescing is refused even though every move shares one key, so each
@@ -131,9 +131,8 @@ namespace RotateWaypointsPlugin1
         {
             try
             {
-                // createIfMissing is false, so this never creates a broker; with none attached, no
-                // step is registered and the caller gets false.
-                var handle = UndoGateway.EnsureAttached(createIfMissing: false);
+                // Attaches the shared broker (without buttons) if none is attached yet.
+                var handle = UndoGateway.EnsureAttached(false);
                 var broker = handle?.Broker;
                 if (broker == null) return null;
                 return broker.GetEngineDirect();

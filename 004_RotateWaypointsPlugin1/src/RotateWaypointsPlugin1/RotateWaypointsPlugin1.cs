@@ -11,7 +11,7 @@ using System.Security.Cryptography;
 using GMap.NET;
 using MissionPlanner;
 using MissionPlanner.Controls;
-using MissionPlanner.Controls.MainSwitcher;
+using static MissionPlanner.Controls.MainSwitcher;
 using MissionPlanner.Controls.PreFlight;
 using MissionPlanner.GCSViews.ConfigurationView;
 using MissionPlanner.Plugin;

@@ -481,24 +481,20 @@ namespace RotateWaypointsPlugin1
 
         private static void PublishSnapshot(List<Snapshot> snapshots)
         {
-            var result = new List<RotateWaypointsPlugin.RotateWaypointsPlugin.WaypointSnapshot>();
+            var result = new List<RelativeInsertWaypointsPlugin.WaypointSnapshot>();
             foreach (var source in snapshots)
             {
-                result.Add(new RotateWaypointsPlugin.RotateWaypointsPlugin.WaypointSnapshot
+                result.Add(new RelativeInsertWaypointsPlugin.WaypointSnapshot
                 {
                     IsHome = source.IsHome,
                     Index = source.Index,
                     Lat = source.Lat,
                     Lng = source.Lng,
                     Alt = source.Alt,
-                    Label = source.IsHome ? "H (Home)" : "航点 " + source.Index.ToString(CultureInfo.InvariantCulture),
-                    Distance = source.Distance,
-                    Angle = source.Angle,
-                    Slope = source.Slope,
-                    Bearing = source.Bearing
+                    Label = source.IsHome ? "H (Home)" : "航点 " + source.Index.ToString(CultureInfo.InvariantCulture)
                 });
             }
-            RotateWaypointsPlugin.RotateWaypointsPlugin.WaypointBus.Publish(result);
+            RelativeInsertWaypointsPlugin.WaypointBus.Instance.Publish(result);
         }
 
         private static Snapshot FindSnapshot(IEnumerable<Snapshot> list, int key)

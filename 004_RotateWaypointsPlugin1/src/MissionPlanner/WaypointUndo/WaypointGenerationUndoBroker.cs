@@ -259,11 +259,11 @@ namespace MissionPlanner.WaypointUndo
             var selOp = new Undo.LambdaOp<UnitState>(
                 label: $"Sel@(batch:{snaps.Count})",
                 key: Undo.CoalesceKey.Create("SelBatch"),
-                apply: (ref UnitState __) => { },
-                buildInverse: () => new Undo.LambdaOp<UnitState>(
+                doAction: (ref UnitState __) => { },
+                undoActionFactory: () => new Undo.LambdaOp<UnitState>(
                     label: "Sel-Restore(batch)",
                     key: Undo.CoalesceKey.Create("SelBatch"),
-                    apply: (ref UnitState ___) =>
+                    doAction: (ref UnitState ___) =>
                     {
                         try
                         {
@@ -282,19 +282,19 @@ namespace MissionPlanner.WaypointUndo
                         catch { }
                         finally { _suppress = false; }
                     },
-                    buildInverse: () => null));
+                    undoActionFactory: () => null));
 
             ops.Add(selOp);
 
             var auditOp = new Undo.LambdaOp<UnitState>(
                 label: $"Audit(AddBatch {snaps.Count})",
                 key: Undo.CoalesceKey.Create("Audit"),
-                apply: (ref UnitState __) => { },
-                buildInverse: () => new Undo.LambdaOp<UnitState>(
+                doAction: (ref UnitState __) => { },
+                undoActionFactory: () => new Undo.LambdaOp<UnitState>(
                     label: $"Audit(UndoBatch {snaps.Count})",
                     key: Undo.CoalesceKey.Create("Audit"),
-                    apply: (ref UnitState ___) => { },
-                    buildInverse: () => null));
+                    doAction: (ref UnitState ___) => { },
+                    undoActionFactory: () => null));
 
             ops.Add(auditOp);
 
@@ -304,8 +304,8 @@ namespace MissionPlanner.WaypointUndo
             return new Undo.EntangledOp<UnitState>(
                 label: $"AddBatch* {snaps.Count} waypoints",
                 key: Undo.CoalesceKey.Create($"InsertBatch@{snaps[0].Index}"),
-                groupEpoch: epoch,
-                insertionIndex: 201,
+                entangleId: epoch,
+                abelianClass: 201,
                 ops.ToArray());
         }
 
@@ -468,13 +468,14 @@ namespace MissionPlanner.WaypointUndo
             // buttons read a default state and apply nothing.
             _uiButtons = _engine.CreateButtons(
                             host,
-                            getState: () => default(UnitState),
-                            applyAbsolute: (UnitState _s) => { },
+                            getter: () => default(UnitState),
+                            setter: (UnitState _s) => { },
                             afterApply: () => { },
-                            undoBottomRight: undo,
-                            redoBottomRight: redo,
+                            undoLocation: undo,
+                            redoLocation: redo,
                             buttonSize: null,
-                            initiallyVisible: true);
+                            autoPoll: true);
+            _uiButtons.Attach();
             return _uiButtons;
         }
 
@@ -584,11 +585,11 @@ namespace MissionPlanner.WaypointUndo
             var selOp = new Undo.LambdaOp<UnitState>(
                 label: $"Sel@({curRow},{curCol})",
                 key: Undo.CoalesceKey.Create("Sel"),
-                apply: (ref UnitState __) => { },
-                buildInverse: () => new Undo.LambdaOp<UnitState>(
+                doAction: (ref UnitState __) => { },
+                undoActionFactory: () => new Undo.LambdaOp<UnitState>(
                     label: "Sel-Restore",
                     key: Undo.CoalesceKey.Create("Sel"),
-                    apply: (ref UnitState ___) =>
+                    doAction: (ref UnitState ___) =>
                     {
                         try
                         {
@@ -606,7 +607,7 @@ namespace MissionPlanner.WaypointUndo
                         catch { }
                         finally { _suppress = false; }
                     },
-                    buildInverse: () => null,
+                    undoActionFactory: () => null,
                     tryCoalesce: (Undo.LambdaOp<UnitState> prev,
                                   Undo.IReversibleOperation<UnitState> next,
                                   out Undo.IReversibleOperation<UnitState> merged) =>
@@ -625,12 +626,12 @@ namespace MissionPlanner.WaypointUndo
             var auditOp = new Undo.LambdaOp<UnitState>(
                 label: "Audit(Add " + snap.Label + ")",
                 key: Undo.CoalesceKey.Create("Audit"),
-                apply: (ref UnitState __) => { },
-                buildInverse: () => new Undo.LambdaOp<UnitState>(
+                doAction: (ref UnitState __) => { },
+                undoActionFactory: () => new Undo.LambdaOp<UnitState>(
                     label: "Audit(Undo " + snap.Label + ")",
                     key: Undo.CoalesceKey.Create("Audit"),
-                    apply: (ref UnitState ___) => { },
-                    buildInverse: () => null,
+                    doAction: (ref UnitState ___) => { },
+                    undoActionFactory: () => null,
                     tryCoalesce: (Undo.LambdaOp<UnitState> prev,
                                   Undo.IReversibleOperation<UnitState> next,
                                   out Undo.IReversibleOperation<UnitState> merged) =>
@@ -649,8 +650,8 @@ namespace MissionPlanner.WaypointUndo
             return new Undo.EntangledOp<UnitState>(
                 label: "Add* " + snap.Label,
                 key: Undo.CoalesceKey.Create($"Insert@{snap.Index}"),
-                groupEpoch: snap.Index,
-                insertionIndex: 201,
+                entangleId: snap.Index,
+                abelianClass: 201,
                 ops: new Undo.IReversibleOperation<UnitState>[] { inner, selOp, auditOp });
         }
 
@@ -662,7 +663,7 @@ namespace MissionPlanner.WaypointUndo
             return new Undo.LambdaOp<UnitState>(
                 label: "Add " + snap.Label,
                 key: key,
-                apply: (ref UnitState __) =>
+                doAction: (ref UnitState __) =>
                 {
                     int indexHint = -1;
                     // Suppression stops OnRowsAdded from queuing the row inserted here, so
@@ -687,10 +688,10 @@ namespace MissionPlanner.WaypointUndo
                     if (indexHint >= 0) _adapter.NudgeRecomputeRow(indexHint);
                     _adapter.CommitAndRefresh();
                 },
-                buildInverse: () => new Undo.LambdaOp<UnitState>(
+                undoActionFactory: () => new Undo.LambdaOp<UnitState>(
                     label: "Del " + snap.Label,
                     key: Undo.CoalesceKey.Create($"Delete@{snap.Index}"),
-                    apply: (ref UnitState ____) =>
+                    doAction: (ref UnitState ____) =>
                     {
                         _suppress = true;
                         try
@@ -706,10 +707,10 @@ namespace MissionPlanner.WaypointUndo
                         finally { _suppress = false; }
                         _adapter.CommitAndRefresh();
                     },
-                    buildInverse: () => new Undo.LambdaOp<UnitState>(
+                    undoActionFactory: () => new Undo.LambdaOp<UnitState>(
                         label: "ReAdd " + snap.Label,
                         key: Undo.CoalesceKey.Create($"Insert@{snap.Index}"),
-                        apply: (ref UnitState _____) =>
+                        doAction: (ref UnitState _____) =>
                         {
                             int indexHint = -1;
                             _suppress = true;
@@ -730,7 +731,7 @@ namespace MissionPlanner.WaypointUndo
                             if (indexHint >= 0) _adapter.NudgeRecomputeRow(indexHint);
                             _adapter.CommitAndRefresh();
                         },
-                        buildInverse: () => null,
+                        undoActionFactory: () => null,
                         tryCoalesce: (Undo.LambdaOp<UnitState> prev,
                                       Undo.IReversibleOperation<UnitState> next,
                                       out Undo.IReversibleOperation<UnitState> merged) =>
@@ -738,8 +739,8 @@ namespace MissionPlanner.WaypointUndo
                             merged = null;
                             return false;
                         },
-                        insertionIndex: 201,
-                        duplicateContext: (o) => o is Undo.LambdaOp<UnitState> ll && ll.Label == ("Del " + snap.Label)),
+                        abelianClass: 201,
+                        isInverseOf: (o) => o is Undo.LambdaOp<UnitState> ll && ll.Label == ("Del " + snap.Label)),
 
                     tryCoalesce: (Undo.LambdaOp<UnitState> prev,
                                   Undo.IReversibleOperation<UnitState> next,
@@ -748,8 +749,8 @@ namespace MissionPlanner.WaypointUndo
                         merged = null;
                         return false;
                     },
-                    insertionIndex: 201,
-                    duplicateContext: (o) => o is Undo.LambdaOp<UnitState> l && l.Label == ("ReAdd " + snap.Label)
+                    abelianClass: 201,
+                    isInverseOf: (o) => o is Undo.LambdaOp<UnitState> l && l.Label == ("ReAdd " + snap.Label)
                 ),
                 tryCoalesce: (Undo.LambdaOp<UnitState> prev,
                               Undo.IReversibleOperation<UnitState> next,
@@ -758,8 +759,8 @@ namespace MissionPlanner.WaypointUndo
                     merged = null;
                     return false;
                 },
-                insertionIndex: 201,
-                duplicateContext: (o) => o is Undo.LambdaOp<UnitState> m && m.Label == ("Del " + snap.Label)
+                abelianClass: 201,
+                isInverseOf: (o) => o is Undo.LambdaOp<UnitState> m && m.Label == ("Del " + snap.Label)
             );
         }
     }

@@ -147,21 +147,21 @@ namespace MissionPlanner.WaypointUndo
                 new LambdaOp<UnitState>(
                     label: "SetHome-Undo:" + label,
                     key: CoalesceKey.Create(key),
-                    forward: inverse,
-                    inverseFactory: () => null,
+                    doAction: inverse,
+                    undoActionFactory: () => null,
                     tryCoalesce: tryMerge,
-                    coalesceWindowMs: 300,
-                    contextMatch: HasContextMatch
+                    abelianClass: 300,
+                    isInverseOf: HasContextMatch
                 );
 
             return new LambdaOp<UnitState>(
                 label: label,
                 key: CoalesceKey.Create(key),
-                forward: forward,
-                inverseFactory: () => inverseFactory(),
+                doAction: forward,
+                undoActionFactory: () => inverseFactory(),
                 tryCoalesce: tryMerge,
-                coalesceWindowMs: 300,       // çok hızlı art arda set kombinasyonu
-                contextMatch: HasContextMatch
+                abelianClass: 300,       // çok hızlı art arda set kombinasyonu
+                isInverseOf: HasContextMatch
             );
         }
 

@@ -379,7 +379,7 @@ namespace MissionPlanner.WaypointUndo
             return new LambdaOp<UnitState>(
                 label,
                 CoalesceKey.Create(key),
-                do_: (ref UnitState _) =>
+                doAction: (ref UnitState _) =>
                 {
                     // The closure captures the plan. Redo therefore rewrites the same
                     // NewLat/NewLng, and undo writes OldLat/OldLng.
@@ -387,26 +387,26 @@ namespace MissionPlanner.WaypointUndo
                     // 每次提交后做一次轻量增量回收（不跨线程，不阻塞）
                     try { MemoryManager.Instance.TryCollectIncremental(32, 16); } catch { }
                 },
-                inverse: () => new LambdaOp<UnitState>(
+                undoActionFactory: () => new LambdaOp<UnitState>(
                     "Rotate-Undo:" + label,
                     CoalesceKey.Create(key),
-                    do_: (ref UnitState __) =>
+                    doAction: (ref UnitState __) =>
                     {
                         ApplyPlanCoordinatesTransactional(plan, useNewCoordinates: false);
                         // 撤销路径也做一次增量回收
                         try { MemoryManager.Instance.TryCollectIncremental(32, 16); } catch { }
                     },
-                    inverse: () => null,
+                    undoActionFactory: () => null,
                     tryCoalesce: (LambdaOp<UnitState> self, IReversibleOperation<UnitState> other, out IReversibleOperation<UnitState> m) =>
                     { m = null; return false; },
-                    mergeWindowMs: 301,
+                    abelianClass: 301,
                     isInverseOf: null
                 ),
                 tryCoalesce: (LambdaOp<UnitState> _, IReversibleOperation<UnitState> __, out IReversibleOperation<UnitState> ___) =>
                 {
                     ___ = null; return false;
                 },
-                mergeWindowMs: 301,
+                abelianClass: 301,
                 isInverseOf: IsInverseOf
             );
         }

@@ -312,7 +312,7 @@ namespace MissionPlanner.WaypointUndo
                 new QuantumUndo.LambdaOp<UnitState>(
                     label: $"Translate-Undo:{label}",
                     key: QuantumUndo.CoalesceKey.Create(keyStr),  // 键保持一致
-                    onApply: (ref UnitState _) =>
+                    doAction: (ref UnitState _) =>
                     {
                         // 反向：回到 Old 坐标（含 Home）
                         for (int i = 0; i < plan.Count; i++)
@@ -331,13 +331,13 @@ namespace MissionPlanner.WaypointUndo
                         _commitAndRefresh();
                         try { MemoryManager.Instance.TryCollectIncremental(32, 16); } catch { }
                     },
-                    createUndo: () => null, // 平移/Home 撤销侧不再产生新操作，防止递归
+                    undoActionFactory: () => null, // 平移/Home 撤销侧不再产生新操作，防止递归
                     tryCoalesce: (LambdaOp<UnitState> a, IReversibleOperation<UnitState> b, out IReversibleOperation<UnitState> merged) =>
                     {
                         // 该操作在提交点就固定了参数，不进行二次合并
                         merged = null; return false;
                     },
-                    kind: 302,
+                    abelianClass: 302,
                     null
                 );
 
@@ -362,14 +362,14 @@ namespace MissionPlanner.WaypointUndo
             return new LambdaOp<UnitState>(
                 label: label,
                 key: QuantumUndo.CoalesceKey.Create(keyStr),
-                onApply: onApply,
-                createUndo: createUndo,
+                doAction: onApply,
+                undoActionFactory: createUndo,
                 tryCoalesce: (LambdaOp<UnitState> a, IReversibleOperation<UnitState> b, out IReversibleOperation<UnitState> merged) =>
                 {
                     // 合并策略：保守，不合并
                     merged = null; return false;
                 },
-                kind: 302,
+                abelianClass: 302,
                 cancelsOut
             );
         }
