@@ -36,6 +36,9 @@ namespace RotateWaypointsPlugin1.Tests
                     _main.Show();
                     UndoGateway.EnsureAttached(true);
                 }
+                // Other tests may have made their own host window since.
+                MainV2.instance = _main;
+                FlightPlanner.instance = _main.FlightPlanner;
                 action(_main.FlightPlanner);
             });
         }
