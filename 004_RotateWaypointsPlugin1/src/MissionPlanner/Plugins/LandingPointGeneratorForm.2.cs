@@ -659,19 +659,19 @@ namespace MissionPlanner.Plugins
         {
             error = "";
             double takeoff;
-            if (!vn(_txtTakeoffHeight, out takeoff) || !TakeoffLandingBusinessRules.IsValidHeight(takeoff))
+            if (!TryParseTextBoxDouble(_txtTakeoffHeight, out takeoff) || !TakeoffLandingBusinessRules.IsValidHeight(takeoff))
             {
                 error = "起飞高度无效，请输入 0 至 10000 米之间的数值。";
                 return false;
             }
             double landing;
-            if (!vn(_txtLandingHeight, out landing) || !TakeoffLandingBusinessRules.IsValidHeight(landing))
+            if (!TryParseTextBoxDouble(_txtLandingHeight, out landing) || !TakeoffLandingBusinessRules.IsValidHeight(landing))
             {
                 error = "降落高度无效，请输入 0 至 10000 米之间的数值。";
                 return false;
             }
             double near;
-            if (!vn(_txtLandingNearDistance, out near) || !TakeoffLandingBusinessRules.IsValidNearPointDistance(near))
+            if (!TryParseTextBoxDouble(_txtLandingNearDistance, out near) || !TakeoffLandingBusinessRules.IsValidNearPointDistance(near))
             {
                 error = "降落近进点距离无效，请输入大于 0 米的数值。";
                 return false;

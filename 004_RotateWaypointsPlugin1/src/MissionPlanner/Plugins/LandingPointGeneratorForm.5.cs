@@ -25,19 +25,8 @@ using System.Xml.Serialization;
 using System.Xml.Schema;
 using System.Web.Script.Serialization;
 using ElroTec;
-using TaskLandingOutlinePayload = RotateWaypointsPlugin1.TaskLandingOutlinePayload;
 using MissionPlannerMessageBoxResult = System.Windows.Forms.DialogResult;
 using static MissionPlanner.Plugins.LandingPointGeneratorForm;
-using RotateWaypointsPlugin1.KernelVariation;
-using RotateWaypointsPlugin1.OutlineEditing;
-using RotateWaypointsPlugin1.SimpleMapPicking;
-using RotateWaypointsPlugin1.SimpleObstacleSelection;
-using RotateWaypointsPlugin1.ObstacleRules.MapDrawing;
-using RotateWaypointsPlugin1.ObstacleRules.SimpleAdd;
-using RotateWaypointsPlugin1.ObstacleRules.TargetObstacleRegistry;
-using RotateWaypointsPlugin1.ObstacleRules.NfzCandidate;
-using RotateWaypointsPlugin1.ObstacleRules.RouteSave;
-using RotateWaypointsPlugin1.SaBlackBox;
 using RotateWaypointsPlugin.NativeSync;
 
 
@@ -93,7 +82,7 @@ ThrowIfMode2CalculationCancelled();
             };
 
             // BlackBox:algorithm-step Takeoff.Plan93.Begin -- records entry branch flags
-            var mode2CoordinationForBlackBox = ActiveMode2Section(requireMode2Tag: true);
+            var mode2CoordinationForBlackBox = ActiveMode2Section(takeoff: true);
             // Recorded before validation, so rejected inputs are logged too.
             RotateWaypointsPlugin1.SaBinaryBlackBoxLog.RecordAlgorithmStep(
                 "TakeoffLanding", "Takeoff.Plan93.Begin",
@@ -585,7 +574,7 @@ ThrowIfMode2CalculationCancelled();
                 && mode2CoordinationForBlackBox.UserDistancePointCount <= 0
                 && !TakeoffLandingParameterizedAdapter.TryApplyIndependentRouteSeed(
                     _engine,
-                    ActiveMode2VariationSeed(requireMode2Tag: true),
+                    ActiveMode2VariationSeed(takeoff: true),
                     out string takeoffRouteSeedDetail))
             {
                 result.FailureCode = "MODE2_ROUTE_SEED";
@@ -596,7 +585,7 @@ ThrowIfMode2CalculationCancelled();
             if (!TakeoffLandingParameterizedAdapter.TryApplyModelSeed(
                     _engine,
                     mode2CoordinationForBlackBox,
-                    ActiveMode2VariationSeed(requireMode2Tag: true),
+                    ActiveMode2VariationSeed(takeoff: true),
                     out takeoffSeedEvidence,
                     out string takeoffSeedDetail))
             {

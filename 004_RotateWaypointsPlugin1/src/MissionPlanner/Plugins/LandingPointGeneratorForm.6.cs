@@ -580,6 +580,9 @@ namespace MissionPlanner.Plugins
             int idxAnchor = (pathLen >= 6) ? (pathLen - 1) : (pathLen - 1);
 
             var world = _engine.GetWorld();
+            var route = new PathAccess { world = world, pathPtr = pathPtr };
+            double An9e(int i, int j, int k) => TurnAngleAt(i, j, k, ref route);
+            double Sl9e(int i, int j) => SegmentLength(i, j, ref route);
 
             //第二个顶点的角（1-2-3）
             double deg2 = (pathLen >= 4) ? An9e(1, 2, 3) : 0.0;

@@ -794,10 +794,10 @@ namespace MissionPlanner.Plugins
                 Lng = lng,
                 Alt = points[i].Up,
                 Tag = BuildMode2GeneratedPointTag(
-                    isCatch: true,
+                    takeoff: true,
                     pathIndex: i,
-                    mode2SeedEvidence: _mode2TakeoffSeedEvidence,
-                    syntheticSemanticIndex: takeoffOrdinal)
+                    evidence: _mode2TakeoffSeedEvidence,
+                    fallbackIndex: takeoffOrdinal)
             });
             takeoffOrdinal++;
         }

@@ -682,7 +682,7 @@ namespace MissionPlanner.Plugins
         }
 
         // 按列名片段找列索引（大小写不敏感）
-        private static int FindColumnIndex(DataGridView grid, string[] keys)
+        private static int FindColumnIndex(DataGridView grid, params string[] keys)
         {
             // Columns are scanned in order, and the first column where any key is a substring of
             // the header, name or property name wins. Key order does not change which column is
@@ -805,7 +805,7 @@ namespace MissionPlanner.Plugins
         }
 
         // 判断给定角度（度）是否在当前活动安全锥内
-        private bool IsWithinHardCone(double angleDeg, ref ApproachPlanState state)
+        private bool IsWithinHardCone(double angleDeg, ref PlanLimits state)
         {
             // Both cone limits are inclusive, with a 0.001° margin.
             return angleDeg >= state.phiMinHardDeg - 0.001 && angleDeg <= state.phiMaxHardDeg + 0.001;
@@ -816,7 +816,7 @@ namespace MissionPlanner.Plugins
             return TakeoffApproachTopologyGuard.CanRemoveUiIntermediatePoint(idx, len);
         }
 
-        private unsafe bool TryRemovePathPoint(ref ElroTec.World9.EnuVector* path, ref int len, int idx, ref ApproachPlanState state)
+        private unsafe bool TryRemovePathPoint(ref ElroTec.World9.EnuVector* path, ref int len, int idx, ref PlanLimits state)
         {
             if (!CanRemoveIntermediatePoint(idx, len))
             {
@@ -838,7 +838,7 @@ namespace MissionPlanner.Plugins
             return true;
         }
 
-        private bool TryReplanApproach(ref ApproachPlanState state)
+        private bool TryReplanApproach(ref PlanLimits state)
         {
             int pathLength = _engine.PathLength;
             if (!TakeoffApproachTopologyGuard.HasRequiredStructure(pathLength))
@@ -855,7 +855,7 @@ namespace MissionPlanner.Plugins
             return true;
         }
 
-        private unsafe bool TryInsertPathPoint(ref ElroTec.World9.EnuVector* path, ref int len, int idx, ElroTec.World9.EnuVector pt, ref ApproachPlanState state)
+        private unsafe bool TryInsertPathPoint(ref ElroTec.World9.EnuVector* path, ref int len, int idx, ElroTec.World9.EnuVector pt, ref PlanLimits state)
         {
             // path[len] is written during the shift, so len + 1 must fit in state.cap as well as
             // in maxPointsHard.
@@ -889,7 +889,7 @@ namespace MissionPlanner.Plugins
 
         // 在当前点处按目标夹角生成绕行点：从回退方向分别正/负旋转，取更贴近下一段方向的一侧，
         // 再从候选长度中选第一个使绕行点与下一点距离不小于最小段长的长度。
-        private void ComputeDetourPoint(ElroTec.World9.EnuVector prev, ElroTec.World9.EnuVector cur, ElroTec.World9.EnuVector next, double phiAimDeg, out ElroTec.World9.EnuVector detourOut, ref ApproachPlanState state)
+        private void ComputeDetourPoint(ElroTec.World9.EnuVector prev, ElroTec.World9.EnuVector cur, ElroTec.World9.EnuVector next, double phiAimDeg, out ElroTec.World9.EnuVector detourOut, ref PlanLimits state)
         {
             double inEast = cur.East - prev.East;
             double inNorth = cur.North - prev.North;
@@ -959,6 +959,42 @@ namespace MissionPlanner.Plugins
             detourOut = new ElroTec.World9.EnuVector(cur.East + dirEast * chosenLen, cur.North + dirNorth * chosenLen, cur.Up);
         }
 
+        // PlanTakeoffWorldline 的散参数形式：限制值装进 PlanLimits 后交给上面的同名/同义助手。
+        private static bool IsAngleInRange(double a, double phiMinDeg) => new AngleCheckContext { phiMinHardDeg = phiMinDeg }.IsWithinHardAngle(a);
+
+        // 可在其后插点的结构顶点：P2 (2) 到 Entry 之前一点 (len-3)，插入点落在 [3, len-2]。
+        private static bool IsInsertionIndexValid(int idx, int len) => idx >= 2 && idx <= len - 3;
+
+        private static bool ConsumeReplanExtraBudget(ref int budget)
+        {
+            if (budget <= 0) return false;
+            budget--;
+            return true;
+        }
+
+        private void ComputeAngleRepairPoint(ElroTec.World9.EnuVector p0, ElroTec.World9.EnuVector v, ElroTec.World9.EnuVector p2, double prefDeg, out ElroTec.World9.EnuVector pNew, double minSeg)
+        {
+            PlanLimits limits = new PlanLimits { minLen = minSeg };
+            ComputeDetourPoint(p0, v, p2, prefDeg, out pNew, ref limits);
+        }
+
+        // 在顶点 idx 后插入绕行点，使 idx 处转角为首选角。
+        private unsafe bool TryExtendPathAt(ref ElroTec.World9.EnuVector* path, ref int len, int idx, int maxPts, double minSeg, double phiMin, double phiPref)
+        {
+            if (!IsInsertionIndexValid(idx, len)) return false;
+            ComputeAngleRepairPoint(path[idx - 1], path[idx], path[idx + 1], phiPref, out ElroTec.World9.EnuVector pNew, minSeg);
+            return TryInsertPathPoint(ref path, ref len, idx + 1, pNew, maxPts, minSeg, phiMin, phiPref);
+        }
+
+        // 新点自身的转角不在硬锥内时不插入。
+        private unsafe bool TryInsertPathPoint(ref ElroTec.World9.EnuVector* path, ref int len, int idx, ElroTec.World9.EnuVector pt, int maxPts, double minSeg, double phiMin, double phiPref)
+        {
+            PlanLimits limits = new PlanLimits { phiMinHardDeg = phiMin, phiMaxHardDeg = HardVertexAngleMaxDeg, phiPrefDeg = phiPref, maxPointsHard = maxPts, cap = _engine.PathCapacity, minLen = minSeg, form = this };
+            int at = Math.Max(2, Math.Min(idx, len - 1));
+            double turn = ComputeVectorAngleDeg(path[at - 1].East - pt.East, path[at - 1].North - pt.North, path[at].East - pt.East, path[at].North - pt.North);
+            return IsWithinHardCone(turn, ref limits) && TryInsertPathPoint(ref path, ref len, idx, pt, ref limits);
+        }
+
         internal static double PassThroughValue(double v) => v;
         internal static double ComputeVectorAngleDeg(double aX, double aY, double bX, double bY)
         {
@@ -971,7 +1007,7 @@ namespace MissionPlanner.Plugins
             return Math.Acos(cos) * HardVertexAngleMaxDeg / Math.PI;
         }
         internal static double PassThroughDegrees(double v) => v;
-        private static unsafe void GetPathPointLatLon(int idx, out double latDeg, out double lonDeg, ref PathGeoState state)
+        private static unsafe void GetPathPointLatLon(int idx, out double latDeg, out double lonDeg, ref PathAccess state)
         {
             ElroTec.World9.GeoCoordinate geo;
             // idx is an element offset from state.pathPtr, and the result is converted from

@@ -59,9 +59,9 @@ namespace MissionPlanner.Plugins
         /// </summary>
         private static double TurnAngleAt(int prev, int cur, int next, ref PathAccess route)
         {
-            wg(prev, out double latPrev, out double lonPrev, ref route);
-            wg(cur, out double latCur, out double lonCur, ref route);
-            wg(next, out double latNext, out double lonNext, ref route);
+            GetPathPointLatLon(prev, out double latPrev, out double lonPrev, ref route);
+            GetPathPointLatLon(cur, out double latCur, out double lonCur, ref route);
+            GetPathPointLatLon(next, out double latNext, out double lonNext, ref route);
             InverseDistance(latCur, lonCur, latPrev, lonPrev, out var azIn);
             InverseDistance(latCur, lonCur, latNext, lonNext, out var azOut);
             return Math.Abs(NormalizeAngleDeg(azOut - azIn));
@@ -72,8 +72,8 @@ namespace MissionPlanner.Plugins
         /// </summary>
         private static double SegmentLength(int a, int b, ref PathAccess route)
         {
-            wg(a, out double la, out double lo, ref route);
-            wg(b, out double lb, out double lob, ref route);
+            GetPathPointLatLon(a, out double la, out double lo, ref route);
+            GetPathPointLatLon(b, out double lb, out double lob, ref route);
             return InverseDistance(la, lo, lb, lob, out _);
         }
 

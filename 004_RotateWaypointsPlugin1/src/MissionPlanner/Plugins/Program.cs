@@ -9,7 +9,6 @@ using MissionPlanner.Maps;
 using MissionPlanner.Plugin;
 using MissionPlanner.Utilities;
 using MissionPlanner.WaypointUndo;
-using MpNativeToQuantumBridge;
 using ElroTec;
 using RotateWaypointsPlugin;
 using RotateWaypointsPlugin.NativeSync;

@@ -1794,7 +1794,7 @@ namespace MissionPlanner.Plugins
         /// part of the key, so the fresh seed drawn for each preview never makes that preview stale
         /// by itself. A null profile gives an empty string.
         /// </summary>
-        private static string BuildProfileKey(TakeoffLandingMathProfile profile)
+        internal static string BuildProfileKey(TakeoffLandingMathProfile profile)
         {
             if (profile == null) return string.Empty;
             List<string> parts = new List<string>();
@@ -3210,8 +3210,8 @@ namespace MissionPlanner.Plugins
                     UserDistancePointCount = decimal.ToInt32(_userPointCount.Value),
                     RepairPointLimit = 0,
                     DistanceMode = _distanceMode.SelectedIndex == 0
-                        ? TakeoffLandingDistanceMode.UniformEqualDistances
-                        : TakeoffLandingDistanceMode.IndividualDistances,
+                        ? TakeoffLandingDistanceMode.Uniform
+                        : TakeoffLandingDistanceMode.PerPoint,
                     UniformDistanceMeters = decimal.ToDouble(_uniformDistance.Value),
                 };
                 section.DistancesMeters.Clear();
@@ -3242,7 +3242,7 @@ namespace MissionPlanner.Plugins
                 {
                     _slopePercent.Value = Clamp(section.MaxSlopePercent, _slopePercent.Minimum, _slopePercent.Maximum);
                     _userPointCount.Value = Clamp(section.UserDistancePointCount, _userPointCount.Minimum, _userPointCount.Maximum);
-                    _distanceMode.SelectedIndex = section.DistanceMode != TakeoffLandingDistanceMode.UniformEqualDistances ? 1 : 0;
+                    _distanceMode.SelectedIndex = section.DistanceMode != TakeoffLandingDistanceMode.Uniform ? 1 : 0;
                     _uniformDistance.Value = Clamp(section.UniformDistanceMeters, _uniformDistance.Minimum, _uniformDistance.Maximum);
                     RebuildRows(false);
                     for (int i = 0; i < _distanceGrid.Rows.Count; i++)
