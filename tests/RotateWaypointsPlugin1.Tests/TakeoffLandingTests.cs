@@ -1,0 +1,253 @@
+using System;
+using System.Drawing;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using ElroTec;
+using GMap.NET.WindowsForms;
+using MissionPlanner;
+using MissionPlanner.Plugins;
+using MissionPlanner.WaypointUndo;
+using Xunit;
+
+namespace RotateWaypointsPlugin1.Tests
+{
+    /// <summary>
+    /// The take-off/landing generator over the host stand-in's Flight Plan view: Home at
+    /// (30, 120) and two task waypoints about 3 and 5 km to the north-east.
+    /// </summary>
+    [Collection("Tools")]
+    public class TakeoffLandingTests
+    {
+        private static void Run(Action<DataGridView> action)
+        {
+            LoopbackSettings.Ensure();
+            ToolsHost.Run(fp =>
+            {
+                ToolsHost.Mission(30.0, 120.0, 30.02, 120.02, 30.04, 120.03);
+                action(fp.Commands);
+            });
+        }
+
+        private static Button FindButton(Control root, string text)
+        {
+            foreach (Control c in root.Controls)
+            {
+                if (c is Button b && b.Text == text) return b;
+                Button inner = FindButton(c, text);
+                if (inner != null) return inner;
+            }
+            return null;
+        }
+
+        private static T Field<T>(object o, string name)
+        {
+            return (T)o.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(o);
+        }
+
+        // Keeps the host and the plug-in's windows open and answers "Yes" to the write confirmation.
+        private static bool KeepWindowsAnswerYes(Form f)
+        {
+            if (f is MainV2 || f is LandingPointGeneratorForm || f is TakeoffLandingMathParameterForm) return true;
+            if (!f.Text.StartsWith("确认写入", StringComparison.Ordinal)) return false;
+            f.BeginInvoke(new Action(() => f.DialogResult = DialogResult.Yes));
+            return true;
+        }
+
+        private static TakeoffLandingMathPreview Preview(Control ui, TakeoffLandingMathParameterForm mode2, string writeButton)
+        {
+            Button write = FindButton(ui, writeButton);
+            FindButton(ui, "生成航线预览").PerformClick();
+            Assert.True(UiThread.PumpUntil(() => write.Enabled, 50000), "preview not ready");
+            return Field<TakeoffLandingMathPreview>(mode2, "_lastPreview");
+        }
+
+        [Fact]
+        public void LegacyWindowWritesTakeoffRouteThatPassesHardVerify()
+        {
+            Run(grid =>
+            {
+                using (var dismisser = new DialogDismisser(KeepWindowsAnswerYes))
+                using (var form = new LandingPointGeneratorForm())
+                {
+                    form.Show();
+                    FindButton(form, "生成起飞航线").PerformClick();
+                    Assert.Contains(dismisser.Seen, s => s.EndsWith(":起飞航线已写入", StringComparison.Ordinal));
+                    Assert.True(grid.Rows.Count > 2);
+                    ElroTecEngine engine = Field<ElroTecEngine>(form, "_engine");
+                    Assert.True(engine.VerifyHardAll(out ElroTecEngine.HardEvidence93 ev), ev.FailReason);
+                    Assert.Equal("30.04", grid.Rows[grid.Rows.Count - 1].Cells["Lat"].Value);
+                }
+            });
+        }
+
+        // "删除降落" asks the licence gate, which refuses here: the generated rows stay. The
+        // delete that the gate guards removes exactly the registered landing segment.
+        [Fact]
+        public void LegacyLandingRouteIsDeletedOnlyPastTheGate()
+        {
+            Run(grid =>
+            {
+                using (var dismisser = new DialogDismisser(KeepWindowsAnswerYes))
+                using (var form = new LandingPointGeneratorForm())
+                {
+                    form.Show();
+                    FindButton(form, "生成降落航线").PerformClick();
+                    Assert.Contains(dismisser.Seen, s => s.EndsWith(":降落航线已写入", StringComparison.Ordinal));
+                    int generated = grid.Rows.Count;
+                    Assert.True(generated > 2);
+                    Assert.Equal("30.04", grid.Rows[1].Cells["Lat"].Value);
+
+                    FindButton(form, "删除降落").PerformClick();
+                    Assert.Equal(generated, grid.Rows.Count);
+
+                    Assert.True(TakeoffLandingGeneratedUndoBroker.TryDeleteRegisteredGeneratedSegment(
+                        grid, "AUTO_LANDING", "降落航线", out bool deleted, out string error), error);
+                    Assert.True(deleted);
+                    Assert.Equal(2, grid.Rows.Count);
+                }
+            });
+        }
+
+        [Fact]
+        public void SpecifiedModePreviewsBothRoutesAndWritesTakeoff()
+        {
+            Run(grid =>
+            {
+                using (new DialogDismisser(KeepWindowsAnswerYes))
+                using (var form = new LandingPointGeneratorForm())
+                {
+                    form.Show();
+                    FindButton(form, "指定模式：设置起飞与降落航点").PerformClick();
+                    var mode2 = Application.OpenForms.OfType<TakeoffLandingMathParameterForm>().Single();
+                    TakeoffLandingMathPreview preview = Preview(mode2, mode2, "写入起飞航线");
+                    Assert.True(preview.TakeoffSucceeded && preview.LandingSucceeded, preview.Error);
+                    FindButton(mode2, "写入起飞航线").PerformClick();
+                    Assert.True(preview.TakeoffWritten);
+                    Assert.True(grid.Rows.Count > 2);
+                    Assert.Equal("30.02", grid.Rows[grid.Rows.Count - 2].Cells["Lat"].Value);
+                    mode2.Close();
+                }
+            });
+        }
+
+        // A preview is written only onto the mission it was computed for.
+        [Fact]
+        public void SpecifiedModeRefusesPreviewAfterMissionChanged()
+        {
+            Run(grid =>
+            {
+                using (var dismisser = new DialogDismisser(KeepWindowsAnswerYes))
+                using (var form = new LandingPointGeneratorForm())
+                {
+                    form.Show();
+                    FindButton(form, "指定模式：设置起飞与降落航点").PerformClick();
+                    var mode2 = Application.OpenForms.OfType<TakeoffLandingMathParameterForm>().Single();
+                    Preview(mode2, mode2, "写入降落航线");
+                    grid.Rows[1].Cells["Lat"].Value = "30.041";
+                    FindButton(mode2, "写入降落航线").PerformClick();
+                    Assert.Contains(dismisser.Seen, s => s.EndsWith(":任务基线已变化", StringComparison.Ordinal));
+                    Assert.Equal(2, grid.Rows.Count);
+                    mode2.Close();
+                }
+            });
+        }
+
+        [Fact]
+        public void SteepSlopeProfileIsRefusedAndNotSaved()
+        {
+            LoopbackSettings.Ensure();
+            var profile = TakeoffLandingMathProfile.CreateDefault();
+            profile.Landing.MaxSlopePercent = 15.0;
+            Assert.False(profile.TryValidate(out string error));
+            Assert.Contains("15%", error);
+            Assert.Throws<InvalidOperationException>(() => TakeoffLandingMathProfileStore.Save(profile));
+            profile.Landing.MaxSlopePercent = 14.9;
+            Assert.True(profile.TryValidate(out error), error);
+        }
+
+        // Specified mode ranks its candidate routes before the deep solve: a route with a hairpin
+        // under the 90.25° hard turn ranks behind a smooth one. No GPU here, so the processor scores.
+        [Fact]
+        public void HybridRankingPutsSharpTurnCandidateLast()
+        {
+            double[] coordinates =
+            {
+                0, 0, 0, 100, 0, 0, 0, 10, 0, 100, 20, 0,
+                0, 0, 0, 100, 0, 0, 200, 10, 0, 300, 20, 0
+            };
+            QuantumHybridCandidateRanking ranking = QuantumHybridComputeService.Shared.RankCandidates(
+                new[] { 7, 8 }, 2, coordinates, 4, 90.25, true, System.Threading.CancellationToken.None);
+            Assert.Equal(new[] { 8, 7 }, ranking.CandidateIds);
+            Assert.False(ranking.UsedGpu);
+        }
+
+        private static void Mouse(Control map, string handler, MouseButtons button, Point at)
+        {
+            map.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic)
+                .Invoke(map, new object[] { new MouseEventArgs(button, 1, at.X, at.Y, 0) });
+        }
+
+        private static Point Centre(GMapMarker m)
+        {
+            return new Point(m.LocalArea.X + m.LocalArea.Width / 2, m.LocalArea.Y + m.LocalArea.Height / 2);
+        }
+
+        // The side panel's body: the embedded generator, its specified-mode form drawing on the
+        // host map through TakeoffLandingMapPreviewTransaction; a T point dragged there is written.
+        [Fact]
+        public void EmbeddedSpecifiedModeWritesDraggedTakeoffPoint()
+        {
+            Run(grid =>
+            {
+                var fp = ToolsHost.Planner;
+                using (new DialogDismisser(KeepWindowsAnswerYes))
+                using (var generator = new LandingPointGeneratorForm())
+                using (var tx = new TakeoffLandingMapPreviewTransaction())
+                {
+                    bool mode2Requested = false;
+                    Control body = generator.DetachUiForEmbeddedHost(() => mode2Requested = true);
+                    fp.panelBASE.Controls.Add(body);
+                    FindButton(body, "指定模式：设置起飞与降落航点").PerformClick();
+                    fp.panelBASE.Controls.Remove(body);
+                    Assert.True(mode2Requested);
+                    TakeoffLandingMathParameterForm mode2 = generator.CreateEmbeddedMathMode2Form();
+                    Control ui = mode2.DetachUiForEmbeddedHost(() => { }, tx.Show, tx.Clear, tx.ResetEdits, tx.MarkWritten);
+                    ui.Dock = DockStyle.Left;
+                    ui.Width = 420;
+                    fp.panelBASE.Controls.Add(ui);
+                    try
+                    {
+                        TakeoffLandingMathPreview preview = Preview(ui, mode2, "写入起飞航线");
+                        Assert.True(tx.HasPreview);
+                        var overlay = fp.MainMap.Overlays.Single(o => o.Id == "RWPG.TakeoffLandingPreview");
+                        foreach (var m in overlay.Markers) fp.MainMap.UpdateMarkerLocalPosition(m);
+                        // A take-off marker that no later marker covers, so the press lands on it.
+                        var marker = overlay.Markers.Where((m, i) => m.ToolTipText.StartsWith("Takeoff_", StringComparison.Ordinal)
+                            && !overlay.Markers.Skip(i + 1).Any(o => o.LocalArea.Contains(Centre(m)))).First();
+                        var point = preview.TakeoffRoute.First(p => marker.ToolTipText.StartsWith(p.Label + "\r\n", StringComparison.Ordinal));
+                        double oldLat = point.Lat;
+                        Point at = Centre(marker);
+                        Mouse(fp.MainMap, "OnMouseMove", MouseButtons.None, at);
+                        Mouse(fp.MainMap, "OnMouseDown", MouseButtons.Left, at);
+                        Mouse(fp.MainMap, "OnMouseMove", MouseButtons.Left, new Point(at.X, at.Y - 4));
+                        Mouse(fp.MainMap, "OnMouseUp", MouseButtons.Left, new Point(at.X, at.Y - 4));
+                        Assert.Equal(2, grid.Rows.Count);
+                        Assert.True(point.Lat > oldLat);
+
+                        FindButton(ui, "写入起飞航线").PerformClick();
+                        Assert.True(preview.TakeoffWritten);
+                        Assert.Contains(grid.Rows.Cast<DataGridViewRow>(), r => Equals(r.Cells["Lat"].Value, point.Lat));
+                        Assert.DoesNotContain(fp.MainMap.Overlays.Single(o => o.Id == "RWPG.TakeoffLandingPreview").Markers,
+                            m => m.ToolTipText.StartsWith("Takeoff_", StringComparison.Ordinal));
+                    }
+                    finally
+                    {
+                        fp.panelBASE.Controls.Remove(ui);
+                        mode2.Dispose();
+                    }
+                }
+            });
+        }
+    }
+}
