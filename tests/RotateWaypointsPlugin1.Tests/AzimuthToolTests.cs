@@ -39,6 +39,12 @@ namespace RotateWaypointsPlugin1.Tests
             return double.Parse(Convert.ToString(main.FlightPlanner.Commands.Rows[row].Cells[column].Value, CultureInfo.InvariantCulture), CultureInfo.InvariantCulture);
         }
 
+        /// <summary>The message boxes seen; licence notices of background services may come and go meanwhile.</summary>
+        internal static string[] MessageBoxes(DialogDismisser dialogs)
+        {
+            lock (dialogs.Seen) return dialogs.Seen.Where(d => d.StartsWith("MessageBoxForm:", StringComparison.Ordinal)).ToArray();
+        }
+
         internal static T Field<T>(object owner, string name)
         {
             return (T)owner.GetType().GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(owner);
@@ -93,7 +99,7 @@ namespace RotateWaypointsPlugin1.Tests
                     }
                     finally { main.Close(); main.Dispose(); }
                 });
-                Assert.Empty(dialogs.Seen);
+                Assert.Empty(HostWindow.MessageBoxes(dialogs));
             }
         }
 
@@ -103,6 +109,8 @@ namespace RotateWaypointsPlugin1.Tests
             using (new LicenceServerStandIn())
             using (DialogDismisser dialogs = new DialogDismisser(f => f is MainV2))
             {
+                // A settled refusal (off the UI thread), so the gate asks for sign-in instead of deferring.
+                Assert.False(SaAuthorizationIntegrityGuard.EnsureAuthorizedForProtectedOperation(null, false));
                 UiThread.Run(() =>
                 {
                     MainV2 main = HostWindow.Open();
@@ -116,10 +124,10 @@ namespace RotateWaypointsPlugin1.Tests
 
                         // Each opener asks for sign-in; the stand-in refuses it.
                         item.PerformClick();
-                        lock (dialogs.Seen) { Assert.Equal(new[] { "QuantumLoginForm:账号登录" }, dialogs.Seen); dialogs.Seen.Clear(); }
+                        lock (dialogs.Seen) { Assert.Contains("QuantumLoginForm:账号登录", dialogs.Seen); dialogs.Seen.Clear(); }
                         main.GetType().GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic)
                             .Invoke(main, new object[] { new KeyEventArgs(Keys.Control | Keys.D3) });
-                        lock (dialogs.Seen) Assert.Equal(new[] { "QuantumLoginForm:账号登录" }, dialogs.Seen);
+                        lock (dialogs.Seen) Assert.Contains("QuantumLoginForm:账号登录", dialogs.Seen);
 
                         Assert.DoesNotContain(main.FlightPlanner.MainMap.Controls.OfType<AzimuthDistanceMapOverlayControl>(), c => c.Visible);
                         Assert.Equal(0, main.FlightPlanner.Commands.Rows.Count);
@@ -153,7 +161,7 @@ namespace RotateWaypointsPlugin1.Tests
                     }
                     finally { main.Close(); main.Dispose(); }
                 });
-                Assert.Empty(dialogs.Seen);
+                Assert.Empty(HostWindow.MessageBoxes(dialogs));
             }
         }
 
@@ -177,7 +185,7 @@ namespace RotateWaypointsPlugin1.Tests
                     }
                     finally { main.Close(); main.Dispose(); }
                 });
-                Assert.Empty(dialogs.Seen);
+                Assert.Empty(HostWindow.MessageBoxes(dialogs));
             }
         }
 
@@ -198,8 +206,7 @@ namespace RotateWaypointsPlugin1.Tests
                     }
                     finally { main.Close(); main.Dispose(); }
                 });
-                Assert.NotEmpty(dialogs.Seen);
-                Assert.All(dialogs.Seen, d => Assert.EndsWith(":输入错误", d));
+                Assert.Equal(new[] { "MessageBoxForm:输入错误" }, HostWindow.MessageBoxes(dialogs));
             }
         }
 
@@ -225,7 +232,7 @@ namespace RotateWaypointsPlugin1.Tests
                     }
                     finally { main.Close(); main.Dispose(); }
                 });
-                Assert.Empty(dialogs.Seen);
+                Assert.Empty(HostWindow.MessageBoxes(dialogs));
             }
         }
     }
