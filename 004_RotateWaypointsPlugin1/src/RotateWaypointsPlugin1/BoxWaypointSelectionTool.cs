@@ -14,7 +14,7 @@ namespace RotateWaypointsPlugin1
     /// <summary>
     /// 中键框选航点：在 Flight Plan 地图上按住鼠标中键拖出矩形，松开后对框内的 Home / 航点弹出菜单：
     /// 刚体平移（BoxSelectedWaypointShiftDialog）、删除（BoxSelectedWaypointDeleteService）、
-    /// 保存为航线模板（CapturedRouteTemplateStore）。点号与平移引擎一致（0 = Home）。
+    /// 保存为航线模板（CapturedRouteTemplateStore）、任务指令可视化（VisualMissionEditorForm）。点号与平移引擎一致（0 = Home）。
     /// </summary>
     internal static class BoxWaypointSelectionTool
     {
@@ -92,6 +92,15 @@ namespace RotateWaypointsPlugin1
                 bool ok = CapturedRouteTemplateStore.TryCaptureAndSave(selected, "自定义模板", out definition, out error);
                 MessageBox.Show(map.FindForm(), ok ? "已保存为自定义模板“" + definition.Name + "”。" : error, "航线模板",
                     MessageBoxButtons.OK, ok ? MessageBoxIcon.Information : MessageBoxIcon.Warning);
+            });
+            menu.Items.Add("任务指令可视化…", null, (s, e) =>
+            {
+                // The editor has no gate of its own; its opener runs the one every tool runs.
+                if (!QuantumAccessGate.EnsureUnlockedOrPromptLogin(map.FindForm())) return;
+                List<DataGridViewRow> anchors = selected.Where(p => p.PointNo > 0 && p.RowIndex >= 0 && p.RowIndex < planner.Commands.Rows.Count)
+                    .Select(p => planner.Commands.Rows[p.RowIndex]).ToList();
+                try { new VisualMissionEditorForm(planner, anchors).Show(map.FindForm()); }
+                catch (InvalidOperationException ex) { MessageBox.Show(map.FindForm(), ex.Message, "任务指令可视化", MessageBoxButtons.OK, MessageBoxIcon.Information); }
             });
             menu.Closed += (s, e) => map.BeginInvoke(new Action(menu.Dispose));
             menu.Show(map, at);
