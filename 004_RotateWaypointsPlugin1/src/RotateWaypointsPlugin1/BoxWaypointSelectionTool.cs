@@ -58,6 +58,8 @@ namespace RotateWaypointsPlugin1
 
         private static void ShowMenu(FlightPlanner planner, GMapControl map, Rectangle box, Point at)
         {
+            // The box tools have no gate of their own; this opener runs the one every tool runs.
+            if (!QuantumAccessGate.EnsureUnlockedOrPromptLogin(map.FindForm())) return;
             List<BoxSelectedWaypointInfo> all;
             string error;
             if (!CommercialWaypointShiftService.TryReadMissionPoints(out all, out error))
