@@ -21,15 +21,12 @@ using GMap.NET.MapProviders;
 
 using Microsoft.Win32.SafeHandles;
 using MissionPlanner.Log;
-using NurbsPathEditor;
 using System.IO.Compression;
 
 namespace RotateWaypointsPlugin1
 {
     public partial class RelativeInsertWaypointsPlugin : Plugin
     {
-        private static volatile bool _unlocked = false;
-
         private void ApplySavedTopBarPreferences()
         {
             // With no saved configuration the current top bar is left as it is. A saved selection

@@ -712,7 +712,7 @@ namespace RotateWaypointsPlugin1
             }
             catch { }
 
-            if (EnsureUnlockedCore(owner0))
+            if (QuantumAuthClient.EnsureAuthorized(owner0))
             {
                 _unlocked = true;
                 return true;
@@ -753,11 +753,11 @@ namespace RotateWaypointsPlugin1
                     {
                         try
                         {
-                            ActivateForeground(login);
+                            login.Activate();
                             login.PerformLayout();
                             login.Refresh();
                             Application.DoEvents();
-                            ActivateForeground(login);
+                            login.Activate();
                         }
                         catch { }
                     };
@@ -766,7 +766,7 @@ namespace RotateWaypointsPlugin1
 
                 // Rechecked after the dialog closes, however it was closed. Only an actual unlock
                 // counts as success.
-                if (EnsureUnlockedCore(owner0))
+                if (QuantumAuthClient.EnsureAuthorized(owner0))
                 {
                     _unlocked = true;
                     return true;

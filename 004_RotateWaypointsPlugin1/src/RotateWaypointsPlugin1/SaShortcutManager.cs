@@ -36,6 +36,12 @@ namespace RotateWaypointsPlugin1
 
         public static event EventHandler BindingsChanged;
 
+        /// <summary>
+        /// Set while the shortcut settings window records a key: the key then reaches that window
+        /// instead of running the command it is bound to.
+        /// </summary>
+        internal static volatile bool Capturing;
+
         public static void Initialize(Form mainForm)
         {
             lock (Sync)
@@ -194,6 +200,7 @@ namespace RotateWaypointsPlugin1
             public bool PreFilterMessage(ref Message m)
             {
                 if (m.Msg != WM_KEYDOWN && m.Msg != WM_SYSKEYDOWN) return false;
+                if (Capturing) return false;
                 Keys keys = ((Keys)(int)((long)m.WParam & 0xFFFF) & Keys.KeyCode) | Control.ModifierKeys;
                 if ((keys & Keys.KeyCode) == Keys.None) return false;
                 Command command;
