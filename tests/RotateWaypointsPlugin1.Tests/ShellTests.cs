@@ -79,6 +79,38 @@ namespace RotateWaypointsPlugin1.Tests
         }
 
         [Fact]
+        public void PluginSettingsPageRefusesASupportMessageWithoutSignIn()
+        {
+            using (new LicenceServerStandIn())
+            {
+                UiThread.Run(() =>
+                {
+                    using (Form host = new Form { Size = new System.Drawing.Size(900, 700) })
+                    {
+                        SaPluginOptionsControl options = new SaPluginOptionsControl();
+                        host.Controls.Add(options);
+                        host.Show();
+                        TextBox message = All(options).OfType<TextBox>().Single(t => t.Multiline);
+                        message.Text = "航线无法写入";
+                        typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(message, new object[] { new KeyEventArgs(Keys.Enter) });
+                        Assert.True(UiThread.PumpUntil(() => All(options).OfType<Label>().Any(l => l.Text == "发送失败"), 30000));
+                        // The text stays for another try.
+                        Assert.Equal("航线无法写入", message.Text);
+                    }
+                });
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> All(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in All(c)) yield return d;
+            }
+        }
+
+        [Fact]
         public void CoordinateConverterConvertsBothWaysAndRefusesAnOutOfRangeLatitude()
         {
             UiThread.Run(() =>

@@ -711,8 +711,11 @@ namespace RotateWaypointsPlugin1
         private int Scale(int value)
         {
             // Sizes are written for 96 DPI. At 144 DPI the factor is 1.5, so Scale(34) is 51.
-            // Results never drop below 1.
-            float factor = DeviceDpi > 0 ? DeviceDpi / 96.0F : 1.0F;
+            // Results never drop below 1. The screen's DPI is read through GDI+, since
+            // Control.DeviceDpi (.NET 4.7) is missing from Mono's WinForms.
+            float dpi;
+            using (Graphics screen = Graphics.FromHwnd(IntPtr.Zero)) dpi = screen.DpiX;
+            float factor = dpi > 0 ? dpi / 96.0F : 1.0F;
             return Math.Max(1, (int)Math.Round(value * factor));
         }
 

@@ -1,0 +1,213 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using MissionPlanner;
+using MissionPlanner.Plugin;
+using Xunit;
+
+namespace RotateWaypointsPlugin1.Tests
+{
+    /// <summary>
+    /// The plug-in as the host runs it: the host stand-in's main window loads every DLL in its
+    /// plugins folder, calls Init, Loaded once it shows, and Exit when it closes.
+    /// </summary>
+    [Collection("Licence")]
+    public class ShellHostTests
+    {
+        static ShellHostTests() { LoopbackSettings.Ensure(); }
+
+        private static readonly string BaseDir = AppDomain.CurrentDomain.BaseDirectory;
+
+        private static string ToolboxDataFile(string name)
+        {
+            string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RotateWaypointsPlugin1");
+            Directory.CreateDirectory(dir);
+            return Path.Combine(dir, name);
+        }
+
+        /// <summary>Starts the host with the built plug-in in its plugins folder, runs the body on the UI thread, then closes the host.</summary>
+        private static void WithHost(Action<MainV2> body)
+        {
+            foreach (string name in new[] { "sa.session.json", "sa.license.json", "sa_license_public.pem", "sa.onlineproof.json" })
+                File.Delete(Path.Combine(BaseDir, name));
+            string plugins = Path.Combine(BaseDir, "plugins");
+            Directory.CreateDirectory(plugins);
+            File.Copy(typeof(RelativeInsertWaypointsPlugin).Assembly.Location, Path.Combine(plugins, "RotateWaypointsPlugin1.dll"), true);
+
+            UiThread.Run(() =>
+            {
+                MainV2 main = new MainV2();
+                try
+                {
+                    main.Show();
+                    UiThread.PumpUntil(() => Gear(main) != null, 20000);
+                    body(main);
+                }
+                finally
+                {
+                    if (!main.IsDisposed) main.Close();
+                    main.Dispose();
+                }
+            }, 120000);
+        }
+
+        private static Control Gear(MainV2 main)
+        {
+            return main.FlightPlanner.panelMap.Controls.Find("btnSaToolboxMapGear", false).FirstOrDefault();
+        }
+
+        private static Form Toolbox()
+        {
+            return Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "RiwpHostForm" && !f.IsDisposed);
+        }
+
+        private static void RunCommand(string id)
+        {
+            SaShortcutManager.GetCommands().First(c => c.Id == id).Action();
+            Application.DoEvents();
+        }
+
+        [Fact]
+        public void HostLoadsThePluginAndItsInitLoadedAndExitAddAndRemoveItsParts()
+        {
+            File.WriteAllLines(ToolboxDataFile("topbar-tools.txt"), new[] { "tool.coordinate" });
+            bool gearAfterExit = true;
+            using (new LicenceServerStandIn())
+            using (new DialogDismisser(f => f is MainV2))
+            {
+                WithHost(main =>
+                {
+                    Assert.Contains(PluginLoader.Plugins, p => p is RelativeInsertWaypointsPlugin);
+                    Assert.NotNull(Gear(main));
+                    // Loaded applied the saved top-bar selection and merged the extra mission commands.
+                    Assert.True(UiThread.PumpUntil(() => main.MainMenu.Items.Cast<ToolStripItem>().Any(i => i.Text == "坐标系转换" && i.Visible), 10000));
+                    Assert.Contains("3000", MissionPlanner.Utilities.Settings.Instance["PlannerExtraCommandIDs"] ?? "");
+                    Assert.True(MpCompatibilityRuntime.EnsureConfigured(main));
+                    Assert.Equal("Ctrl+Alt+T", SaShortcutManager.GetBindingText("toolbox.open"));
+                    Assert.Equal("Ctrl+Alt+K", SaShortcutManager.GetBindingText("settings.shortcuts"));
+
+                    main.Close();
+                    gearAfterExit = Gear(main) != null;
+                    Assert.Empty(PluginLoader.Plugins);
+                });
+            }
+            File.Delete(ToolboxDataFile("topbar-tools.txt"));
+            Assert.False(gearAfterExit);
+        }
+
+        [Fact]
+        public void ToolboxSwitchesPagesAndItsSearchFindsASetting()
+        {
+            using (new LicenceServerStandIn())
+            using (new DialogDismisser(f => f is MainV2 || f.GetType().Name == "RiwpHostForm"))
+            {
+                WithHost(main =>
+                {
+                    RunCommand("toolbox.open");
+                    Form toolbox = Toolbox();
+                    Assert.NotNull(toolbox);
+                    Assert.Equal("海螺工具箱", toolbox.Text);
+                    UiThread.PumpUntil(() => toolbox.Visible, 5000);
+                    Control card = toolbox.Controls.Find("card:tool.rotate", true).Single();
+                    SaPluginOptionsControl options = FindAll(toolbox).OfType<SaPluginOptionsControl>().Single();
+                    Assert.True(card.Parent.Parent.Visible);
+
+                    RunCommand("navigation.account");
+                    UiThread.PumpUntil(() => !card.Parent.Parent.Visible, 5000);
+                    Assert.False(card.Parent.Parent.Visible);
+                    Assert.False(options.Parent.Visible);
+
+                    TextBox search = FindAll(toolbox).OfType<TextBox>().Single(t => t.Text == "查找设置或功能");
+                    search.Text = "黑匣子";
+                    typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(search, new object[] { new KeyEventArgs(Keys.Enter) });
+                    Application.DoEvents();
+                    Assert.True(options.Parent.Visible);
+                    Assert.False(card.Parent.Parent.Visible);
+                });
+            }
+        }
+
+        [Fact]
+        public void DormantPluginHidesTheGearAndClosesTheToolbox()
+        {
+            using (new LicenceServerStandIn())
+            using (new DialogDismisser(f => f is MainV2 || f.GetType().Name == "RiwpHostForm"))
+            {
+                WithHost(main =>
+                {
+                    RunCommand("toolbox.open");
+                    Assert.NotNull(Toolbox());
+
+                    RunCommand("plugin.activation");
+                    UiThread.PumpUntil(() => Toolbox() == null && Gear(main) == null, 5000);
+                    Assert.False(SaPluginActivationController.IsActive);
+                    Assert.Null(Toolbox());
+                    Assert.Null(Gear(main));
+                    // Dormant, the toolbox shortcut is refused.
+                    RunCommand("toolbox.open");
+                    Assert.Null(Toolbox());
+
+                    RunCommand("plugin.activation");
+                    UiThread.PumpUntil(() => Gear(main) != null, 5000);
+                    Assert.True(SaPluginActivationController.IsActive);
+                    Assert.NotNull(Gear(main));
+                });
+            }
+        }
+
+        [Fact]
+        public void ToolOpenerWithoutALicenceRefusesAndOpensNoTool()
+        {
+            using (new LicenceServerStandIn())
+            using (DialogDismisser dialogs = new DialogDismisser(f => f is MainV2))
+            {
+                WithHost(main =>
+                {
+                    RunCommand("tool.coordinate");
+                    UiThread.PumpUntil(() => false, 1500);
+                    Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is MPGroundStation.LatLonConverterForm);
+                });
+                // Whatever showed on the way was the plug-in's own sign-in prompt or its refusal.
+                Assert.All(dialogs.Seen, d => Assert.True(d.StartsWith("QuantumLoginForm:") || d.EndsWith(":未登录/未授权"), d));
+            }
+        }
+
+        [Fact]
+        public void QuickHomePutsHomeAtABearingAndDistanceFromAWaypoint()
+        {
+            using (new LicenceServerStandIn())
+            using (new DialogDismisser(f => f is MainV2 || f is QuickHomeRelativeForm))
+            {
+                WithHost(main =>
+                {
+                    DataGridView grid = main.FlightPlanner.Commands;
+                    main.FlightPlanner.TXT_homelat.Text = "30";
+                    main.FlightPlanner.TXT_homelng.Text = "120";
+                    main.FlightPlanner.TXT_homealt.Text = "0";
+                    grid.Rows.Add("WAYPOINT", "0", "0", "0", "0", "30.001", "120.001", "100");
+
+                    using (QuickHomeRelativeForm form = (QuickHomeRelativeForm)QuickHomeRelativeForm.ShowModelessOrActivate(main, 1, 100m, 90))
+                    {
+                        Assert.True(form.ApplyHome());
+                    }
+                    double lat = double.Parse(main.FlightPlanner.TXT_homelat.Text, System.Globalization.CultureInfo.InvariantCulture);
+                    double lng = double.Parse(main.FlightPlanner.TXT_homelng.Text, System.Globalization.CultureInfo.InvariantCulture);
+                    // 100 m due east of WP1: same latitude, longitude up by 100 / (111320 · cos 30.001°).
+                    Assert.Equal(30.001, lat, 6);
+                    Assert.Equal(120.001 + 100.0 / (111319.49 * Math.Cos(30.001 * Math.PI / 180.0)), lng, 5);
+                });
+            }
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> FindAll(Control root)
+        {
+            foreach (Control c in root.Controls)
+            {
+                yield return c;
+                foreach (Control d in FindAll(c)) yield return d;
+            }
+        }
+    }
+}
