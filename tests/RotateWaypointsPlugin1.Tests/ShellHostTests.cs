@@ -130,6 +130,40 @@ namespace RotateWaypointsPlugin1.Tests
         }
 
         [Fact]
+        public void TopBarToolsChosenInTheDialogAreShownAndSaved()
+        {
+            File.Delete(ToolboxDataFile("topbar-tools.txt"));
+            using (new LicenceServerStandIn())
+            using (new DialogDismisser(f => f is MainV2 || f.GetType().Name == "RiwpHostForm" || f.Text == "顶部栏工具"))
+            {
+                WithHost(main =>
+                {
+                    RunCommand("toolbox.open");
+                    // The dialog is modal; a timer on this thread ticks inside its loop, ticks the
+                    // shift tool and applies.
+                    Timer driver = new Timer { Interval = 200 };
+                    driver.Tick += delegate
+                    {
+                        Form dialog = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "顶部栏工具" && f.Visible);
+                        if (dialog == null) return;
+                        driver.Stop();
+                        CheckedListBox list = dialog.Controls.OfType<CheckedListBox>().Single();
+                        list.SetItemChecked(list.Items.IndexOf("平移工具"), true);
+                        dialog.Controls.OfType<Button>().Single(b => b.Text == "应用").PerformClick();
+                    };
+                    driver.Start();
+                    TextBox search = FindAll(Toolbox()).OfType<TextBox>().Single(t => t.Text == "查找设置或功能");
+                    search.Text = "顶部栏";
+                    typeof(Control).GetMethod("OnKeyDown", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(search, new object[] { new KeyEventArgs(Keys.Enter) });
+                    driver.Dispose();
+                    Assert.Contains(main.MainMenu.Items.Cast<ToolStripItem>(), i => i.Text == "平移工具" && i.Visible);
+                });
+            }
+            Assert.Equal(new[] { "tool.shift" }, File.ReadAllLines(ToolboxDataFile("topbar-tools.txt")));
+            File.Delete(ToolboxDataFile("topbar-tools.txt"));
+        }
+
+        [Fact]
         public void DormantPluginHidesTheGearAndClosesTheToolbox()
         {
             using (new LicenceServerStandIn())
