@@ -180,6 +180,25 @@ namespace RotateWaypointsPlugin1
                     card.Click += delegate { d.OpenAction(this); };
                     cards.Controls.Add(card);
                 }
+                // A shortcut changed in the settings window shows on its card at once.
+                EventHandler bindingsChanged = delegate
+                {
+                    try
+                    {
+                        if (IsDisposed) return;
+                        BeginInvoke((Action)(() =>
+                        {
+                            foreach (ToolCard card in cards.Controls.OfType<ToolCard>())
+                            {
+                                card.Shortcut = SaShortcutManager.GetBindingText(card.Name.Substring("card:".Length));
+                                card.Invalidate();
+                            }
+                        }));
+                    }
+                    catch { }
+                };
+                SaShortcutManager.BindingsChanged += bindingsChanged;
+                FormClosed += delegate { SaShortcutManager.BindingsChanged -= bindingsChanged; };
 
                 AddStacked(root,
                     MakeLabel("主页", 25f, FontStyle.Regular, C_Text, 52),
