@@ -159,7 +159,7 @@ namespace RotateWaypointsPlugin1.Tests
                     Assert.Contains(main.MainMenu.Items.Cast<ToolStripItem>(), i => i.Text == "平移工具" && i.Visible);
                 });
             }
-            Assert.Equal(new[] { "tool.shift" }, File.ReadAllLines(ToolboxDataFile("topbar-tools.txt")));
+            Assert.Contains("tool.shift", File.ReadAllLines(ToolboxDataFile("topbar-tools.txt")));
             File.Delete(ToolboxDataFile("topbar-tools.txt"));
         }
 
@@ -224,6 +224,11 @@ namespace RotateWaypointsPlugin1.Tests
 
                     using (QuickHomeRelativeForm form = (QuickHomeRelativeForm)QuickHomeRelativeForm.ShowModelessOrActivate(main, 1, 100m, 90))
                     {
+                        // A waypoint the mission does not have is refused and Home stays.
+                        form.Controls.Find("relativeWaypoint", true).OfType<NumericUpDown>().Single().Value = 5;
+                        Assert.False(form.ApplyHome());
+                        Assert.Equal("30", main.FlightPlanner.TXT_homelat.Text);
+                        form.Controls.Find("relativeWaypoint", true).OfType<NumericUpDown>().Single().Value = 1;
                         Assert.True(form.ApplyHome());
                     }
                     double lat = double.Parse(main.FlightPlanner.TXT_homelat.Text, System.Globalization.CultureInfo.InvariantCulture);

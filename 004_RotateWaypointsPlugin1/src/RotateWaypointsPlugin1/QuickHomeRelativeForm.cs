@@ -75,12 +75,12 @@ namespace RotateWaypointsPlugin1
             Controls.Add(_status);
 
             // Typing into a mode's fields selects that mode.
-            _waypoint.Enter += delegate { _modeWaypoint.Checked = true; };
-            _lat.Enter += delegate { _modeCoordinates.Checked = true; };
-            _lon.Enter += delegate { _modeCoordinates.Checked = true; };
-            _relativeWaypoint.Enter += delegate { _modeRelative.Checked = true; };
-            _bearing.Enter += delegate { _modeRelative.Checked = true; };
-            _distance.Enter += delegate { _modeRelative.Checked = true; };
+            _waypoint.ValueChanged += delegate { _modeWaypoint.Checked = true; };
+            _lat.TextChanged += delegate { _modeCoordinates.Checked = true; };
+            _lon.TextChanged += delegate { _modeCoordinates.Checked = true; };
+            _relativeWaypoint.ValueChanged += delegate { _modeRelative.Checked = true; };
+            _bearing.TextChanged += delegate { _modeRelative.Checked = true; };
+            _distance.TextChanged += delegate { _modeRelative.Checked = true; };
         }
 
         /// <summary>
@@ -110,13 +110,12 @@ namespace RotateWaypointsPlugin1
         private void Prefill(int waypointIndex, decimal distanceMeters, int bearingDegrees)
         {
             if (waypointIndex <= 0) return;
-            _waypoint.Value = Math.Min(_waypoint.Maximum, waypointIndex);
             _relativeWaypoint.Value = Math.Min(_relativeWaypoint.Maximum, waypointIndex);
+            _waypoint.Value = Math.Min(_waypoint.Maximum, waypointIndex);
             if (distanceMeters > 0m)
             {
                 _distance.Text = distanceMeters.ToString(CultureInfo.InvariantCulture);
                 _bearing.Text = bearingDegrees.ToString(CultureInfo.InvariantCulture);
-                _modeRelative.Checked = true;
             }
         }
 
