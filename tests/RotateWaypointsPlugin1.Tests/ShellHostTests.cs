@@ -49,6 +49,10 @@ namespace RotateWaypointsPlugin1.Tests
                 {
                     if (!main.IsDisposed) main.Close();
                     main.Dispose();
+                    // Other tests open the host window too; they run without the plug-in, and the
+                    // second plug-in's once-per-domain Ctrl+3 hook may be made again for them.
+                    Directory.Delete(plugins, true);
+                    AppDomain.CurrentDomain.SetData("WPG_MINI_TOOLBOX_CTRL3_ONCE", null);
                 }
             }, 120000);
         }
