@@ -254,3 +254,57 @@ namespace RotateWaypointsPlugin1.Tests
         }
     }
 }
+
+namespace RotateWaypointsPlugin1.Tests
+{
+    /// <summary>The rotate page's executor, which the entry class hands to the side panel.</summary>
+    [Collection("Tools")]
+    public class RotationExecutorTests
+    {
+        [Fact]
+        public void ExecutorTurnsTheReferenceLineToTheTargetBearingAfterConfirmation()
+        {
+            System.Collections.Generic.List<string> seen = new System.Collections.Generic.List<string>();
+            bool stop = false;
+            // Confirms "确认旋转" and closes every other box, remembering its title.
+            System.Threading.Thread answerer = new System.Threading.Thread(() =>
+            {
+                while (!stop)
+                {
+                    foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                    {
+                        if (f is MainV2 || !f.Visible || !f.IsHandleCreated) continue;
+                        lock (seen) if (!seen.Contains(f.Text)) seen.Add(f.Text);
+                        Button ok = f.Controls.OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK || b.Text == "OK");
+                        f.BeginInvoke(new Action(() => { if (f.Text == "确认旋转" && ok != null) ok.PerformClick(); else f.Close(); }));
+                    }
+                    System.Threading.Thread.Sleep(100);
+                }
+            }) { IsBackground = true };
+            answerer.Start();
+            try
+            {
+                ToolsHost.Run(fp =>
+                {
+                    ToolsHost.Mission(30.0, 120.0, 30.001, 120.0, 30.002, 120.0);
+                    // Waypoint 1 → 2 points north; turn it to 90° about Home.
+                    WaypointRotationPlanningBridge.Execute(1, 2, "90", -1);
+                    Assert.InRange(WaypointRigidRotationMath.BearingErrorDegrees(
+                        WaypointRigidRotationMath.BearingDegrees(ToolsHost.Lat(0), ToolsHost.Lng(0), ToolsHost.Lat(1), ToolsHost.Lng(1)), 90.0), 0, 1e-6);
+                    // A reference line of one point has no direction: refused, nothing moves.
+                    string[] before = ToolsHost.Cells();
+                    WaypointRotationPlanningBridge.Execute(1, 1, "45", -1);
+                    Assert.Equal(before, ToolsHost.Cells());
+                });
+            }
+            finally
+            {
+                stop = true;
+                answerer.Join(2000);
+            }
+            Assert.Contains("确认旋转", seen);
+            Assert.Contains("完成", seen);
+            Assert.Contains("输入错误", seen);
+        }
+    }
+}
