@@ -213,6 +213,30 @@ namespace RotateWaypointsPlugin1.Tests
         }
 
         [Fact]
+        public void TakeoffLandingPanelEmbedsTheGeneratorAndAsksTheGateBeforeSpecifiedMode()
+        {
+            using (new LicenceServerStandIn())
+            using (DialogDismisser dialogs = new DialogDismisser(f => f.Text == "panel host"))
+            {
+                UiThread.Run(() =>
+                {
+                    using (Form host = new Form { Text = "panel host", Size = new System.Drawing.Size(560, 800) })
+                    {
+                        host.Controls.Add(new TakeoffLandingPlanningPanel(owner => QuantumAccessGate.EnsureUnlockedOrPromptLogin(owner)) { Dock = DockStyle.Fill });
+                        host.Show();
+                        Assert.Contains(FindAll(host), c => c is Button && c.Text == "生成起飞航线" && c.Visible);
+                        FindAll(host).OfType<Button>().Single(b => b.Text.StartsWith("指定模式")).PerformClick();
+                        Application.DoEvents();
+                        // Refused: the generator stays and the specified-mode form is not made.
+                        Assert.Contains(FindAll(host), c => c is Button && c.Text == "生成起飞航线" && c.Visible);
+                        Assert.DoesNotContain(FindAll(host), c => c is Button && c.Text == "生成航线预览");
+                    }
+                });
+                Assert.All(dialogs.Seen, d => Assert.StartsWith("QuantumLoginForm:", d));
+            }
+        }
+
+        [Fact]
         public void QuickHomePutsHomeAtABearingAndDistanceFromAWaypoint()
         {
             using (new LicenceServerStandIn())
