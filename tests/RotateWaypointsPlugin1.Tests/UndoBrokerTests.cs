@@ -34,6 +34,8 @@ namespace RotateWaypointsPlugin1.Tests
                 {
                     _main = new MainV2();
                     _main.Show();
+                    // A host the plug-in was loaded into earlier may hold the shared broker.
+                    UndoGateway.Detach();
                     UndoGateway.EnsureAttached(true);
                 }
                 // Other tests may have made their own host window since.

@@ -479,6 +479,9 @@ namespace RotateWaypointsPlugin1
 
                 // 挂到 MapToolbar 底部（启动阶段就挂载，避免首次打地图才生成）
                 ScheduleMapToolboxGearEnsure();
+                // 撤回/重做按钮（Ctrl+Z / Ctrl+Y）与地图中键框选航点：此时 Flight Plan 已就绪。
+                try { RotateWaypointsPlugin.UndoGateway.EnsureAttached(true); } catch { }
+                BoxWaypointSelectionTool.Attach(MissionPlanner.MainV2.instance?.FlightPlanner);
 
 
                 // 统一设置航点生成入口的文字和颜色
