@@ -940,7 +940,7 @@ namespace RotateWaypointsPlugin1
 
             return pluginPath + suffix;
         }
-        private static string ComputeFileSha256(string file)
+        internal static string ComputeFileSha256(string file)
         {
             using (FileStream stream = new FileStream(file, FileMode.Open, FileAccess.Read, FileShare.Read))
             using (SHA256 sha = SHA256.Create())

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Reflection;
-using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 
@@ -65,7 +64,7 @@ namespace ZentaTia.Protect
                     reason = "INSTALLATION_REPAIR_REQUIRED：授权安全组件缺失：" + key + "，请使用官方安装器执行修复安装。";
                     return false;
                 }
-                string actual = ComputeSha256Hex(full);
+                string actual = RotateWaypointsPlugin1.SaPluginUpdateCoordinator.ComputeFileSha256(full);
                 if (!string.Equals(actual, expected, StringComparison.Ordinal))
                 {
                     reason = "INSTALLATION_REPAIR_REQUIRED：授权安全组件校验失败：" + key + "，请使用官方安装器执行修复安装。";
@@ -106,7 +105,7 @@ namespace ZentaTia.Protect
                     foreach (KeyValuePair<string, string> item in Manifest)
                     {
                         string full = ToFullPath(item.Key);
-                        if (File.Exists(full) && string.Equals(ComputeSha256Hex(full), item.Value, StringComparison.Ordinal))
+                        if (File.Exists(full) && string.Equals(RotateWaypointsPlugin1.SaPluginUpdateCoordinator.ComputeFileSha256(full), item.Value, StringComparison.Ordinal))
                             continue;
 
                         string temp = full + ".tmp." + Guid.NewGuid().ToString("N");
@@ -123,7 +122,7 @@ namespace ZentaTia.Protect
                                 using (FileStream output = new FileStream(temp, FileMode.CreateNew, FileAccess.Write))
                                     resource.CopyTo(output);
                             }
-                            if (!string.Equals(ComputeSha256Hex(temp), item.Value, StringComparison.Ordinal))
+                            if (!string.Equals(RotateWaypointsPlugin1.SaPluginUpdateCoordinator.ComputeFileSha256(temp), item.Value, StringComparison.Ordinal))
                             {
                                 error = "插件内置运行组件与清单 SHA-256 不一致：" + item.Key;
                                 return false;
@@ -214,18 +213,6 @@ namespace ZentaTia.Protect
         private static string ToFullPath(string key)
         {
             return Path.GetFullPath(Path.Combine(RuntimeDirectory, key.Replace('\\', Path.DirectorySeparatorChar)));
-        }
-
-        private static string ComputeSha256Hex(string path)
-        {
-            using (var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.Read))
-            using (var sha = SHA256.Create())
-            {
-                byte[] hash = sha.ComputeHash(stream);
-                var sb = new StringBuilder(hash.Length * 2);
-                for (int i = 0; i < hash.Length; i++) sb.Append(hash[i].ToString("x2"));
-                return sb.ToString();
-            }
         }
     }
 }
