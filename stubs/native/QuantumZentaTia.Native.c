@@ -4,8 +4,9 @@
  * SA_GetDeviceBindingIdV3 and SA_GetFallbackDeviceBindingIdV3 (002 SaDeviceProbeWorker),
  * SA_AntiDebugScore (SaDeviceIdentity) and SA_SelfCheck (SaNative). Built as an ELF shared
  * object under the DLL's file name, loaded through the kernel32 stand-in (kernel32.c).
- * This machine has no TPM, so both bindings are the software fallback: SHA-256 over
- * /etc/machine-id (else the D-Bus machine id, else the host name), stable for this machine.
+ * This machine has no TPM, so both bindings are the software fallback: SHA-256 over a fixed
+ * prefix followed by /etc/machine-id (else the D-Bus machine id, else the host name), stable
+ * for this machine.
  */
 #include <stdint.h>
 #include <stdio.h>

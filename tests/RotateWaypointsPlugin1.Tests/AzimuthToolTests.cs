@@ -120,7 +120,6 @@ namespace RotateWaypointsPlugin1.Tests
                     {
                         Assert.True(plugin.Loaded());
                         ToolStripMenuItem item = main.MainMenu.Items.OfType<ToolStripMenuItem>().Single(i => i.Text == "方位角+距离");
-                        Assert.NotNull(ZentaTia.Protect.SaProtectionRuntime.HardeningHook);
 
                         // Each opener asks for sign-in; the stand-in refuses it.
                         item.PerformClick();

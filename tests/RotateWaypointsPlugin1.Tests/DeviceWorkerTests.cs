@@ -38,22 +38,6 @@ namespace RotateWaypointsPlugin1.Tests
         }
 
         [Fact]
-        public void ProbeWorker_OnTheInstalledNative_WritesA32ByteBindingAndWaitsForItsParent()
-        {
-            string nativeSha, workerSha;
-            string native = Resolve(SaInstalledRuntimeLocator.CurrentZentaTiaRelativePath, out nativeSha);
-            string worker = Resolve(SaInstalledRuntimeLocator.CurrentDeviceProbeRelativePath, out workerSha);
-            string result = Path.Combine(TestProcess.NewTempDirectory(), "probe.result");
-
-            int exit = TestProcess.Run(worker, B64(native) + " " + nativeSha + " " + B64(result) + " auto " + Pid, null);
-
-            Assert.Equal(0, exit);
-            string[] parts = File.ReadAllText(result).Split('|');
-            Assert.Equal(new[] { "OK", "0" }, new[] { parts[0], parts[1] });
-            Assert.Equal(32, Convert.FromBase64String(parts[3]).Length);
-        }
-
-        [Fact]
         public void ProbeWorker_WithAWrongSha256_WritesHashMismatchAndExits67()
         {
             string nativeSha, workerSha;

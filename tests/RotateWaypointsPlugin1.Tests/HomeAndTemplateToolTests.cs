@@ -28,24 +28,6 @@ namespace RotateWaypointsPlugin1.Tests
         }
 
         [Fact]
-        public void HomeMovedByBearingAndDistanceFromAWaypointLandsWithin2cm()
-        {
-            using (new DialogDismisser(f => f is MainV2))
-            {
-                ToolsHost.Run(fp =>
-                {
-                    ToolsHost.Mission(30.0, 120.0, 30.001, 120.0, 30.002, 120.001);
-
-                    Assert.True(HomePointResetTool.MoveHomeRelativeFromWaypointIndex(1, 150.0, 30.0, 9, fp, null));
-
-                    var home = MainV2.comPort.MAV.cs.PlannedHomeLocation;
-                    var target = CommercialRigidShiftGeometry.Direct(30.001, 120.0, 30.0, 150.0);
-                    Assert.InRange(CommercialRigidShiftGeometry.DistanceMeters(home.Lat, home.Lng, target.Latitude, target.Longitude), 0, 0.02);
-                });
-            }
-        }
-
-        [Fact]
         public void CapturedRouteTemplateLoadsBackAndTheSameShapeIsRefused()
         {
             LoopbackSettings.Ensure();

@@ -16,8 +16,8 @@ namespace RotateWaypointsPlugin1.Tests
 
     /// <summary>
     /// Points the plug-in's settings at this machine before any licence code runs: the server
-    /// base at a loopback port (a closed one until a stand-in is started), plain HTTP allowed to
-    /// loopback only, and the per-user data folders in a temporary directory.
+    /// base and the update manifest at a loopback port (a closed one until a stand-in is started),
+    /// plain HTTP allowed to loopback only, and the per-user data folders in a temporary directory.
     /// </summary>
     internal static class LoopbackSettings
     {
@@ -28,7 +28,15 @@ namespace RotateWaypointsPlugin1.Tests
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", DataHome);
             Environment.SetEnvironmentVariable("SA_AUTH_ALLOW_INSECURE_LOCAL", "1");
             Environment.SetEnvironmentVariable("SA_BLACKBOX_ALLOW_INSECURE_LOCAL", "1");
-            Environment.SetEnvironmentVariable("SA_SERVER_BASE_URL", "http://127.0.0.1:" + FreePort().ToString());
+            Environment.SetEnvironmentVariable("SA_PLUGIN_UPDATE_ALLOW_INSECURE_LOCAL", "1");
+            PointAt(FreePort());
+        }
+
+        /// <summary>The licence server and the update manifest, both at the loopback port.</summary>
+        internal static void PointAt(int port)
+        {
+            Environment.SetEnvironmentVariable("SA_SERVER_BASE_URL", "http://127.0.0.1:" + port.ToString());
+            Environment.SetEnvironmentVariable("MP_PLUGIN_UPDATE_INFO_URL", "http://127.0.0.1:" + port.ToString() + "/downloads/installer/latest.json");
         }
 
         internal static void Ensure() { }
@@ -69,7 +77,7 @@ namespace RotateWaypointsPlugin1.Tests
             };
             _process.BeginOutputReadLine();
             Assert.True(ready.Wait(30000), "stand-in did not start");
-            Environment.SetEnvironmentVariable("SA_SERVER_BASE_URL", "http://127.0.0.1:" + port);
+            LoopbackSettings.PointAt(port);
         }
 
         internal List<string> Requests

@@ -834,7 +834,7 @@ namespace RotateWaypointsPlugin1
         {
             hasConfiguredPins = false;
 
-            string configured = NormalizeHex(SaSecurityBuildConfig.ProductionLicenseRootSha256);
+            string configured = NormalizeHex("a4ae2dfb6d8709d6fcf4f44bf4f29de0f0d15ddb231710ee2ba9f8e9a55e9bb6");
             if (!string.IsNullOrWhiteSpace(configured))
             {
                 hasConfiguredPins = true;
@@ -842,7 +842,7 @@ namespace RotateWaypointsPlugin1
                     return true;
             }
 
-            string alias = NormalizeHex(SaSecurityBuildConfig.PreviousProductionLicenseRootSha256);
+            string alias = NormalizeHex("");
             if (!string.IsNullOrWhiteSpace(alias))
             {
                 hasConfiguredPins = true;

@@ -5,8 +5,10 @@ using System.Text;
 namespace RotateWaypointsPlugin1
 {
     /// <summary>
-    /// Authenticode check of a downloaded installer: the file must carry a signature whose signer
-    /// certificate has the expected thumbprint and chains to a trusted root.
+    /// Signer check of a downloaded installer: reads the certificate of the file's Authenticode
+    /// signer and requires the expected thumbprint and a chain to a trusted root. It does not
+    /// verify the signature over the file's bytes; the file's integrity rests on the SHA-256 that
+    /// SaPluginUpdateCoordinator checks first.
     /// </summary>
     internal static class SaInstallerSignatureVerifier
     {
