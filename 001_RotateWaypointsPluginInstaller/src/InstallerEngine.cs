@@ -195,8 +195,10 @@ namespace RotateWaypointsPluginInstaller
             {
                 try
                 {
-                    // A reused process id belongs to another program; the original has exited.
-                    if (options.WaitStartTicks > 0 && process.StartTime.ToUniversalTime().Ticks != options.WaitStartTicks)
+                    // A reused process id belongs to another program; the original has exited. The
+                    // start time is compared within a second: under Mono each reader of the same
+                    // process gets a StartTime a few milliseconds apart.
+                    if (options.WaitStartTicks > 0 && Math.Abs(process.StartTime.ToUniversalTime().Ticks - options.WaitStartTicks) > TimeSpan.TicksPerSecond)
                         return true;
                 }
                 catch { return true; }

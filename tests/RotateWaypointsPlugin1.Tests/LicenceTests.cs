@@ -95,6 +95,50 @@ namespace RotateWaypointsPlugin1.Tests
             }
         }
 
+        [Fact]
+        public void ANoticeNotShownIsOfferedAgainAndOneShownIsNot()
+        {
+            // A server that has one notice: the licence stand-in has none to give.
+            int port = LoopbackSettings.FreePort();
+            var listener = new System.Net.HttpListener();
+            listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+            listener.Start();
+            Task.Run(() =>
+            {
+                byte[] body = Encoding.UTF8.GetBytes("{\"announcements\":[{\"id\":\"n1\",\"title\":\"维护通知\",\"content\":\"今晚维护\"}]}");
+                while (listener.IsListening)
+                    try { var c = listener.GetContext(); c.Response.OutputStream.Write(body, 0, body.Length); c.Response.Close(); } catch { }
+            });
+            FieldInfo owner = typeof(SaAnnouncementClient).GetField("_owner", BindingFlags.NonPublic | BindingFlags.Static);
+            object savedOwner = owner.GetValue(null);
+            string seenFile = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "RotateWaypointsPlugin1", "announcements_seen.txt");
+            Form main = null;
+            LoopbackSettings.PointAt(port);
+            try
+            {
+                using (DialogDismisser dialogs = new DialogDismisser(f => f == main))
+                {
+                    owner.SetValue(null, new Form()); // no handle: the notice cannot be shown
+                    Assert.Equal(0, SaAnnouncementClient.CheckAsync().Result);
+                    Assert.False(File.Exists(seenFile) && File.ReadAllText(seenFile).Contains("n1"));
+
+                    UiThread.Run(() => { main = new Form(); main.Show(); });
+                    owner.SetValue(null, main);
+                    Assert.Equal(1, SaAnnouncementClient.CheckAsync().Result);
+                    UiThread.Run(() => Assert.True(UiThread.PumpUntil(() => File.Exists(seenFile) && File.ReadAllText(seenFile).Contains("n1"), 20000)));
+                    lock (dialogs.Seen) Assert.Contains(dialogs.Seen, n => n.StartsWith("SaAnnouncementForm:", StringComparison.Ordinal));
+                    Assert.Equal(0, SaAnnouncementClient.CheckAsync().Result);
+                }
+            }
+            finally
+            {
+                owner.SetValue(null, savedOwner);
+                LoopbackSettings.PointAt(LoopbackSettings.FreePort());
+                listener.Stop();
+                if (main != null) UiThread.Run(main.Dispose);
+            }
+        }
+
         private static string Pkcs1Pem(RSAParameters key)
         {
             Func<byte[], byte[]> integer = v =>

@@ -24,5 +24,33 @@ namespace RotateWaypointsPlugin1.Tests
             Assert.Contains((byte)5, types);           // the hyperedge {a, b}
             Assert.Contains((byte)6, types);           // CompactLive
         }
+
+        private sealed class Buffer : MemGeom.IReleasable
+        {
+            public void ReleaseMemory(MemGeom.MemoryContext ctx) { }
+        }
+
+        [Fact]
+        public void ReleasedNodesHeldBackByAHyperedgeOrALiveEdgeAreFreedOnceTheirPartnerIsReleased()
+        {
+            var mm = MemGeom.MemoryManager.Instance;
+            var a = MemGeom.Smart.Wrap(new Buffer(), 1000);
+            var b = MemGeom.Smart.Wrap(new Buffer(), 1000);
+            var c = MemGeom.Smart.Wrap(new Buffer(), 1000);
+            var d = MemGeom.Smart.Wrap(new Buffer(), 1000);
+            mm.Ctx.NewHyperEdge(a.NodeId, b.NodeId);
+            mm.Ctx.AddEdge(c.NodeId, d.NodeId);
+
+            // a waits for b (one hyperedge), d for c (live c points to d).
+            a.Dispose(); d.Dispose();
+            mm.TryCollect();
+            Assert.False(mm.Ctx.TryGetTube(a.NodeId).TFree.HasValue);
+            Assert.False(mm.Ctx.TryGetTube(d.NodeId).TFree.HasValue);
+
+            b.Dispose(); c.Dispose();
+            mm.TryCollect();
+            foreach (long id in new[] { a.NodeId, b.NodeId, c.NodeId, d.NodeId })
+                Assert.True(mm.Ctx.TryGetTube(id).TFree.HasValue);
+        }
     }
 }

@@ -129,6 +129,7 @@ namespace MemGeom
                 }
                 _shardCursor = (_shardCursor + 1) % MemoryContext.SHARDS;
                 if (candidates.Count == 0) return 0;
+                var dequeued = new List<long>(candidates);
 
                 // A node that a live handle still reaches through edges stays alive.
                 foreach (long root in roots)
@@ -166,9 +167,9 @@ namespace MemGeom
                     freedBytes += bytes;
                     freed++;
                 }
-                // Candidates not freed this time stay queued for a later collection.
-                foreach (long id in candidates)
-                    if (!chosen.Contains(id) || freed >= free) Requeue(id);
+                // Dequeued ids not freed this time (held back or not chosen) stay queued for a
+                // later collection.
+                foreach (long id in dequeued) Requeue(id);
                 // Hyperedges whose members are all freed are dropped.
                 Ctx.HyperLock.EnterWriteLock();
                 try { Ctx.HyperEdges.RemoveAll(e => e.NodeIds.TrueForAll(IsFreed)); }

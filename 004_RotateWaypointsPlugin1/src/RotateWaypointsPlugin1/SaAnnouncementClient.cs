@@ -72,27 +72,38 @@ namespace RotateWaypointsPlugin1
                 Dictionary<string, object> a = item as Dictionary<string, object>;
                 string id = SaLicenseVerifier.GetString(a, "id");
                 if (a == null || string.IsNullOrWhiteSpace(id) || seen.Contains(id)) continue;
-                seen.Add(id);
-                SaveSeen(seen);
-                Show(SaLicenseVerifier.GetString(a, "title"), SaLicenseVerifier.GetString(a, "content"),
-                    SaLicenseVerifier.GetString(a, "severity"), SaLicenseVerifier.GetString(a, "publishedAtUtc"));
+                if (!Show(id, SaLicenseVerifier.GetString(a, "title"), SaLicenseVerifier.GetString(a, "content"),
+                    SaLicenseVerifier.GetString(a, "severity"), SaLicenseVerifier.GetString(a, "publishedAtUtc"))) continue;
                 shown++;
             }
             return shown;
         }
 
-        private static void Show(string title, string content, string severity, string publishedAtUtc)
+        /// <summary>
+        /// Queues the notice on the owner's UI thread; false when there is no owner window to show
+        /// it on. The id is saved as seen only once the notice is on screen, so one not shown is
+        /// offered again by a later check.
+        /// </summary>
+        private static bool Show(string id, string title, string content, string severity, string publishedAtUtc)
         {
             Form owner = _owner;
             Action show = delegate
             {
                 using (SaAnnouncementForm form = new SaAnnouncementForm(title, content, severity, publishedAtUtc))
                 {
+                    form.Shown += delegate
+                    {
+                        HashSet<string> seen = LoadSeen();
+                        seen.Add(id);
+                        SaveSeen(seen);
+                    };
                     if (owner != null && !owner.IsDisposed) form.ShowDialog(owner);
                     else form.ShowDialog();
                 }
             };
-            if (owner != null && !owner.IsDisposed && owner.IsHandleCreated) owner.BeginInvoke(show);
+            if (owner == null || owner.IsDisposed || !owner.IsHandleCreated) return false;
+            owner.BeginInvoke(show);
+            return true;
         }
 
         private static string SeenPath
