@@ -33,7 +33,7 @@ namespace RotateWaypointsPlugin1.Tests
         {
             foreach (Control c in root.Controls)
             {
-                if (c is Button b && b.Text == text) return b;
+                if (c is Button b && b.Text == text && b.Visible) return b;
                 Button inner = FindButton(c, text);
                 if (inner != null) return inner;
             }
@@ -110,7 +110,7 @@ namespace RotateWaypointsPlugin1.Tests
         }
 
         [Fact]
-        public void SpecifiedModePreviewsBothRoutesAndWritesTakeoff()
+        public void SpecifiedModePreviewsBothRoutesAndWritesTakeoffThenLanding()
         {
             Run(grid =>
             {
@@ -126,6 +126,9 @@ namespace RotateWaypointsPlugin1.Tests
                     Assert.True(preview.TakeoffWritten);
                     Assert.True(grid.Rows.Count > 2);
                     Assert.Equal("30.02", grid.Rows[grid.Rows.Count - 2].Cells["Lat"].Value);
+                    // The take-off rows shift the task rows; the landing of the same preview is still written.
+                    FindButton(mode2, "写入降落航线").PerformClick();
+                    Assert.True(preview.LandingWritten);
                     mode2.Close();
                 }
             });
@@ -149,6 +152,29 @@ namespace RotateWaypointsPlugin1.Tests
                     Assert.Contains(dismisser.Seen, s => s.EndsWith(":任务基线已变化", StringComparison.Ordinal));
                     Assert.Equal(2, grid.Rows.Count);
                     mode2.Close();
+                }
+            });
+        }
+
+        // The side panel gives what its embedded forms hide: 删除 through its gate, 返回 from 指定模式.
+        [Fact]
+        public void SidePanelDeletesWrittenRouteAndReturnsFromSpecifiedMode()
+        {
+            Run(grid =>
+            {
+                using (new DialogDismisser(KeepWindowsAnswerYes))
+                using (var panel = new TakeoffLandingPlanningPanel(owner => true) { Dock = DockStyle.Fill })
+                {
+                    ToolsHost.Planner.panelBASE.Controls.Add(panel);
+                    FindButton(panel, "生成起飞航线").PerformClick();
+                    Assert.True(grid.Rows.Count > 2);
+                    FindButton(panel, "删除起飞").PerformClick();
+                    Assert.Equal(2, grid.Rows.Count);
+                    FindButton(panel, "指定模式：设置起飞与降落航点").PerformClick();
+                    Assert.Null(FindButton(panel, "生成起飞航线"));
+                    FindButton(panel, "返回").PerformClick();
+                    Assert.NotNull(FindButton(panel, "生成起飞航线"));
+                    ToolsHost.Planner.panelBASE.Controls.Remove(panel);
                 }
             });
         }

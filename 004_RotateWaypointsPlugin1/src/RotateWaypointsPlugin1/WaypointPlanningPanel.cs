@@ -440,6 +440,7 @@ namespace RotateWaypointsPlugin1
             private readonly Func<IWin32Window, Boolean> _ensureAccess;
             private readonly LandingPointGeneratorForm _generator;
             private readonly Control _generatorView;
+            private readonly Button _back;
             private TakeoffLandingMathParameterForm _mode2;
             private Control _mode2View;
             private TakeoffLandingMapPreviewTransaction _preview;
@@ -452,6 +453,29 @@ namespace RotateWaypointsPlugin1
                 _generator = new LandingPointGeneratorForm();
                 _generatorView = _generator.DetachUiForEmbeddedHost(OpenMode2);
                 Controls.Add(_generatorView);
+                // 嵌入的生成器和指定模式表单隐藏了自己的删除与关闭按钮，由这一行代替；
+                // 它在 Fill 视图之后加入，所以先停靠。
+                Panel bar = new Panel { Dock = DockStyle.Top, Height = 38, BackColor = Back };
+                Button deleteTakeoff = MakeFlatButton("删除起飞", Field, TextColor);
+                deleteTakeoff.SetBounds(13, 6, 90, 28);
+                deleteTakeoff.Click += delegate { DeleteRoute(true); };
+                Button deleteLanding = MakeFlatButton("删除降落", Field, TextColor);
+                deleteLanding.SetBounds(107, 6, 90, 28);
+                deleteLanding.Click += delegate { DeleteRoute(false); };
+                _back = MakeFlatButton("返回", Field, TextColor);
+                _back.SetBounds(201, 6, 70, 28);
+                _back.Visible = false;
+                _back.Click += delegate { CloseMode2(); };
+                bar.Controls.Add(deleteTakeoff);
+                bar.Controls.Add(deleteLanding);
+                bar.Controls.Add(_back);
+                Controls.Add(bar);
+            }
+
+            private void DeleteRoute(Boolean isTakeoff)
+            {
+                if (TakeoffLandingRouteDeleteAction.TryDelete(isTakeoff, FindForm(), _ensureAccess))
+                    TakeoffLandingRouteDeleteAction.NotifyUi();
             }
 
             /// <summary>
@@ -476,6 +500,7 @@ namespace RotateWaypointsPlugin1
                 _generatorView.Visible = false;
                 _mode2View.Visible = true;
                 _mode2View.BringToFront();
+                _back.Visible = true;
                 _preview.SetVisible(true);
             }
 
@@ -485,6 +510,7 @@ namespace RotateWaypointsPlugin1
                 if (_mode2View != null) _mode2View.Visible = false;
                 _generatorView.Visible = true;
                 _generatorView.BringToFront();
+                _back.Visible = false;
             }
 
             /// <summary>Called when the panel is shown again: the map preview comes back with it.</summary>

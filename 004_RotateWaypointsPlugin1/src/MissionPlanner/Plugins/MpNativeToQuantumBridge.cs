@@ -146,10 +146,11 @@ namespace MissionPlanner.Plugins
             foreach (double v in new[] { homeLat, homeLon, homeAlt, waypointRadius })
                 sb.Append(v.ToString("R", CultureInfo.InvariantCulture)).Append('|');
             sb.Append(TakeoffLandingMathParameterForm.BuildProfileKey(profile)).Append('|');
+            // 任务按顺序和内容入键，不含行号：写入一条航线会移动其后任务行的行号，另一条仍可写入。
             for (int i = 0; waypoints != null && i < waypoints.Length; i++)
             {
                 NativeWaypoint93 w = waypoints[i];
-                sb.Append(string.Format(CultureInfo.InvariantCulture, "{0}:{1}:{2:R}:{3:R}:{4:R}|", w.Index, w.IsHome, w.Lat, w.Lng, w.Alt));
+                sb.Append(string.Format(CultureInfo.InvariantCulture, "{0}:{1:R}:{2:R}:{3:R}|", w.IsHome, w.Lat, w.Lng, w.Alt));
             }
             return sb.ToString();
         }
