@@ -28,6 +28,28 @@ namespace RotateWaypointsPlugin1.Tests
         }
 
         [Fact]
+        public void QuickHomeMoveIsUndoneAndRedoneWithThePlannerUndoButtons()
+        {
+            using (new DialogDismisser(f => f is MainV2))
+            {
+                ToolsHost.Run(fp =>
+                {
+                    ToolsHost.Mission(30.0, 120.0, 30.001, 120.0, 30.002, 120.001);
+                    using (QuickHomeRelativeForm form = new QuickHomeRelativeForm())
+                    {
+                        form.Controls.Find("waypoint", true).OfType<System.Windows.Forms.NumericUpDown>().Single().Value = 2;
+                        Assert.True(form.ApplyHome());
+                    }
+
+                    ToolsHost.Click("btnSaUndo");
+                    Assert.Equal(30.0, double.Parse(fp.TXT_homelat.Text, CultureInfo.InvariantCulture), 9);
+                    ToolsHost.Click("btnSaRedo");
+                    Assert.Equal(30.002, double.Parse(fp.TXT_homelat.Text, CultureInfo.InvariantCulture), 9);
+                });
+            }
+        }
+
+        [Fact]
         public void CapturedRouteTemplateLoadsBackAndTheSameShapeIsRefused()
         {
             LoopbackSettings.Ensure();

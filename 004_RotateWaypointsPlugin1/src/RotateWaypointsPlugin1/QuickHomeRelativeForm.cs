@@ -7,8 +7,9 @@ namespace RotateWaypointsPlugin1
 {
     /// <summary>
     /// 起飞点设置：把 H 点放到某个航点上、放到指定坐标，或放到某个航点的方位角 + 距离处。
-    /// The writes, their checks, messages and the undo checkpoint are HomePointResetTool's; this
-    /// window only collects the input. One window is kept and reused.
+    /// The writes, their checks, messages and the native undo checkpoint are HomePointResetTool's;
+    /// this window collects the input and records each Home move with QuickHomeRelativeUndoBroker
+    /// as one 撤回/重做 step. One window is kept and reused.
     /// </summary>
     internal sealed class QuickHomeRelativeForm : Form
     {
@@ -121,9 +122,20 @@ namespace RotateWaypointsPlugin1
 
         /// <summary>
         /// Runs the selected mode through HomePointResetTool, which checks the input, records
-        /// the undo checkpoint, writes Home and reports any failure itself.
+        /// the native undo checkpoint, writes Home and reports any failure itself; a successful
+        /// write is then registered on the shared undo engine, so 撤回 puts the old Home back.
         /// </summary>
         internal bool ApplyHome()
+        {
+            double oldLat, oldLon, oldAlt, newLat, newLon, newAlt;
+            bool hadHome = QuickHomeRelativeUndoBroker.TryCaptureCurrentHome(out oldLat, out oldLon, out oldAlt);
+            if (!WriteHome()) return false;
+            if (hadHome && QuickHomeRelativeUndoBroker.TryCaptureCurrentHome(out newLat, out newLon, out newAlt))
+                QuickHomeRelativeUndoBroker.RegisterMoveHomeStep(oldLat, oldLon, oldAlt, newLat, newLon, newAlt);
+            return true;
+        }
+
+        private bool WriteHome()
         {
             int decimals = (int)_decimals.Value;
             if (_modeWaypoint.Checked)
