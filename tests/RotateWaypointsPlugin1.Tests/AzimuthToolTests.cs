@@ -234,5 +234,33 @@ namespace RotateWaypointsPlugin1.Tests
                 Assert.Empty(HostWindow.MessageBoxes(dialogs));
             }
         }
+
+        [Fact]
+        public void CornerCardOpensTheCornerPanelOnTheMapWithTheMissionAsBases()
+        {
+            using (DialogDismisser dialogs = new DialogDismisser(f => f is MainV2))
+            {
+                UiThread.Run(() =>
+                {
+                    MainV2 main = HostWindow.Open();
+                    // A toolbox without the plug-in counts as unlocked, so its card's opener runs past the gate.
+                    Form toolbox = (Form)Activator.CreateInstance(typeof(RotateWaypointsPlugin1.RelativeInsertWaypointsPlugin).GetNestedType("RiwpHostForm", BindingFlags.NonPublic), new object[] { null });
+                    try
+                    {
+                        HostWindow.AddRow(main, 30.0, 120.0);
+                        HostWindow.AddRow(main, 30.002, 120.0);
+                        Control card = toolbox.Controls.Find("card:tool.corner-increment", true).Single();
+                        typeof(Control).GetMethod("OnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(card, new object[] { EventArgs.Empty });
+                        UiThread.PumpUntil(() => main.FlightPlanner.MainMap.Controls.OfType<AzimuthDistanceMapOverlayControl>().Any(c => c.Visible), 5000);
+
+                        AzimuthDistanceMapOverlayControl overlay = main.FlightPlanner.MainMap.Controls.OfType<AzimuthDistanceMapOverlayControl>().Single(c => c.Visible);
+                        Assert.False(overlay.IsAzimuthMode);
+                        Assert.Equal(2, HostWindow.Field<ComboBox>(overlay, "_cbCornerBase").Items.Count);
+                    }
+                    finally { toolbox.Dispose(); main.Close(); main.Dispose(); }
+                });
+                Assert.Empty(HostWindow.MessageBoxes(dialogs));
+            }
+        }
     }
 }

@@ -204,8 +204,10 @@ namespace RotateWaypointsPlugin1.Tests
                 WithHost(main =>
                 {
                     RunCommand("tool.coordinate");
+                    RunCommand("tool.corner-increment");
                     UiThread.PumpUntil(() => false, 1500);
                     Assert.DoesNotContain(Application.OpenForms.Cast<Form>(), f => f is MPGroundStation.LatLonConverterForm);
+                    Assert.DoesNotContain(main.FlightPlanner.MainMap.Controls.OfType<AzimuthDistanceMapOverlayControl>(), c => c.Visible);
                 });
                 // Whatever showed on the way was the plug-in's own sign-in prompt or its refusal.
                 Assert.All(dialogs.Seen, d => Assert.True(d.StartsWith("QuantumLoginForm:") || d.EndsWith(":未登录/未授权"), d));

@@ -131,7 +131,7 @@ namespace RotateWaypointsPlugin1
                         {
                             if (checkedList.GetItemChecked(i)) selectedCount++;
                         }
-                        // With 3 of the 6 definitions checked this reads "已选择 3 / 6 个工具".
+                        // With 3 of the 7 definitions checked this reads "已选择 3 / 7 个工具".
                         status.Text = "已选择 " + selectedCount + " / " + TopBarToolDefinitions.Length + " 个工具";
                     };
 
@@ -238,6 +238,7 @@ namespace RotateWaypointsPlugin1
         {
             new TopBarToolDefinition { Id = "tool.rotate", Text = "旋转工具", OpenAction = f => f.OpenRotateTool() },
             new TopBarToolDefinition { Id = "tool.azimuth-distance", Text = "方位角+距离", OpenAction = f => f.OpenWaypointGeneratorTool() },
+            new TopBarToolDefinition { Id = "tool.corner-increment", Text = "夹角增量", OpenAction = f => f.OpenCornerIncrementTool() },
             new TopBarToolDefinition { Id = "tool.quick-home", Text = "起飞点设置", OpenAction = f => f.OpenQuickHomeTool() },
             new TopBarToolDefinition { Id = "tool.coordinate", Text = "坐标系转换", OpenAction = f => f.OpenCoordinateConverterTool() },
             new TopBarToolDefinition { Id = "tool.landing-route", Text = "起降航线", OpenAction = f => f.OpenLandingRouteTool() },
@@ -353,6 +354,9 @@ namespace RotateWaypointsPlugin1
                 });
                 SaShortcutManager.RegisterCommand("tool.quick-home", "航点工具", "起飞点设置", "快速修改起飞点相对位置。", Keys.D4 | Keys.Control, delegate{
                     InvokeDirectToolAction(f=>f.OpenQuickHomeTool(), SaPluginActivationController.IsAlwaysOnTopBarCommand("tool.quick-home"));
+                });
+                SaShortcutManager.RegisterCommand("tool.corner-increment", "航点工具", "夹角增量", "按相对上一航段的夹角和距离，从基准航点生成一个航点。", Keys.D5 | Keys.Control, delegate{
+                    InvokeDirectToolAction(f=>f.OpenCornerIncrementTool(), SaPluginActivationController.IsAlwaysOnTopBarCommand("tool.corner-increment"));
                 });
                 SaShortcutManager.RegisterCommand("tool.coordinate", "航点工具", "坐标系转换", "经纬度、投影坐标和格式转换。", Keys.C | Keys.Control | Keys.Alt, delegate{
                     InvokeDirectToolAction(f=>f.OpenCoordinateConverterTool(), true);

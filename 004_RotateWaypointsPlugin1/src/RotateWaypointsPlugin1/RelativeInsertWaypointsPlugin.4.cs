@@ -286,6 +286,19 @@ namespace RotateWaypointsPlugin1
                 }
             }
 
+            internal void OpenCornerIncrementTool()
+            {
+                try
+                {
+                    if (!EnsureToolUnlocked()) return;
+                    AzimuthDistanceMapOverlayHost.ShowCorner(_plugin != null ? _plugin.Host : null, GetMissionPlannerOwner());
+                }
+                catch (Exception ex)
+                {
+                    try { MessageBox.Show(this, "打开夹角增量失败：\r\n" + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error); } catch { }
+                }
+            }
+
             internal void OpenWaypointShiftDialog()
             {
                 try
