@@ -52,5 +52,19 @@ namespace RotateWaypointsPlugin1.Tests
             foreach (long id in new[] { a.NodeId, b.NodeId, c.NodeId, d.NodeId })
                 Assert.True(mm.Ctx.TryGetTube(id).TFree.HasValue);
         }
+    
+
+        [Fact]
+        public void AReleasedObjectIsFreedWhileALargerOneIsHeld()
+        {
+            var mm = MemGeom.MemoryManager.Instance;
+            var held = MemGeom.Smart.Wrap(new Buffer(), 50000000);
+            var released = MemGeom.Smart.Wrap(new Buffer(), 700000);
+            released.Dispose();
+            mm.TryCollect();
+            Assert.True(mm.Ctx.TryGetTube(released.NodeId).TFree.HasValue);
+            held.Dispose();
+            mm.TryCollect();
+        }
     }
 }

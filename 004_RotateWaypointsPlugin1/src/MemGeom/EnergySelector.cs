@@ -65,9 +65,8 @@ namespace MemGeom
                 foreach (long id in feasible)
                     if (!keep.Contains(id)) currentUnneeded.Add(id);
 
-                // Kept ids outside feasible have no meta entry, so they get size zero and sort
-                // last.
-                var heavyCurrent = keep.Select(id => new { id, m = meta.TryGetValue(id, out var m) ? m : (sizeBytes: 0.0, score: activityScore(id)) })
+                // Only kept ids that are feasible can be swapped out; held live ids stay kept.
+                var heavyCurrent = keep.Where(feasible.Contains).Select(id => new { id, m = meta[id] })
                                        .OrderByDescending(x => x.m.sizeBytes)
                                        .Take(Math.Min(32, keep.Count))
                                        .Select(x => x.id)
