@@ -613,6 +613,7 @@ namespace ElroTec
             for (int outer = 0; outer < maxOuterIters; outer++)
             {
                 AxiomFix_Entry_Home(taskAltRel, takeoffAltRel, Dreq);
+                entryIndex = _pathLength - 2;
 
                 // 1) 焦点最小边长与退火温度
                 double tauMaxOverall = ComputeApproachObsTauMax93SQ(2, entryIndex);
