@@ -932,14 +932,16 @@ namespace ElroTec
                     if (segStart >= a.nextIndex)
                         segStart = a.nextIndex - 1;
 
+                    int lenBeforeInsert = _pathLength;
                     bool inserted = TryInsertMidpoint93(segStart, ref a);
-                    if (!inserted)
+                    if (!inserted && _pathLength == lenBeforeInsert)
                     {
                         if (segStart - 1 >= 2)
                             inserted = TryInsertMidpoint93(segStart - 1, ref a);
-                        if (!inserted && segStart + 1 < a.nextIndex)
+                        if (!inserted && _pathLength == lenBeforeInsert && segStart + 1 < a.nextIndex)
                             inserted = TryInsertMidpoint93(segStart + 1, ref a);
                     }
+                    inserted |= _pathLength > lenBeforeInsert;
 
                     if (inserted)
                     {
