@@ -96,7 +96,7 @@ namespace ElroTec
             // Example: wpRadius 10 gives 12.
             double requiredDist = Math.Max(8.0, 1.2 * a.wpRadius);
 
-            for (int pass = 0; pass < passes; pass++)
+            for (int pass = 0; pass <= passes; pass++)
             {
                 RebuildFixedVertices93(ref a);
 
@@ -137,15 +137,17 @@ namespace ElroTec
 
                 // Success once no point is inside any clearance sphere by more than 1e-6.
                 if (worstViol <= 1e-6) return true;
+                if (pass == passes) return false;
 
                 // Push badSeg away from bad obstacle center
                 var bad = _obstacles[badObs];
                 double ox = _path[badSeg].East - bad.Center.East;
                 double oy = _path[badSeg].North - bad.Center.North;
                 double oz = _path[badSeg].Up - bad.Center.Up;
-                double len = Math.Sqrt(ox * ox + oy * oy + oz * oz);
-                // A point at the obstacle centre has no outward direction, so it is pushed along
-                // +East or -East as desiredSign chooses.
+                double len = Math.Sqrt(ox * ox + oy * oy);
+                // A point at, directly above or directly below the obstacle centre has no
+                // horizontal outward direction, so it is pushed along +East or -East as
+                // desiredSign chooses.
                 if (len < 1e-6)
                 {
                     // fallback horizontal push
@@ -155,9 +157,9 @@ namespace ElroTec
                     len = 1.0;
                 }
 
-                // Places the point exactly on the clearance sphere along the outward ray. Example:
-                // radius 20, requiredDist 12 and a point 16 from the centre give scale 2, so it
-                // lands 32 from the centre.
+                // Places the point at the clearance distance horizontally along the outward ray, so
+                // it is at least that far from the centre in 3D. Example: radius 20, requiredDist
+                // 12 and a point 16 from the centre give scale 2, so it lands 32 from the centre.
                 double scale = (bad.Radius + requiredDist) / len;
                 _path[badSeg].East = bad.Center.East + ox * scale;
                 _path[badSeg].North = bad.Center.North + oy * scale;
@@ -198,7 +200,7 @@ namespace ElroTec
             // against its next two neighbours.
             const int minNeighborStride = 3;
 
-            for (int pass = 0; pass < passes; pass++)
+            for (int pass = 0; pass <= passes; pass++)
             {
                 RebuildFixedVertices93(ref a);
 
@@ -231,6 +233,7 @@ namespace ElroTec
                 // The closest qualifying pair already meets the spacing, within 1e-6.
                 if (worstLen >= minSegM - 1e-6)
                     return true;
+                if (pass == passes) return false;
 
                 double ddx = _path[worstB].East - _path[worstA].East;
                 double ddy = _path[worstB].North - _path[worstA].North;
@@ -302,7 +305,7 @@ namespace ElroTec
             if (tolSegHard < 6.0) tolSegHard = 6.0;
             double tol2 = tolSegHard * tolSegHard;
 
-            for (int pass = 0; pass < passes; pass++)
+            for (int pass = 0; pass <= passes; pass++)
             {
                 RebuildFixedVertices93(ref a);
 
@@ -376,6 +379,7 @@ namespace ElroTec
                 // No crossing and no pair closer than tolSegHard, so there is nothing to repair.
                 if (badSeg1 < 0 || badSeg2 < 0)
                     return true;
+                if (pass == passes) return false;
 
                 CrossCandidate cross;
                 cross.cand = -1;
