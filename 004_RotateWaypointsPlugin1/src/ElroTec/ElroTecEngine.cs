@@ -615,9 +615,9 @@ namespace ElroTec
                 _world.EnuToGeo(_path + horizontalOwnerIndex, &bearingOwnerGeo);
                 double ownerLat = World9.RadToDeg(bearingOwnerGeo.LatitudeRad);
                 double ownerLon = World9.RadToDeg(bearingOwnerGeo.LongitudeRad);
-                distance0 = ActiveCompensator.GeodesicInverseVincenty(p1Lat, p1Lon, ownerLat, ownerLon,
+                double ownerDistance = ActiveCompensator.GeodesicInverseVincenty(p1Lat, p1Lon, ownerLat, ownerLon,
                     out currentBearing, out _);
-                if (!(distance0 > 1e-6) || double.IsNaN(distance0) || double.IsInfinity(distance0) ||
+                if (!(ownerDistance > 1e-6) || double.IsNaN(ownerDistance) || double.IsInfinity(ownerDistance) ||
                     double.IsNaN(currentBearing) || double.IsInfinity(currentBearing))
                 {
                     error = "9.3 没有可用于坡度段的模型方向。";
