@@ -513,8 +513,8 @@ namespace ElroTec
         }
 
         /// <summary>
-        /// Drops a vertex whose outgoing edge lies within 8 degrees of the reverse of its incoming
-        /// edge. Input with at most 3 vertices, or input that would fall below 3, is returned
+        /// Drops a vertex whose outgoing edge lies within 8 degrees of its incoming edge or of its
+        /// reverse. Input with at most 3 vertices, or input that would fall below 3, is returned
         /// unchanged.
         /// </summary>
         private static List<(double East, double North)> SimplifyCollinearVertices(List<(double East, double North)> hull)
@@ -551,7 +551,7 @@ namespace ElroTec
                 if (dot > 1.0) dot = 1.0;
                 double ang = Math.Acos(dot) * 180.0 / Math.PI;
 
-                if (Math.Abs(ang - 180.0) < 8.0)
+                if (ang < 8.0 || Math.Abs(ang - 180.0) < 8.0)
                     continue;
 
                 result.Add(p1);
