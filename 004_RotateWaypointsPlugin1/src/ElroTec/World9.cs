@@ -494,16 +494,17 @@ namespace ElroTec
             }
 
             // ---- 时间序列 ----
-            double* times = stackalloc double[length];
-            // The scratch times live on the stack and are sized by length.
-            BuildTimesFromEnuPath(enuArray, length, vRef, startTimeSeconds, times);
+            double[] timesBuffer = new double[length];
+            // The scratch times live in a managed buffer sized by length.
+            fixed (double* times = timesBuffer)
+                BuildTimesFromEnuPath(enuArray, length, vRef, startTimeSeconds, times);
 
             // ---- 构建事件 ----
             for (int i = 0; i < length; i++)
             {
                 // Events are written in input order, and the output pointer is set only after all
                 // of them are filled.
-                targetEvents[i].TimeSeconds = times[i];
+                targetEvents[i].TimeSeconds = timesBuffer[i];
                 targetEvents[i].PositionEnu = enuArray[i];
             }
 
