@@ -62,7 +62,8 @@ namespace MemGeom
             capped = false;
 
             // Callers get a copy, so changing the result never alters the cache.
-            if (Reach.TryGet(a, GraphVersion, out var cached))
+            long version = Interlocked.Read(ref GraphVersion);
+            if (Reach.TryGet(a, version, out var cached))
                 return new HashSet<long>(cached);
 
             var seen = new HashSet<long>();
@@ -100,7 +101,7 @@ namespace MemGeom
             seen.Remove(a);
             // A capped walk is partial, so only complete results are cached.
             if (!capped)
-                Reach.Put(a, GraphVersion, new HashSet<long>(seen));
+                Reach.Put(a, version, new HashSet<long>(seen));
             else
                 BinLogger.LogReachCap(a, nodeBudget);
 
