@@ -426,35 +426,33 @@ namespace MemGeom
                 else if (x < this.q3) { this.n3++; this.n4++; this.n5++; }
                 else if (x < this.q4) { this.n4++; this.n5++; }
                 else this.n5++;
-                this.n1++;
+                // n1 stays at 1: the minimum marker never moves, and n5 counts the samples.
                 // Desired positions advance by p/2, p and (1+p)/2 per sample, so q3 follows the p
                 // quantile.
                 this.np2 += this.p / 2.0;
                 this.np3 += this.p;
                 this.np4 += (1.0 + this.p) / 2.0;
-                Adjust(ref this.q2, ref this.n2, this.n1, this.np2, this.q1, this.q3);
-                Adjust(ref this.q3, ref this.n3, this.n2, this.np3, this.q2, this.q4);
-                Adjust(ref this.q4, ref this.n4, this.n3, this.np4, this.q3, this.q5);
+                Adjust(ref this.q2, ref this.n2, this.n1, this.n3, this.np2, this.q1, this.q3);
+                Adjust(ref this.q3, ref this.n3, this.n2, this.n4, this.np3, this.q2, this.q4);
+                Adjust(ref this.q4, ref this.n4, this.n3, this.n5, this.np4, this.q3, this.q5);
             }
 
-            private static void Adjust(ref double q, ref double n, double nPrev, double np, double ql, double qr)
+            private static void Adjust(ref double q, ref double n, double nPrev, double nNext, double np, double ql, double qr)
             {
-                // This moves a marker toward its desired position in steps of 2 while it lags by 2
-                // or more, then in steps of 1. The offset is interpolated from the neighbouring
-                // markers.
-                while (np - n >= 1.0)
+                // This moves a marker one position toward its desired position while it lags by 1
+                // or more and stays strictly between its neighbours, so no divisor is zero. The
+                // height is interpolated parabolically from the neighbouring markers, or linearly
+                // when that would leave their range.
+                double d = np - n;
+                if ((d >= 1.0 && nNext - n > 1.0) || (d <= -1.0 && nPrev - n < -1.0))
                 {
-                    double dq = (np - n >= 2.0 ? 2.0 : 1.0);
-                    double qs = q + dq * ((qr - ql) / (nPrev - n));
+                    double s = d > 0.0 ? 1.0 : -1.0;
+                    double qs = q + s / (nNext - nPrev)
+                        * ((n - nPrev + s) * (qr - q) / (nNext - n) + (nNext - n - s) * (q - ql) / (n - nPrev));
+                    if (!(ql < qs && qs < qr))
+                        qs = s > 0.0 ? q + (qr - q) / (nNext - n) : q + (ql - q) / (n - nPrev);
                     q = qs;
-                    n = n + dq;
-                }
-                while (np - n <= -1.0)
-                {
-                    double dq2 = ((np - n <= -2.0) ? -2 : -1);
-                    double qs2 = q + (double)dq2 * ((qr - ql) / (nPrev - n));
-                    q = qs2;
-                    n = n + (double)dq2;
+                    n += s;
                 }
             }
 
