@@ -3,6 +3,7 @@ using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Threading;
 
 namespace MemGeom
 {
@@ -34,17 +35,18 @@ namespace MemGeom
             int t = Environment.TickCount;
             // Decay runs at most once per 100 ms of TickCount. Integer subtraction tolerates the
             // counter wrapping.
-            if (t - _decayTick >= 100)
+            int seen = _decayTick;
+            if (t - seen >= 100 && Interlocked.CompareExchange(ref _decayTick, t, seen) == seen)
             {
-                _decayTick = t;
                 foreach (var outer in _w)
                 {
                     var inner = outer.Value;
                     foreach (var k in inner.Keys.ToArray())
                     {
-                        double w = inner[k] * DECAY;
-                        if (w < 1e-5) inner.TryRemove(k, out _);
-                        else inner[k] = w;
+                        if (!inner.TryGetValue(k, out double old)) continue;
+                        double w = old * DECAY;
+                        if (w < 1e-5) ((ICollection<KeyValuePair<long, double>>)inner).Remove(new KeyValuePair<long, double>(k, old));
+                        else inner.TryUpdate(k, w, old);
                     }
                 }
             }
