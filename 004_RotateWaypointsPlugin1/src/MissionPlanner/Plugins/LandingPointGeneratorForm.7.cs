@@ -204,8 +204,8 @@ namespace MissionPlanner.Plugins
             // ------------------------------------------------------------
             if (hasNext)
             {
-                // The accepted band starts at 90°, so a straight continuation (0°) fails. Only
-                // turns from 90° up to HardVertexAngleMaxDeg pass.
+                // The accepted band applies to the vertex angle at the entry: 180° is a straight
+                // continuation and small values are sharp turns.
                 double minAllowed = 90.0;
                 double maxAllowed = HardVertexAngleMaxDeg;
 
@@ -234,7 +234,7 @@ namespace MissionPlanner.Plugins
                     if (cosTheta > 1.0) cosTheta = 1.0;
 
                     double angleRad = System.Math.Acos(cosTheta);
-                    double angleDeg = angleRad * (180.0 / System.Math.PI); // 角度：0~180°，小代表直行保持；大代表一次角度大的转体
+                    double angleDeg = 180.0 - angleRad * (180.0 / System.Math.PI); // 入口处顶角：0~180°，180° 代表直行保持；小代表急转
 
                     bool okTurnCorner = angleDeg >= minAllowed && angleDeg <= maxAllowed;
 
