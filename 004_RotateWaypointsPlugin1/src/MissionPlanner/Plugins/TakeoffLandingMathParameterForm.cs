@@ -2081,8 +2081,9 @@ namespace MissionPlanner.Plugins
         }
 
         /// <summary>
-        /// An empty or whitespace-only box returns false. The current culture is tried first, and
-        /// the invariant culture only if that fails.
+        /// An empty or whitespace-only box returns false. Plain invariant text, as
+        /// FormatEditableDistance writes it, is tried first; then the current culture, and the
+        /// invariant culture with group separators only if that fails.
         /// </summary>
         private static bool TryReadEditableDistance(TextBox box, out double value)
         {
@@ -2090,6 +2091,7 @@ namespace MissionPlanner.Plugins
             if (box == null) return false;
             string text = (box.Text ?? string.Empty).Trim();
             if (text.Length == 0) return false;
+            if (double.TryParse(text, NumberStyles.Float, CultureInfo.InvariantCulture, out value)) return true;
             if (double.TryParse(
                     text,
                     NumberStyles.Float
