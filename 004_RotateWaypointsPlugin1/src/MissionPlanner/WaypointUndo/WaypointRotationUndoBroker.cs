@@ -534,10 +534,10 @@ namespace MissionPlanner.WaypointUndo
             if (raw is float f) { value = f; return !double.IsNaN(f) && !double.IsInfinity(f); }
 
             string s = Convert.ToString(raw, CultureInfo.CurrentCulture);
-            // Because the current culture is tried first with AllowThousands, text like "1,500" in
-            // a culture that uses comma as the group separator reads as 1500.
+            // The current culture is tried first without AllowThousands, so text like "12.5" in a
+            // culture that uses period as the group separator falls through to the invariant parse.
             if (double.TryParse(s,
-                NumberStyles.Float | NumberStyles.AllowThousands,
+                NumberStyles.Float,
                 CultureInfo.CurrentCulture,
                 out value))
             { return !double.IsNaN(value) && !double.IsInfinity(value); }
