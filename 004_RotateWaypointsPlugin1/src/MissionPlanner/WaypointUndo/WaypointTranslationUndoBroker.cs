@@ -224,7 +224,7 @@ namespace MissionPlanner.WaypointUndo
             // 极坐标
             double dist = Math.Sqrt(dN * dN + dE * dE);
             // The negated test also rejects NaN deltas.
-            if (!(dist > 0)) return plan;
+            if (!(dist > 0)) return new TranslationPlan(dN, dE, 0);
             // Compass heading in degrees, 0 = north and 90 = east. For dN=3, dE=4: dist = 5 m and
             // heading = atan2(4,3) ≈ 53.13°.
             double heading = Math.Atan2(dE, dN) * 180.0 / Math.PI;
