@@ -556,17 +556,17 @@ namespace QuantumUndo
 		private static void WriteEntryV2(BinaryWriter bw, Entry e)
 		{
 			bw.Write(e.MonoTicks);
-			string text = e.Key.Value ?? "";
+			byte[] text = Encoding.UTF8.GetBytes(e.Key.Value ?? "");
 			bw.Write((ushort)text.Length);
 			if (text.Length > 0)
 			{
-				bw.Write(Encoding.UTF8.GetBytes(text));
+				bw.Write(text);
 			}
-			string text2 = e.Label ?? "";
+			byte[] text2 = Encoding.UTF8.GetBytes(e.Label ?? "");
 			bw.Write((ushort)text2.Length);
 			if (text2.Length > 0)
 			{
-				bw.Write(Encoding.UTF8.GetBytes(text2));
+				bw.Write(text2);
 			}
 			// Written as ushort, so only the low 16 bits of each field survive a round trip.
 			bw.Write((ushort)e.Flags);
@@ -800,7 +800,7 @@ namespace QuantumUndo
 			return false;
 		}
 
-		private void InsertEntryAt(int index, Entry e)
+		private int InsertEntryAt(int index, Entry e)
 		{
 			if (index < 0)
 			{
@@ -819,18 +819,17 @@ namespace QuantumUndo
 				}
 				_undo[index] = e;
 				_undoCount++;
-				return;
+				return index;
 			}
+			// When full, the oldest entry is dropped and the new one lands one slot lower; the
+			// slot used is returned.
 			if (index > 0)
 			{
 				Array.Copy(_undo, 1, _undo, 0, index - 1);
 			}
 			index = Math.Max(0, index - 1);
-			if (index < _capacity - 1)
-			{
-				Array.Copy(_undo, index, _undo, index + 1, _capacity - 1 - index);
-			}
 			_undo[index] = e;
+			return index;
 		}
 
 		private void RemoveRangeAt(int index, int count)
@@ -896,7 +895,7 @@ namespace QuantumUndo
 			{
 				num4 = num6;
 			}
-			InsertEntryAt(num4, newEntry);
+			num4 = InsertEntryAt(num4, newEntry);
 			// Only the entry directly below the insertion point is tested. After the clamp above,
 			// it may not be the matched entry.
 			int num7 = num4 - 1;
