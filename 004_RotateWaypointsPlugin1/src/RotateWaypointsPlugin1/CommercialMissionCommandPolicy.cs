@@ -44,9 +44,12 @@ namespace RotateWaypointsPlugin1
                 return Usage.Unsupported;
             }
 
-            if (normalized == "CONTINUE_AND_CHANGE_ALT" ||
-                normalized == "ALTITUDE_WAIT" ||
-                normalized == "VTOL_TAKEOFF")
+            var fixedName = normalized.StartsWith("NAV_", StringComparison.Ordinal)
+                ? normalized.Substring("NAV_".Length)
+                : normalized;
+            if (fixedName == "CONTINUE_AND_CHANGE_ALT" ||
+                fixedName == "ALTITUDE_WAIT" ||
+                fixedName == "VTOL_TAKEOFF")
             {
                 return Usage.NonGeographic;
             }
