@@ -536,7 +536,7 @@ namespace RotateWaypointsPlugin1
             }
             // When there is no resolvable horizontal direction, as near the antipode where u is
             // close to -1, the whole arc is reported as north.
-            if (horizontal <= 1e-6)
+            if (horizontal <= 1e-6 && u < 0.0)
             {
                 eastMeters = 0.0;
                 northMeters = angle;
