@@ -472,6 +472,17 @@ namespace RotateWaypointsPlugin1
                 Label = string.IsNullOrWhiteSpace(label) ? source.ToString() : label
             });
             RedoOwners.Clear();
+            if (source == Source.MpNative)
+            {
+                // Add-on redo is routed without an owner when RedoOwners is empty, so its own
+                // redo history is dropped too once a native step lands on top.
+                try
+                {
+                    if (_clearQuantumRedo != null) _clearQuantumRedo();
+                }
+                catch { }
+                RefreshObservedQuantumCountsNoLock();
+            }
         }
 
         private static void SyncMpNativeHistoryNoLock(string reason)
