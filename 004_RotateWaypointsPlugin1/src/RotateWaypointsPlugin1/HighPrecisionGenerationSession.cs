@@ -372,10 +372,11 @@ namespace RotateWaypointsPlugin1
                 }
 
                 // When no owned row was deleted, only the owned rows below the block move up. For
-                // example, owned rows 2 and 9 with rows 4..6 deleted become 2 and 6. The plan and
-                // the revision stay as they are.
+                // example, owned rows 2 and 9 with rows 4..6 deleted become 2 and 6. The plan stays
+                // as it is, and the revision is bumped because the row indices changed.
                 if (removedPlanIndices.Count == 0)
                 {
+                    session.Revision = NextRevision++;
                     for (int i = 0; i < session.RowIndices.Count; i++)
                     {
                         int bound = session.RowIndices[i];
