@@ -66,7 +66,7 @@ namespace RotateWaypointsPlugin1
 
         /// <summary>
         /// Handlers are detached before the references are dropped, so the old controls stop
-        /// changing the counter. The reset to zero is raised again when EnsureBound binds.
+        /// changing the counter. The counter is raised here and again when EnsureBound binds.
         /// </summary>
         public static void ForceRebind()
         {
@@ -79,7 +79,7 @@ namespace RotateWaypointsPlugin1
 
             _hasDefaultAltitude = false;
             _defaultAltitude = 0;
-            _missionVersion = 0;
+            _missionVersion++;
 
             EnsureBound();
         }
