@@ -167,6 +167,7 @@ namespace RotateWaypointsPlugin1
                     // its snapshot null, and rollback then uses the other one.
                     try { oldPlanned = cs.PlannedHomeLocation; } catch { }
                     try { oldHome = cs.HomeLocation; } catch { }
+                    string[] oldTexts = TryCaptureHomeTexts();
 
                     PointLatLngAlt requested = new PointLatLngAlt(outLat, outLng, alt, "HOME");
                     // All three locations are set so the planner, the vehicle home and the tracker
@@ -220,6 +221,7 @@ namespace RotateWaypointsPlugin1
                         outLng,
                         out actualHomeAfterTextSync))
                     {
+                        TryRestoreHomeTexts(oldTexts);
                         TryRollbackHome(oldPlanned, oldHome);
                         return false;
                     }
@@ -316,6 +318,7 @@ namespace RotateWaypointsPlugin1
                 PointLatLngAlt oldHome = null;
                 try { oldPlanned = cs.PlannedHomeLocation; } catch { }
                 try { oldHome = cs.HomeLocation; } catch { }
+                string[] oldTexts = TryCaptureHomeTexts();
 
                 if (double.IsNaN(alt) || double.IsInfinity(alt))
                 {
@@ -356,6 +359,7 @@ namespace RotateWaypointsPlugin1
                     if (!SameCoordinateBits(plannedReadback, lat, lng)
                         || !SameCoordinateBits(homeReadback, lat, lng))
                     {
+                        TryRestoreHomeTexts(oldTexts);
                         TryRollbackHome(oldPlanned, oldHome);
                         return false;
                     }
@@ -470,6 +474,41 @@ namespace RotateWaypointsPlugin1
             }
 
             return value.ToString(fallbackFormat, inv);
+        }
+
+        private static string[] TryCaptureHomeTexts()
+        {
+            try
+            {
+                FlightPlanner fp = FlightPlanner.instance;
+                if (fp == null) return null;
+                return new[]
+                {
+                    fp.TXT_homelat != null ? fp.TXT_homelat.Text : null,
+                    fp.TXT_homelng != null ? fp.TXT_homelng.Text : null,
+                    fp.TXT_homealt != null ? fp.TXT_homealt.Text : null
+                };
+            }
+            catch { return null; }
+        }
+
+        private static void TryRestoreHomeTexts(string[] texts)
+        {
+            if (texts == null) return;
+            try
+            {
+                FlightPlanner fp = FlightPlanner.instance;
+                if (fp == null) return;
+                if (fp.TXT_homelat != null && texts[0] != null) fp.TXT_homelat.Text = texts[0];
+                if (fp.TXT_homelng != null && texts[1] != null) fp.TXT_homelng.Text = texts[1];
+                if (fp.TXT_homealt != null && texts[2] != null) fp.TXT_homealt.Text = texts[2];
+                var c = fp as Control;
+                if (c != null)
+                {
+                    try { c.Invalidate(); c.Update(); c.Refresh(); } catch { }
+                }
+            }
+            catch { }
         }
 
         private static void TryUpdateHomeTextBoxes(double lat, double lng, double alt, string latitudeText, string longitudeText, CultureInfo inv)
