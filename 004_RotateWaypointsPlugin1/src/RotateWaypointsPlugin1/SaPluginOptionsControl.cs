@@ -255,6 +255,9 @@ namespace RotateWaypointsPlugin1
             }
 
             _arranging = true;
+            // Layout is held for the whole pass, so the scroll position read below is not clamped
+            // halfway through by the layout that each child's new bounds would raise.
+            SuspendLayout();
             try
             {
                 int margin = Scale(34);
@@ -272,8 +275,11 @@ namespace RotateWaypointsPlugin1
                 // goes negative, and Scale(21) is used instead.
                 int x = Math.Max(Scale(21), (viewportWidth - contentWidth) / 2);
 
-                _title.Bounds = new Rectangle(x, Scale(14), contentWidth, Scale(48));
-                _subtitle.Bounds = new Rectangle(x + Scale(2), Scale(60), contentWidth, Scale(28));
+                // Child locations are relative to the scrolled display area, so every y is offset
+                // by the current scroll position, which is zero or negative.
+                int scrollY = AutoScrollPosition.Y;
+                _title.Bounds = new Rectangle(x, scrollY + Scale(14), contentWidth, Scale(48));
+                _subtitle.Bounds = new Rectangle(x + Scale(2), scrollY + Scale(60), contentWidth, Scale(28));
 
                 int top = Scale(101);
                 // The cards fill the viewport below the header with a bottom margin, never less
@@ -291,8 +297,8 @@ namespace RotateWaypointsPlugin1
                     // left card to 500, leaving 299 for the right.
                     leftWidth = Math.Max(Scale(500), leftWidth);
                     int rightWidth = contentWidth - gap - leftWidth;
-                    _chatCard.Bounds = new Rectangle(x, top, leftWidth, cardHeight);
-                    _blackBoxCard.Bounds = new Rectangle(x + leftWidth + gap, top, rightWidth, cardHeight);
+                    _chatCard.Bounds = new Rectangle(x, top + scrollY, leftWidth, cardHeight);
+                    _blackBoxCard.Bounds = new Rectangle(x + leftWidth + gap, top + scrollY, rightWidth, cardHeight);
                     virtualHeight = top + cardHeight + Scale(28);
                 }
                 else
@@ -303,9 +309,9 @@ namespace RotateWaypointsPlugin1
                     // reached by scrolling.
                     int chatHeight = Math.Max(Scale(440), (int)Math.Round(cardHeight * 0.64));
                     int blackBoxHeight = Math.Max(Scale(290), cardHeight - chatHeight - gap);
-                    _chatCard.Bounds = new Rectangle(x, top, contentWidth, chatHeight);
-                    _blackBoxCard.Bounds = new Rectangle(x, top + chatHeight + gap, contentWidth, blackBoxHeight);
-                    virtualHeight = _blackBoxCard.Bottom + Scale(28);
+                    _chatCard.Bounds = new Rectangle(x, top + scrollY, contentWidth, chatHeight);
+                    _blackBoxCard.Bounds = new Rectangle(x, top + scrollY + chatHeight + gap, contentWidth, blackBoxHeight);
+                    virtualHeight = _blackBoxCard.Bottom - scrollY + Scale(28);
                 }
 
                 // Width 0 keeps the scroll area vertical only. The height covers the lower card
@@ -316,6 +322,7 @@ namespace RotateWaypointsPlugin1
             }
             finally
             {
+                ResumeLayout(true);
                 _arranging = false;
             }
         }
