@@ -31,7 +31,7 @@ namespace RotateWaypointsPlugin1
             double targetBearing;
             // The heading must use invariant formatting. TryParseNumber's comma handling is not
             // applied here.
-            if (!double.TryParse((targetAngleText ?? string.Empty).Trim(), NumberStyles.Any, CultureInfo.InvariantCulture, out targetBearing))
+            if (!double.TryParse((targetAngleText ?? string.Empty).Trim(), NumberStyles.Float, CultureInfo.InvariantCulture, out targetBearing))
             {
                 MessageBox.Show(main, "请输入有效的目标航向角（度）。", "输入错误", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                 return;
