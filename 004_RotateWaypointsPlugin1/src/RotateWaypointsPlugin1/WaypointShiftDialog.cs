@@ -108,9 +108,9 @@ namespace RotateWaypointsPlugin1
             // after OnShown has returned and the copy is already shown.
             if (Modal)
             {
-                // The copy gets the same buffer instance. Because the buffer is passed in, the
-                // copy's _ownsNativeBuffer is false, so the copy never disposes it.
-                var dlg = new WaypointShiftDialog(_nativeBuffer);
+                // A caller's buffer is shared with the copy, which never disposes it. A buffer this
+                // form created is disposed on close, so the copy then creates and owns its own.
+                var dlg = new WaypointShiftDialog(_ownsNativeBuffer ? null : _nativeBuffer);
                 dlg.ShowInTaskbar = true;
                 dlg.TopMost = false;
                 dlg.StartPosition = FormStartPosition.Manual;
