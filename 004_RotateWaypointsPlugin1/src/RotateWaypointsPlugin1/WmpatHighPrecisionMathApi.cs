@@ -349,6 +349,15 @@ namespace RotateWaypointsPlugin1
                         previousPoint.LatitudeText = FormatCoordinate(predecessorLatitude, coordinateDecimals);
                         previousPoint.LongitudeText = FormatCoordinate(predecessorLongitude, coordinateDecimals);
                         previousPoint.HorizontalObservationTargetMeters = predecessorHorizontal;
+                        previousPoint.MpHorizontalObservationMeters = MpHorizontalDistance(
+                            closureBaseLatitude, closureBaseLongitude, predecessorLatitude, predecessorLongitude);
+                        previousPoint.MpTableObservationMeters = MpTableDistance(
+                            closureBaseLatitude, closureBaseLongitude, closureBaseAltitude,
+                            predecessorLatitude, predecessorLongitude, forcedAltitude);
+                        previousPoint.MpInitialBearingObservationDegrees = InitialBearing(
+                            closureBaseLatitude, closureBaseLongitude, predecessorLatitude, predecessorLongitude);
+                        previousPoint.MpContinuousAzObservationDegrees = MpContinuousAz(
+                            closureBaseLatitude, closureBaseLongitude, predecessorLatitude, predecessorLongitude);
 
                         // Updating the predecessor's stored observation makes any later revisit of
                         // its state snap to the moved position.
@@ -431,6 +440,10 @@ namespace RotateWaypointsPlugin1
                     RequestedBearingDegrees = Normalize360(bearingsDegrees[i]),
                     RequestedDistanceMeters = distancesMeters[i],
                     HorizontalObservationTargetMeters = targetHorizontalObservation,
+                    MpHorizontalObservationMeters = MpHorizontalDistance(currentLatitude, currentLongitude, latFinal, lonFinal),
+                    MpTableObservationMeters = MpTableDistance(currentLatitude, currentLongitude, currentAltitude, latFinal, lonFinal, targetAltitude),
+                    MpInitialBearingObservationDegrees = InitialBearing(currentLatitude, currentLongitude, latFinal, lonFinal),
+                    MpContinuousAzObservationDegrees = MpContinuousAz(currentLatitude, currentLongitude, latFinal, lonFinal),
                     ReusedMotherState = reused,
                     ClosedLoopHere = closedLoopHere
                 };
