@@ -647,6 +647,20 @@ namespace ZentaTia.History.UI
                     }
                 }
 
+                try
+                {
+                    if (_attachedToolStrip != null && !_attachedToolStrip.IsDisposed)
+                    {
+                        if (_undoTsBtn != null) _attachedToolStrip.Items.Remove(_undoTsBtn);
+                        if (_redoTsBtn != null) _attachedToolStrip.Items.Remove(_redoTsBtn);
+                    }
+                }
+                catch
+                {
+                }
+
+                try { if (_undoTsBtn != null) _undoTsBtn.Dispose(); if (_redoTsBtn != null) _redoTsBtn.Dispose(); } catch { }
+
                 Control p = _parentForButtons ?? _host;
                 try
                 {
