@@ -150,7 +150,7 @@ namespace ZentaTia.Protect
         {
             bool reg = IsVc14RuntimeInstalled(isX86, out version);
             bool files = AreVc14FilesPresent(isX86);
-            bool probe = true;
+            bool probe = false;
             // The load probe runs only when isX86 matches the process bitness, because only that
             // bitness can be loaded here.
             if ((isX86 && !Environment.Is64BitProcess) || (!isX86 && Environment.Is64BitProcess))
