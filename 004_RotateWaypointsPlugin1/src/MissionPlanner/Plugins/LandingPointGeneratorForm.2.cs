@@ -500,7 +500,7 @@ namespace MissionPlanner.Plugins
                 int embeddedNaturalHeight = LandingUiPx(419) + LandingUiPx(21);
                 bool needsEmbeddedVerticalScroll = embeddedNaturalHeight > scrollHost.ClientSize.Height;
                 int embeddedWidth = scrollHost.ClientSize.Width - (needsEmbeddedVerticalScroll ? SystemInformation.VerticalScrollBarWidth : 0);
-                root.Location = Point.Empty;
+                root.Location = scrollHost.AutoScrollPosition;
                 // Width never drops below 377 logical pixels, so a narrower host scrolls
                 // horizontally instead of clipping the fields.
                 root.Size = new Size(Math.Max(LandingUiPx(377), Math.Max(1, embeddedWidth)), Math.Max(1, embeddedNaturalHeight));
@@ -514,7 +514,7 @@ namespace MissionPlanner.Plugins
             // horizontal scrollbar.
             bool needsVerticalScroll = naturalContentHeight > scrollHost.ClientSize.Height;
             int contentWidth = scrollHost.ClientSize.Width - (needsVerticalScroll ? SystemInformation.VerticalScrollBarWidth : 0);
-            root.Location = Point.Empty;
+            root.Location = scrollHost.AutoScrollPosition;
             // 出现垂直滚动条时扣除其宽度，内容宽高不小于自然尺寸。
             root.Size = new Size(
                 Math.Max(naturalContentWidth, Math.Max(1, contentWidth)),

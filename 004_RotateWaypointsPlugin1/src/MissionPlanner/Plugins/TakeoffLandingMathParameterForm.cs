@@ -1112,7 +1112,7 @@ namespace MissionPlanner.Plugins
                 bool scrollbarWillBeVisible = idealHeight > viewport.ClientSize.Height;
                 int preferredWidth = viewport.ClientSize.Width
                     - (scrollbarWillBeVisible ? SystemInformation.VerticalScrollBarWidth : 0);
-                root.Location = Point.Empty;
+                root.Location = viewport.AutoScrollPosition;
                 root.Size = new Size(
                     Math.Max(idealWidth, Math.Max(1, preferredWidth)),
                     Math.Max(idealHeight, Math.Max(1, viewport.ClientSize.Height)));
@@ -1157,7 +1157,7 @@ namespace MissionPlanner.Plugins
             surface.AutoSize = false;
             surface.MinimumSize = Size.Empty;
             surface.MaximumSize = Size.Empty;
-            surface.Location = Point.Empty;
+            surface.Location = viewport.AutoScrollPosition;
             surface.Size = new Size(
                 width,
                 Math.Max(embeddedSurfaceHeight, Math.Max(1, viewport.ClientSize.Height)));
