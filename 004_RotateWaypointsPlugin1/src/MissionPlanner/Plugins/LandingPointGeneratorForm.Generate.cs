@@ -125,11 +125,11 @@ namespace MissionPlanner.Plugins
                 {
                     double ax=0, ay=0, az=0;
                     // A failed parse leaves 0, so blank or unreadable text falls into the
-                    // no-obstacle branch. NaN also fails the > 0 test. NumberStyles.Any accepts
-                    // group separators, so "1,5" reads as 15, not 1.5.
-                    double.TryParse(_txtMountain1.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out ax);
-                    double.TryParse(_txtMountain2.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out ay);
-                    double.TryParse(_txtMountain3.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out az);
+                    // no-obstacle branch. NaN also fails the > 0 test. A comma is read as a
+                    // decimal point, so "1,5" reads as 1.5.
+                    TryParseTextBoxDouble(_txtMountain1, out ax);
+                    TryParseTextBoxDouble(_txtMountain2, out ay);
+                    TryParseTextBoxDouble(_txtMountain3, out az);
                     if (ax>0 && ay>0 && az>0)
                     {
                         mountainForDll = new MountainUI { Length = ax, Width = ay, Height = az };
@@ -284,9 +284,9 @@ namespace MissionPlanner.Plugins
                 if (_chkHasMountain.Checked)
                 {
                     double ax=0, ay=0, az=0;
-                    double.TryParse(_txtMountain1.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out ax);
-                    double.TryParse(_txtMountain2.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out ay);
-                    double.TryParse(_txtMountain3.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out az);
+                    TryParseTextBoxDouble(_txtMountain1, out ax);
+                    TryParseTextBoxDouble(_txtMountain2, out ay);
+                    TryParseTextBoxDouble(_txtMountain3, out az);
                     if (ax>0 && ay>0 && az>0)
                     {
                         mountainForDll = new MountainUI { Length = ax, Width = ay, Height = az };

@@ -507,10 +507,10 @@ private ElroTec.ElroTecEngine _engine;
             if (_chkHasMountain.Checked)
             {
                 // A failed TryParse leaves 0, so the obstacle is enabled only when all three
-                // values parse as positive. Invariant culture expects '.' decimals.
-                double.TryParse(_txtMountain1.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var len);
-                double.TryParse(_txtMountain2.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var wid);
-                double.TryParse(_txtMountain3.Text, NumberStyles.Any, CultureInfo.InvariantCulture, out var hgt);
+                // values parse as positive. A comma is read as a decimal point.
+                TryParseTextBoxDouble(_txtMountain1, out var len);
+                TryParseTextBoxDouble(_txtMountain2, out var wid);
+                TryParseTextBoxDouble(_txtMountain3, out var hgt);
                 if (len > 0 && wid > 0 && hgt > 0)
                     mountain = new MountainUI { Length = len, Width = wid, Height = hgt };
             }
