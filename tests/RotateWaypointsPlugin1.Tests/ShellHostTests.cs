@@ -321,6 +321,9 @@ namespace RotateWaypointsPlugin1.Tests
                     string[] before = ToolsHost.Cells();
                     WaypointRotationPlanningBridge.Execute(1, 1, "45", -1);
                     Assert.Equal(before, ToolsHost.Cells());
+                    // A decimal comma is no group separator: "12,5" is refused, not read as 125°.
+                    WaypointRotationPlanningBridge.Execute(1, 2, "12,5", -1);
+                    Assert.Equal(before, ToolsHost.Cells());
                 });
             }
             finally

@@ -1,5 +1,6 @@
 using System;
 using System.Drawing;
+using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -190,6 +191,54 @@ namespace RotateWaypointsPlugin1.Tests
             Assert.Throws<InvalidOperationException>(() => TakeoffLandingMathProfileStore.Save(profile));
             profile.Landing.MaxSlopePercent = 14.9;
             Assert.True(profile.TryValidate(out error), error);
+        }
+
+        // The near distance box holds invariant text; under a culture with '.' as group separator
+        // "250.5" stays 250.5 m and is not read as 2505.
+        [Fact]
+        public void NearDistanceBoxReadsItsInvariantTextUnderAPointGroupCulture()
+        {
+            MethodInfo read = typeof(TakeoffLandingMathParameterForm).GetMethod("TryReadEditableDistance", BindingFlags.Static | BindingFlags.NonPublic);
+            CultureInfo saved = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                object[] args = { new TextBox { Text = "250.5" }, 0.0 };
+                Assert.True((bool)read.Invoke(null, args));
+                Assert.Equal(250.5, (double)args[1]);
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = saved;
+            }
+        }
+
+        // Specified mode's slope contract: a climb point straight above P1 is moved out along the
+        // Entry bearing to the 10 % slope, not left as a vertical climb.
+        [Fact]
+        public unsafe void SlopeContractMovesAClimbPointStackedAboveP1()
+        {
+            using (var engine = new ElroTecEngine(256, 32, 1, 256, 8))
+            {
+                var energy = new Energy9.Parameters { MaxSlope = 0.1, PhiMin = 90.25 * Math.PI / 180.0, PhiMax = Math.PI, LambdaSlope = 1.0, LambdaAngle = 0.1, LambdaLength = 0.01 };
+                var quantum = new QuantumSystem9.QuantumParams { HbarEff = 1.0, KineticCoeff = 0.01, SlopeEnergyThreshold = 0.5, LocalPotentialCoeff = 0.35, MeasurementTemperature = 0.35, MeasurementSharpness = 6.0, MaxCorrectionRepeats = 2 };
+                engine.InitializeModel(new World9.GeoCoordinate(World9.DegToRad(30.0), World9.DegToRad(120.0), 0.0), energy, quantum);
+                double* env = engine.GetEnvironmentPointer();
+                for (int i = 0; i < engine.EnvironmentDimension; i++) env[i] = 0.0;
+                env[23] = 1.0;   // slope contract on
+                env[26] = 0.10;  // at 10 %
+                World9.EnuVector* p = engine.GetPathPointer();
+                p[0] = new World9.EnuVector(0, 0, 0);
+                p[1] = new World9.EnuVector(0, 0, 0);
+                p[2] = new World9.EnuVector(0, 0, 30);
+                p[3] = new World9.EnuVector(800, 0, 30);
+                p[4] = new World9.EnuVector(2000, 0, 30);
+                p[5] = new World9.EnuVector(2500, 0, 30);
+                engine.SetPathLength(6);
+                Assert.True(engine.TryApplyMode2SlopeContract93(out double percent, out string error), error);
+                Assert.InRange(Math.Sqrt(p[2].East * p[2].East + p[2].North * p[2].North), 299.0, 301.0);
+                Assert.InRange(percent, 9.99, 10.001);
+            }
         }
 
         // Specified mode ranks its candidate routes before the deep solve: a route with a hairpin

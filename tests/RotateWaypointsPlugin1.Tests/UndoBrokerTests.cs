@@ -116,6 +116,31 @@ namespace RotateWaypointsPlugin1.Tests
         }
 
         [Fact]
+        public void RotationReadsPointDecimalCellsUnderACultureWithAPointGroupSeparator()
+        {
+            ToolsHost.Run(fp =>
+            {
+                ToolsHost.Mission(30.0, 120.0, 30.001, 120.0, 30.002, 120.001);
+                WaypointRigidRotationMath.Solution solution;
+                string rejection;
+                Assert.True(WaypointRigidRotationMath.TrySolveTargetBearing(30.001, 120.0, 30.002, 120.001, 30.0, 120.0, 90.0, out solution, out rejection), rejection);
+                WaypointRotationUndoBroker broker = Broker(fp);
+                CultureInfo saved = CultureInfo.CurrentCulture;
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                try
+                {
+                    // "30.001" is 30.001 degrees, not 30001 with the point as group separator.
+                    Assert.True(broker.RotateByRigidSolution(solution, new[] { 0, 1 }, 30.0, 120.0), broker.LastFailureReason);
+                    Assert.InRange(double.Parse((string)ToolsHost.Grid.Rows[0].Cells["Lat"].Value), 29.99, 30.01);
+                }
+                finally
+                {
+                    CultureInfo.CurrentCulture = saved;
+                }
+            });
+        }
+
+        [Fact]
         public void RotationPlanThatMovesThePivotDistanceIsRefusedUntouched()
         {
             ToolsHost.Run(fp =>
