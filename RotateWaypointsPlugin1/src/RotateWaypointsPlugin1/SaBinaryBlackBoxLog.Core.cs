@@ -12,7 +12,8 @@ namespace RotateWaypointsPlugin1
 {
     /// <summary>
     /// The core the other parts lean on: the public entry points, the shared counters and the
-    /// small helpers. Record only classifies and queues; the writer thread (part 2) persists.
+    /// small helpers. Record only classifies and queues; the writer thread
+    /// (SaBinaryBlackBoxLog.Writer.cs) persists.
     /// </summary>
     internal static partial class SaBinaryBlackBoxLog
     {
