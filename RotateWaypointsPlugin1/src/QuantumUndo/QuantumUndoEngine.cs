@@ -118,19 +118,17 @@ namespace QuantumUndo
 			op.Apply(ref state);
 			long timestamp = Stopwatch.GetTimestamp();
 			IAlgebraicHints algebraicHints = op as IAlgebraicHints;
-			bool flag = op is EntangledOp<TState>;
-			Entry entry = default(Entry);
-			entry.Op = op;
-			entry.MonoTicks = timestamp;
-			entry.Key = op.Key;
-			entry.Label = op.Label;
+			bool isEntangled = op is EntangledOp<TState>;
+			Entry newEntry = default(Entry);
+			newEntry.Op = op;
+			newEntry.MonoTicks = timestamp;
+			newEntry.Key = op.Key;
+			newEntry.Label = op.Label;
 			// Bit 1 marks an IAlgebraicHints op and bit 2 an EntangledOp. Braiding tests only bit
 			// 1.
-			entry.Flags = (((algebraicHints != null) ? 1 : 0) | (flag ? 2 : 0));
-			entry.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
-			entry.EntangleId = (flag ? ((EntangledOp<TState>)(object)op).EntangleId : 0);
-			Entry newEntry = entry;
-			bool flag2 = true;
+			newEntry.Flags = (((algebraicHints != null) ? 1 : 0) | (isEntangled ? 2 : 0));
+			newEntry.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
+			newEntry.EntangleId = (isEntangled ? ((EntangledOp<TState>)(object)op).EntangleId : 0);
 			lock (_lock)
 			{
 				// Every new edit drops redo history, even one that then annihilates or merges.
@@ -160,7 +158,7 @@ namespace QuantumUndo
 			// Unlike in Undo and Redo, an OnProject exception here reaches the caller after
 			// history is already updated.
 			Action onProject = OnProject;
-			if (onProject != null && flag2)
+			if (onProject != null)
 			{
 				onProject();
 			}
@@ -195,12 +193,12 @@ namespace QuantumUndo
 			}
 			try
 			{
-				IReversibleOperation<TState> reversibleOperation = op.Inverse();
-				if (reversibleOperation == null)
+				IReversibleOperation<TState> inverse = op.Inverse();
+				if (inverse == null)
 				{
 					throw new InvalidOperationException("Undo operation returned a null inverse: " + (label ?? string.Empty));
 				}
-				reversibleOperation.Apply(ref state);
+				inverse.Apply(ref state);
 			}
 			catch (Exception ex)
 			{
@@ -225,9 +223,9 @@ namespace QuantumUndo
 				{
 					onProject();
 				}
-				catch (Exception ex2)
+				catch (Exception projectEx)
 				{
-					Audit("Undo[project-failed]", (label ?? string.Empty) + " :: " + ex2.Message);
+					Audit("Undo[project-failed]", (label ?? string.Empty) + " :: " + projectEx.Message);
 				}
 			}
 			try
@@ -242,7 +240,7 @@ namespace QuantumUndo
 
 		public bool Redo(ref TState state)
 		{
-			IReversibleOperation<TState> reversibleOperation = null;
+			IReversibleOperation<TState> op = null;
 			string label = null;
 			Entry entry = default(Entry);
 			lock (_lock)
@@ -252,13 +250,13 @@ namespace QuantumUndo
 					return false;
 				}
 				entry = PopRedo();
-				reversibleOperation = entry.Op;
+				op = entry.Op;
 				label = entry.Label;
 				Audit("Redo", label);
 			}
 			try
 			{
-				reversibleOperation.Apply(ref state);
+				op.Apply(ref state);
 			}
 			catch (Exception ex)
 			{
@@ -275,16 +273,16 @@ namespace QuantumUndo
 			lock (_lock)
 			{
 				long timestamp = Stopwatch.GetTimestamp();
-				IAlgebraicHints algebraicHints = reversibleOperation as IAlgebraicHints;
-				Entry entry2 = default(Entry);
-				entry2.Op = reversibleOperation;
-				entry2.MonoTicks = timestamp;
-				entry2.Key = reversibleOperation.Key;
-				entry2.Label = reversibleOperation.Label;
-				entry2.Flags = (((algebraicHints != null) ? 1 : 0) | ((reversibleOperation is EntangledOp<TState>) ? 2 : 0));
-				entry2.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
-				entry2.EntangleId = ((reversibleOperation is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)reversibleOperation).EntangleId : 0);
-				PushUndo(entry2);
+				IAlgebraicHints algebraicHints = op as IAlgebraicHints;
+				Entry redoneEntry = default(Entry);
+				redoneEntry.Op = op;
+				redoneEntry.MonoTicks = timestamp;
+				redoneEntry.Key = op.Key;
+				redoneEntry.Label = op.Label;
+				redoneEntry.Flags = (((algebraicHints != null) ? 1 : 0) | ((op is EntangledOp<TState>) ? 2 : 0));
+				redoneEntry.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
+				redoneEntry.EntangleId = ((op is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)op).EntangleId : 0);
+				PushUndo(redoneEntry);
 				_lastApplyTicks = timestamp;
 			}
 			Action onProject = OnProject;
@@ -294,9 +292,9 @@ namespace QuantumUndo
 				{
 					onProject();
 				}
-				catch (Exception ex2)
+				catch (Exception projectEx)
 				{
-					Audit("Redo[project-failed]", (label ?? string.Empty) + " :: " + ex2.Message);
+					Audit("Redo[project-failed]", (label ?? string.Empty) + " :: " + projectEx.Message);
 				}
 			}
 			try
