@@ -326,14 +326,14 @@ namespace QuantumUndo
 		{
 			lock (_lock)
 			{
-				int num = Math.Min(max, _undoCount);
-				string[] array = new string[num];
-				for (int i = 0; i < num; i++)
+				int count = Math.Min(max, _undoCount);
+				string[] labels = new string[count];
+				for (int i = 0; i < count; i++)
 				{
 					// Newest first: element 0 is the entry the next Undo would take.
-					array[i] = _undo[_undoCount - 1 - i].Label ?? "";
+					labels[i] = _undo[_undoCount - 1 - i].Label ?? "";
 				}
-				return array;
+				return labels;
 			}
 		}
 
@@ -341,13 +341,13 @@ namespace QuantumUndo
 		{
 			lock (_lock)
 			{
-				int num = Math.Min(max, _redoCount);
-				string[] array = new string[num];
-				for (int i = 0; i < num; i++)
+				int count = Math.Min(max, _redoCount);
+				string[] labels = new string[count];
+				for (int i = 0; i < count; i++)
 				{
-					array[i] = _redo[_redoCount - 1 - i].Label ?? "";
+					labels[i] = _redo[_redoCount - 1 - i].Label ?? "";
 				}
-				return array;
+				return labels;
 			}
 		}
 
@@ -466,28 +466,28 @@ namespace QuantumUndo
 							}
 							return false;
 						}
-						ushort num = br.ReadUInt16();
+						ushort version = br.ReadUInt16();
 						br.ReadUInt16();
-						int num2 = br.ReadUInt16();
-						int num3 = br.ReadUInt16();
-						List<Entry> list = new List<Entry>(num2);
-						List<Entry> list2 = new List<Entry>(num3);
+						int undoCount = br.ReadUInt16();
+						int redoCount = br.ReadUInt16();
+						List<Entry> undoEntries = new List<Entry>(undoCount);
+						List<Entry> redoEntries = new List<Entry>(redoCount);
 						// Version 1 entries lack the flag, class and entangle fields. They load as
 						// zeros and so never braid.
-						if (num == 1)
+						if (version == 1)
 						{
-							for (int i = 0; i < num2; i++)
+							for (int i = 0; i < undoCount; i++)
 							{
-								list.Add(ReadEntryV1(br));
+								undoEntries.Add(ReadEntryV1(br));
 							}
-							for (int j = 0; j < num3; j++)
+							for (int j = 0; j < redoCount; j++)
 							{
-								list2.Add(ReadEntryV1(br));
+								redoEntries.Add(ReadEntryV1(br));
 							}
 						}
 						else
 						{
-							if (num != 2)
+							if (version != 2)
 							{
 								error = "不支持的版本。";
 								try
@@ -499,13 +499,13 @@ namespace QuantumUndo
 								}
 								return false;
 							}
-							for (int k = 0; k < num2; k++)
+							for (int k = 0; k < undoCount; k++)
 							{
-								list.Add(ReadEntryV2(br));
+								undoEntries.Add(ReadEntryV2(br));
 							}
-							for (int l = 0; l < num3; l++)
+							for (int l = 0; l < redoCount; l++)
 							{
-								list2.Add(ReadEntryV2(br));
+								redoEntries.Add(ReadEntryV2(br));
 							}
 						}
 						// The stacks are replaced only after every entry has been read. A
@@ -515,15 +515,15 @@ namespace QuantumUndo
 						{
 							// If the journal holds more entries than the capacity, the oldest ones
 							// are kept.
-							_undoCount = Math.Min(_capacity, list.Count);
+							_undoCount = Math.Min(_capacity, undoEntries.Count);
 							for (int m = 0; m < _undoCount; m++)
 							{
-								_undo[m] = list[m];
+								_undo[m] = undoEntries[m];
 							}
-							_redoCount = Math.Min(_capacity, list2.Count);
+							_redoCount = Math.Min(_capacity, redoEntries.Count);
 							for (int n = 0; n < _redoCount; n++)
 							{
-								_redo[n] = list2[n];
+								_redo[n] = redoEntries[n];
 							}
 						}
 					}
@@ -554,17 +554,17 @@ namespace QuantumUndo
 		private static void WriteEntryV2(BinaryWriter bw, Entry e)
 		{
 			bw.Write(e.MonoTicks);
-			byte[] text = Encoding.UTF8.GetBytes(e.Key.Value ?? "");
-			bw.Write((ushort)text.Length);
-			if (text.Length > 0)
+			byte[] keyBytes = Encoding.UTF8.GetBytes(e.Key.Value ?? "");
+			bw.Write((ushort)keyBytes.Length);
+			if (keyBytes.Length > 0)
 			{
-				bw.Write(text);
+				bw.Write(keyBytes);
 			}
-			byte[] text2 = Encoding.UTF8.GetBytes(e.Label ?? "");
-			bw.Write((ushort)text2.Length);
-			if (text2.Length > 0)
+			byte[] labelBytes = Encoding.UTF8.GetBytes(e.Label ?? "");
+			bw.Write((ushort)labelBytes.Length);
+			if (labelBytes.Length > 0)
 			{
-				bw.Write(text2);
+				bw.Write(labelBytes);
 			}
 			// Written as ushort, so only the low 16 bits of each field survive a round trip.
 			bw.Write((ushort)e.Flags);
@@ -574,40 +574,40 @@ namespace QuantumUndo
 
 		private static Entry ReadEntryV2(BinaryReader br)
 		{
-			long num = br.ReadInt64();
-			int num2 = br.ReadUInt16();
-			string @string = ((num2 > 0) ? Encoding.UTF8.GetString(br.ReadBytes(num2)) : "");
-			int num3 = br.ReadUInt16();
-			string string2 = ((num3 > 0) ? Encoding.UTF8.GetString(br.ReadBytes(num3)) : "");
+			long monoTicks = br.ReadInt64();
+			int keyLength = br.ReadUInt16();
+			string key = ((keyLength > 0) ? Encoding.UTF8.GetString(br.ReadBytes(keyLength)) : "");
+			int labelLength = br.ReadUInt16();
+			string label = ((labelLength > 0) ? Encoding.UTF8.GetString(br.ReadBytes(labelLength)) : "");
 			int flags = br.ReadUInt16();
-			int ac = br.ReadUInt16();
-			int entangle = br.ReadUInt16();
+			int abelianClass = br.ReadUInt16();
+			int entangleId = br.ReadUInt16();
 			Entry result = default(Entry);
 			// Imported entries keep only their label and key, and their operation becomes a
 			// NoopOp. Undoing or redoing them moves labels between stacks but leaves the state
 			// unchanged.
-			result.Op = new NoopOp<TState>(string2, CoalesceKey.Create(@string));
-			result.MonoTicks = num;
-			result.Key = CoalesceKey.Create(@string);
-			result.Label = string2;
+			result.Op = new NoopOp<TState>(label, CoalesceKey.Create(key));
+			result.MonoTicks = monoTicks;
+			result.Key = CoalesceKey.Create(key);
+			result.Label = label;
 			result.Flags = flags;
-			result.AbelianClass = ac;
-			result.EntangleId = entangle;
+			result.AbelianClass = abelianClass;
+			result.EntangleId = entangleId;
 			return result;
 		}
 
 		private static Entry ReadEntryV1(BinaryReader br)
 		{
-			long num = br.ReadInt64();
-			int num2 = br.ReadUInt16();
-			string @string = ((num2 > 0) ? Encoding.UTF8.GetString(br.ReadBytes(num2)) : "");
-			int num3 = br.ReadUInt16();
-			string string2 = ((num3 > 0) ? Encoding.UTF8.GetString(br.ReadBytes(num3)) : "");
+			long monoTicks = br.ReadInt64();
+			int keyLength = br.ReadUInt16();
+			string key = ((keyLength > 0) ? Encoding.UTF8.GetString(br.ReadBytes(keyLength)) : "");
+			int labelLength = br.ReadUInt16();
+			string label = ((labelLength > 0) ? Encoding.UTF8.GetString(br.ReadBytes(labelLength)) : "");
 			Entry result = default(Entry);
-			result.Op = new NoopOp<TState>(string2, CoalesceKey.Create(@string));
-			result.MonoTicks = num;
-			result.Key = CoalesceKey.Create(@string);
-			result.Label = string2;
+			result.Op = new NoopOp<TState>(label, CoalesceKey.Create(key));
+			result.MonoTicks = monoTicks;
+			result.Key = CoalesceKey.Create(key);
+			result.Label = label;
 			result.Flags = 0;
 			result.AbelianClass = 0;
 			result.EntangleId = 0;
