@@ -640,22 +640,22 @@ namespace QuantumUndo
 			Func<bool> onUndo = delegate
 			{
 				TState state = getter();
-				bool flag = Undo(ref state);
-				if (flag)
+				bool succeeded = Undo(ref state);
+				if (succeeded)
 				{
 					setter(state);
 				}
-				return flag;
+				return succeeded;
 			};
 			Func<bool> onRedo = delegate
 			{
 				TState state = getter();
-				bool flag = Redo(ref state);
-				if (flag)
+				bool succeeded = Redo(ref state);
+				if (succeeded)
 				{
 					setter(state);
 				}
-				return flag;
+				return succeeded;
 			};
 			// Exceptions from afterApply are swallowed here.
 			Action onProject = delegate
@@ -732,15 +732,15 @@ namespace QuantumUndo
 
 		private bool WithinCoalesceWindow(long nowTicks)
 		{
-			long num = nowTicks - _lastApplyTicks;
+			long elapsedTicks = nowTicks - _lastApplyTicks;
 			// A timestamp earlier than the last apply never merges.
-			if (num < 0)
+			if (elapsedTicks < 0)
 			{
 				return false;
 			}
 			// The bound is inclusive. Each merge refreshes _lastApplyTicks, so edits 250 ms apart
 			// under a 300 ms window keep chaining into one entry.
-			return num <= _coalesceWindowTicks;
+			return elapsedTicks <= _coalesceWindowTicks;
 		}
 
 		private bool TryAnnihilateTop(Entry newEntry)
@@ -749,16 +749,16 @@ namespace QuantumUndo
 			{
 				return false;
 			}
-			Entry entry = _undo[_undoCount - 1];
-			IAlgebraicHints algebraicHints = entry.Op as IAlgebraicHints;
-			IAlgebraicHints algebraicHints2 = newEntry.Op as IAlgebraicHints;
-			if (algebraicHints == null || algebraicHints2 == null)
+			Entry top = _undo[_undoCount - 1];
+			IAlgebraicHints topHints = top.Op as IAlgebraicHints;
+			IAlgebraicHints newHints = newEntry.Op as IAlgebraicHints;
+			if (topHints == null || newHints == null)
 			{
 				return false;
 			}
 			// Either op may recognise the other as its inverse. The top is popped and the new
 			// entry is never pushed, so both disappear.
-			if (algebraicHints.IsInverseOf(newEntry.Op) || algebraicHints2.IsInverseOf(entry.Op))
+			if (topHints.IsInverseOf(newEntry.Op) || newHints.IsInverseOf(top.Op))
 			{
 				PopUndo();
 				return true;
@@ -772,12 +772,12 @@ namespace QuantumUndo
 			{
 				return false;
 			}
-			Entry entry = _undo[_undoCount - 1];
-			if (!entry.Key.Equals(newEntry.Key))
+			Entry top = _undo[_undoCount - 1];
+			if (!top.Key.Equals(newEntry.Key))
 			{
 				return false;
 			}
-			if (entry.Op.TryCoalesce(newEntry.Op, out var merged))
+			if (top.Op.TryCoalesce(newEntry.Op, out var merged))
 			{
 				// The merged entry takes the new entry's key and a fresh timestamp. Its flags are
 				// recomputed from the merged operation.
@@ -838,17 +838,17 @@ namespace QuantumUndo
 			{
 				return;
 			}
-			int num = Math.Min(count, _undoCount - index);
-			int num2 = _undoCount - (index + num);
-			if (num2 > 0)
+			int removeCount = Math.Min(count, _undoCount - index);
+			int tailCount = _undoCount - (index + removeCount);
+			if (tailCount > 0)
 			{
-				Array.Copy(_undo, index + num, _undo, index, num2);
+				Array.Copy(_undo, index + removeCount, _undo, index, tailCount);
 			}
-			for (int i = _undoCount - num; i < _undoCount; i++)
+			for (int i = _undoCount - removeCount; i < _undoCount; i++)
 			{
 				_undo[i] = default(Entry);
 			}
-			_undoCount -= num;
+			_undoCount -= removeCount;
 		}
 
 		private bool TryBraidAndCoalesce(ref Entry newEntry, long nowTicks)
@@ -867,62 +867,62 @@ namespace QuantumUndo
 			}
 			// Looks at most MaxBraidDepth entries down from the top for the nearest entry with
 			// hints and the same AbelianClass.
-			int num = Math.Min(_undoCount, MaxBraidDepth);
-			int num2 = -1;
-			for (int i = 1; i <= num; i++)
+			int searchDepth = Math.Min(_undoCount, MaxBraidDepth);
+			int matchIndex = -1;
+			for (int i = 1; i <= searchDepth; i++)
 			{
-				int num3 = _undoCount - i;
-				Entry entry = _undo[num3];
-				if ((entry.Flags & 1) != 0 && entry.AbelianClass == newEntry.AbelianClass)
+				int candidateIndex = _undoCount - i;
+				Entry candidate = _undo[candidateIndex];
+				if ((candidate.Flags & 1) != 0 && candidate.AbelianClass == newEntry.AbelianClass)
 				{
-					num2 = num3;
+					matchIndex = candidateIndex;
 					break;
 				}
 			}
-			if (num2 < 0)
+			if (matchIndex < 0)
 			{
 				return false;
 			}
 			// The new entry goes just above the match, but never more than MaxBraidSwaps + 1
 			// entries below the top. Example: with 10 entries, a match at 2 and MaxBraidSwaps 2,
 			// position 3 is raised to 10 − 3 = 7.
-			int num4 = num2 + 1;
-			int num5 = Math.Min(_undoCount - 1 - num2, MaxBraidSwaps + 1);
-			int num6 = _undoCount - num5;
-			if (num6 > num4)
+			int insertIndex = matchIndex + 1;
+			int maxBelowTop = Math.Min(_undoCount - 1 - matchIndex, MaxBraidSwaps + 1);
+			int minInsertIndex = _undoCount - maxBelowTop;
+			if (minInsertIndex > insertIndex)
 			{
-				num4 = num6;
+				insertIndex = minInsertIndex;
 			}
-			num4 = InsertEntryAt(num4, newEntry);
+			insertIndex = InsertEntryAt(insertIndex, newEntry);
 			// Only the entry directly below the insertion point is tested. After the clamp above,
 			// it may not be the matched entry.
-			int num7 = num4 - 1;
-			if (num7 >= 0 && num7 < _undoCount)
+			int belowIndex = insertIndex - 1;
+			if (belowIndex >= 0 && belowIndex < _undoCount)
 			{
-				Entry entry2 = _undo[num7];
-				IAlgebraicHints algebraicHints = entry2.Op as IAlgebraicHints;
-				IAlgebraicHints algebraicHints2 = _undo[num4].Op as IAlgebraicHints;
-				if (algebraicHints != null && algebraicHints2 != null && (algebraicHints.IsInverseOf(_undo[num4].Op) || algebraicHints2.IsInverseOf(entry2.Op)))
+				Entry below = _undo[belowIndex];
+				IAlgebraicHints belowHints = below.Op as IAlgebraicHints;
+				IAlgebraicHints insertedHints = _undo[insertIndex].Op as IAlgebraicHints;
+				if (belowHints != null && insertedHints != null && (belowHints.IsInverseOf(_undo[insertIndex].Op) || insertedHints.IsInverseOf(below.Op)))
 				{
-					RemoveRangeAt(num7, 2);
+					RemoveRangeAt(belowIndex, 2);
 					_lastApplyTicks = nowTicks;
 					Audit("Apply[braid-annihilate]", newEntry.Label);
 					return true;
 				}
-				if (entry2.Key.Equals(_undo[num4].Key) && entry2.Op.TryCoalesce(_undo[num4].Op, out var merged))
+				if (below.Key.Equals(_undo[insertIndex].Key) && below.Op.TryCoalesce(_undo[insertIndex].Op, out var merged))
 				{
-					_undo[num7] = new Entry
+					_undo[belowIndex] = new Entry
 					{
 						Op = merged,
 						MonoTicks = nowTicks,
-						Key = _undo[num4].Key,
+						Key = _undo[insertIndex].Key,
 						Label = merged.Label,
 						Flags = ((merged is IAlgebraicHints) ? 1 : 0) | ((merged is EntangledOp<TState>) ? 2 : 0),
 						AbelianClass = ((merged is IAlgebraicHints) ? ((IAlgebraicHints)merged).AbelianClass : 0),
 						EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)merged).EntangleId : 0)
 					};
 					// The merged op replaces the lower entry, and the inserted copy is removed.
-					RemoveRangeAt(num4, 1);
+					RemoveRangeAt(insertIndex, 1);
 					_lastApplyTicks = nowTicks;
 					Audit("Apply[braid-coalesce]", merged.Label);
 					return true;
