@@ -46,7 +46,7 @@ namespace QuantumUndo
 			{
 				// Converts Stopwatch ticks to 100 ns TimeSpan ticks. At 3,000,000 Hz the factor is
 				// 1e7/3e6 ≈ 3.33, so 900,000 stored ticks read back as 300 ms.
-				return TimeSpan.FromTicks((long)((double)_coalesceWindowTicks * (1e+07 / (double)Stopwatch.Frequency)));
+				return TimeSpan.FromTicks((long)(_coalesceWindowTicks * (1e+07 / Stopwatch.Frequency)));
 			}
 			set
 			{
@@ -58,7 +58,7 @@ namespace QuantumUndo
 				}
 				// Stored in Stopwatch ticks so WithinCoalesceWindow can compare raw GetTimestamp
 				// differences. For example, 300 ms at 3,000,000 Hz stores 900,000.
-				_coalesceWindowTicks = (long)(value.TotalSeconds * (double)Stopwatch.Frequency);
+				_coalesceWindowTicks = (long)(value.TotalSeconds * Stopwatch.Frequency);
 			}
 		}
 
@@ -128,7 +128,7 @@ namespace QuantumUndo
 			// 1.
 			newEntry.Flags = (((algebraicHints != null) ? 1 : 0) | (isEntangled ? 2 : 0));
 			newEntry.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
-			newEntry.EntangleId = (isEntangled ? ((EntangledOp<TState>)(object)op).EntangleId : 0);
+			newEntry.EntangleId = (isEntangled ? ((EntangledOp<TState>)op).EntangleId : 0);
 			lock (_lock)
 			{
 				// Every new edit drops redo history, even one that then annihilates or merges.
@@ -281,7 +281,7 @@ namespace QuantumUndo
 				redoneEntry.Label = op.Label;
 				redoneEntry.Flags = (((algebraicHints != null) ? 1 : 0) | ((op is EntangledOp<TState>) ? 2 : 0));
 				redoneEntry.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
-				redoneEntry.EntangleId = ((op is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)op).EntangleId : 0);
+				redoneEntry.EntangleId = ((op is EntangledOp<TState>) ? ((EntangledOp<TState>)op).EntangleId : 0);
 				PushUndo(redoneEntry);
 				_lastApplyTicks = timestamp;
 			}
@@ -789,7 +789,7 @@ namespace QuantumUndo
 					Label = merged.Label,
 					Flags = ((merged is IAlgebraicHints) ? 1 : 0) | ((merged is EntangledOp<TState>) ? 2 : 0),
 					AbelianClass = ((merged is IAlgebraicHints) ? ((IAlgebraicHints)merged).AbelianClass : 0),
-					EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)merged).EntangleId : 0)
+					EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)merged).EntangleId : 0)
 				};
 				_lastApplyTicks = nowTicks;
 				Audit("Apply[coalesce-top]", merged.Label);
@@ -919,7 +919,7 @@ namespace QuantumUndo
 						Label = merged.Label,
 						Flags = ((merged is IAlgebraicHints) ? 1 : 0) | ((merged is EntangledOp<TState>) ? 2 : 0),
 						AbelianClass = ((merged is IAlgebraicHints) ? ((IAlgebraicHints)merged).AbelianClass : 0),
-						EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)merged).EntangleId : 0)
+						EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)merged).EntangleId : 0)
 					};
 					// The merged op replaces the lower entry, and the inserted copy is removed.
 					RemoveRangeAt(insertIndex, 1);
