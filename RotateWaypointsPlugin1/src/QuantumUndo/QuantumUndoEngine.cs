@@ -46,7 +46,7 @@ namespace QuantumUndo
 			{
 				// Converts Stopwatch ticks to 100 ns TimeSpan ticks. At 3,000,000 Hz the factor is
 				// 1e7/3e6 ≈ 3.33, so 900,000 stored ticks read back as 300 ms.
-				return TimeSpan.FromTicks((long)((double)_coalesceWindowTicks * (1e+07 / (double)Stopwatch.Frequency)));
+				return TimeSpan.FromTicks((long)(_coalesceWindowTicks * (1e+07 / Stopwatch.Frequency)));
 			}
 			set
 			{
@@ -58,7 +58,7 @@ namespace QuantumUndo
 				}
 				// Stored in Stopwatch ticks so WithinCoalesceWindow can compare raw GetTimestamp
 				// differences. For example, 300 ms at 3,000,000 Hz stores 900,000.
-				_coalesceWindowTicks = (long)(value.TotalSeconds * (double)Stopwatch.Frequency);
+				_coalesceWindowTicks = (long)(value.TotalSeconds * Stopwatch.Frequency);
 			}
 		}
 
@@ -118,19 +118,17 @@ namespace QuantumUndo
 			op.Apply(ref state);
 			long timestamp = Stopwatch.GetTimestamp();
 			IAlgebraicHints algebraicHints = op as IAlgebraicHints;
-			bool flag = op is EntangledOp<TState>;
-			Entry entry = default(Entry);
-			entry.Op = op;
-			entry.MonoTicks = timestamp;
-			entry.Key = op.Key;
-			entry.Label = op.Label;
+			bool isEntangled = op is EntangledOp<TState>;
+			Entry newEntry = default(Entry);
+			newEntry.Op = op;
+			newEntry.MonoTicks = timestamp;
+			newEntry.Key = op.Key;
+			newEntry.Label = op.Label;
 			// Bit 1 marks an IAlgebraicHints op and bit 2 an EntangledOp. Braiding tests only bit
 			// 1.
-			entry.Flags = (((algebraicHints != null) ? 1 : 0) | (flag ? 2 : 0));
-			entry.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
-			entry.EntangleId = (flag ? ((EntangledOp<TState>)(object)op).EntangleId : 0);
-			Entry newEntry = entry;
-			bool flag2 = true;
+			newEntry.Flags = (((algebraicHints != null) ? 1 : 0) | (isEntangled ? 2 : 0));
+			newEntry.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
+			newEntry.EntangleId = (isEntangled ? ((EntangledOp<TState>)op).EntangleId : 0);
 			lock (_lock)
 			{
 				// Every new edit drops redo history, even one that then annihilates or merges.
@@ -160,7 +158,7 @@ namespace QuantumUndo
 			// Unlike in Undo and Redo, an OnProject exception here reaches the caller after
 			// history is already updated.
 			Action onProject = OnProject;
-			if (onProject != null && flag2)
+			if (onProject != null)
 			{
 				onProject();
 			}
@@ -195,12 +193,12 @@ namespace QuantumUndo
 			}
 			try
 			{
-				IReversibleOperation<TState> reversibleOperation = op.Inverse();
-				if (reversibleOperation == null)
+				IReversibleOperation<TState> inverse = op.Inverse();
+				if (inverse == null)
 				{
 					throw new InvalidOperationException("Undo operation returned a null inverse: " + (label ?? string.Empty));
 				}
-				reversibleOperation.Apply(ref state);
+				inverse.Apply(ref state);
 			}
 			catch (Exception ex)
 			{
@@ -225,9 +223,9 @@ namespace QuantumUndo
 				{
 					onProject();
 				}
-				catch (Exception ex2)
+				catch (Exception projectEx)
 				{
-					Audit("Undo[project-failed]", (label ?? string.Empty) + " :: " + ex2.Message);
+					Audit("Undo[project-failed]", (label ?? string.Empty) + " :: " + projectEx.Message);
 				}
 			}
 			try
@@ -242,7 +240,7 @@ namespace QuantumUndo
 
 		public bool Redo(ref TState state)
 		{
-			IReversibleOperation<TState> reversibleOperation = null;
+			IReversibleOperation<TState> op = null;
 			string label = null;
 			Entry entry = default(Entry);
 			lock (_lock)
@@ -252,13 +250,13 @@ namespace QuantumUndo
 					return false;
 				}
 				entry = PopRedo();
-				reversibleOperation = entry.Op;
+				op = entry.Op;
 				label = entry.Label;
 				Audit("Redo", label);
 			}
 			try
 			{
-				reversibleOperation.Apply(ref state);
+				op.Apply(ref state);
 			}
 			catch (Exception ex)
 			{
@@ -275,16 +273,16 @@ namespace QuantumUndo
 			lock (_lock)
 			{
 				long timestamp = Stopwatch.GetTimestamp();
-				IAlgebraicHints algebraicHints = reversibleOperation as IAlgebraicHints;
-				Entry entry2 = default(Entry);
-				entry2.Op = reversibleOperation;
-				entry2.MonoTicks = timestamp;
-				entry2.Key = reversibleOperation.Key;
-				entry2.Label = reversibleOperation.Label;
-				entry2.Flags = (((algebraicHints != null) ? 1 : 0) | ((reversibleOperation is EntangledOp<TState>) ? 2 : 0));
-				entry2.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
-				entry2.EntangleId = ((reversibleOperation is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)reversibleOperation).EntangleId : 0);
-				PushUndo(entry2);
+				IAlgebraicHints algebraicHints = op as IAlgebraicHints;
+				Entry redoneEntry = default(Entry);
+				redoneEntry.Op = op;
+				redoneEntry.MonoTicks = timestamp;
+				redoneEntry.Key = op.Key;
+				redoneEntry.Label = op.Label;
+				redoneEntry.Flags = (((algebraicHints != null) ? 1 : 0) | ((op is EntangledOp<TState>) ? 2 : 0));
+				redoneEntry.AbelianClass = ((algebraicHints != null) ? algebraicHints.AbelianClass : 0);
+				redoneEntry.EntangleId = ((op is EntangledOp<TState>) ? ((EntangledOp<TState>)op).EntangleId : 0);
+				PushUndo(redoneEntry);
 				_lastApplyTicks = timestamp;
 			}
 			Action onProject = OnProject;
@@ -294,9 +292,9 @@ namespace QuantumUndo
 				{
 					onProject();
 				}
-				catch (Exception ex2)
+				catch (Exception projectEx)
 				{
-					Audit("Redo[project-failed]", (label ?? string.Empty) + " :: " + ex2.Message);
+					Audit("Redo[project-failed]", (label ?? string.Empty) + " :: " + projectEx.Message);
 				}
 			}
 			try
@@ -328,14 +326,14 @@ namespace QuantumUndo
 		{
 			lock (_lock)
 			{
-				int num = Math.Min(max, _undoCount);
-				string[] array = new string[num];
-				for (int i = 0; i < num; i++)
+				int count = Math.Min(max, _undoCount);
+				string[] labels = new string[count];
+				for (int i = 0; i < count; i++)
 				{
 					// Newest first: element 0 is the entry the next Undo would take.
-					array[i] = _undo[_undoCount - 1 - i].Label ?? "";
+					labels[i] = _undo[_undoCount - 1 - i].Label ?? "";
 				}
-				return array;
+				return labels;
 			}
 		}
 
@@ -343,13 +341,13 @@ namespace QuantumUndo
 		{
 			lock (_lock)
 			{
-				int num = Math.Min(max, _redoCount);
-				string[] array = new string[num];
-				for (int i = 0; i < num; i++)
+				int count = Math.Min(max, _redoCount);
+				string[] labels = new string[count];
+				for (int i = 0; i < count; i++)
 				{
-					array[i] = _redo[_redoCount - 1 - i].Label ?? "";
+					labels[i] = _redo[_redoCount - 1 - i].Label ?? "";
 				}
-				return array;
+				return labels;
 			}
 		}
 
@@ -468,28 +466,28 @@ namespace QuantumUndo
 							}
 							return false;
 						}
-						ushort num = br.ReadUInt16();
+						ushort version = br.ReadUInt16();
 						br.ReadUInt16();
-						int num2 = br.ReadUInt16();
-						int num3 = br.ReadUInt16();
-						List<Entry> list = new List<Entry>(num2);
-						List<Entry> list2 = new List<Entry>(num3);
+						int undoCount = br.ReadUInt16();
+						int redoCount = br.ReadUInt16();
+						List<Entry> undoEntries = new List<Entry>(undoCount);
+						List<Entry> redoEntries = new List<Entry>(redoCount);
 						// Version 1 entries lack the flag, class and entangle fields. They load as
 						// zeros and so never braid.
-						if (num == 1)
+						if (version == 1)
 						{
-							for (int i = 0; i < num2; i++)
+							for (int i = 0; i < undoCount; i++)
 							{
-								list.Add(ReadEntryV1(br));
+								undoEntries.Add(ReadEntryV1(br));
 							}
-							for (int j = 0; j < num3; j++)
+							for (int j = 0; j < redoCount; j++)
 							{
-								list2.Add(ReadEntryV1(br));
+								redoEntries.Add(ReadEntryV1(br));
 							}
 						}
 						else
 						{
-							if (num != 2)
+							if (version != 2)
 							{
 								error = "不支持的版本。";
 								try
@@ -501,13 +499,13 @@ namespace QuantumUndo
 								}
 								return false;
 							}
-							for (int k = 0; k < num2; k++)
+							for (int k = 0; k < undoCount; k++)
 							{
-								list.Add(ReadEntryV2(br));
+								undoEntries.Add(ReadEntryV2(br));
 							}
-							for (int l = 0; l < num3; l++)
+							for (int l = 0; l < redoCount; l++)
 							{
-								list2.Add(ReadEntryV2(br));
+								redoEntries.Add(ReadEntryV2(br));
 							}
 						}
 						// The stacks are replaced only after every entry has been read. A
@@ -517,15 +515,15 @@ namespace QuantumUndo
 						{
 							// If the journal holds more entries than the capacity, the oldest ones
 							// are kept.
-							_undoCount = Math.Min(_capacity, list.Count);
+							_undoCount = Math.Min(_capacity, undoEntries.Count);
 							for (int m = 0; m < _undoCount; m++)
 							{
-								_undo[m] = list[m];
+								_undo[m] = undoEntries[m];
 							}
-							_redoCount = Math.Min(_capacity, list2.Count);
+							_redoCount = Math.Min(_capacity, redoEntries.Count);
 							for (int n = 0; n < _redoCount; n++)
 							{
-								_redo[n] = list2[n];
+								_redo[n] = redoEntries[n];
 							}
 						}
 					}
@@ -556,17 +554,17 @@ namespace QuantumUndo
 		private static void WriteEntryV2(BinaryWriter bw, Entry e)
 		{
 			bw.Write(e.MonoTicks);
-			byte[] text = Encoding.UTF8.GetBytes(e.Key.Value ?? "");
-			bw.Write((ushort)text.Length);
-			if (text.Length > 0)
+			byte[] keyBytes = Encoding.UTF8.GetBytes(e.Key.Value ?? "");
+			bw.Write((ushort)keyBytes.Length);
+			if (keyBytes.Length > 0)
 			{
-				bw.Write(text);
+				bw.Write(keyBytes);
 			}
-			byte[] text2 = Encoding.UTF8.GetBytes(e.Label ?? "");
-			bw.Write((ushort)text2.Length);
-			if (text2.Length > 0)
+			byte[] labelBytes = Encoding.UTF8.GetBytes(e.Label ?? "");
+			bw.Write((ushort)labelBytes.Length);
+			if (labelBytes.Length > 0)
 			{
-				bw.Write(text2);
+				bw.Write(labelBytes);
 			}
 			// Written as ushort, so only the low 16 bits of each field survive a round trip.
 			bw.Write((ushort)e.Flags);
@@ -576,40 +574,40 @@ namespace QuantumUndo
 
 		private static Entry ReadEntryV2(BinaryReader br)
 		{
-			long num = br.ReadInt64();
-			int num2 = br.ReadUInt16();
-			string @string = ((num2 > 0) ? Encoding.UTF8.GetString(br.ReadBytes(num2)) : "");
-			int num3 = br.ReadUInt16();
-			string string2 = ((num3 > 0) ? Encoding.UTF8.GetString(br.ReadBytes(num3)) : "");
+			long monoTicks = br.ReadInt64();
+			int keyLength = br.ReadUInt16();
+			string key = ((keyLength > 0) ? Encoding.UTF8.GetString(br.ReadBytes(keyLength)) : "");
+			int labelLength = br.ReadUInt16();
+			string label = ((labelLength > 0) ? Encoding.UTF8.GetString(br.ReadBytes(labelLength)) : "");
 			int flags = br.ReadUInt16();
-			int ac = br.ReadUInt16();
-			int entangle = br.ReadUInt16();
+			int abelianClass = br.ReadUInt16();
+			int entangleId = br.ReadUInt16();
 			Entry result = default(Entry);
 			// Imported entries keep only their label and key, and their operation becomes a
 			// NoopOp. Undoing or redoing them moves labels between stacks but leaves the state
 			// unchanged.
-			result.Op = new NoopOp<TState>(string2, CoalesceKey.Create(@string));
-			result.MonoTicks = num;
-			result.Key = CoalesceKey.Create(@string);
-			result.Label = string2;
+			result.Op = new NoopOp<TState>(label, CoalesceKey.Create(key));
+			result.MonoTicks = monoTicks;
+			result.Key = CoalesceKey.Create(key);
+			result.Label = label;
 			result.Flags = flags;
-			result.AbelianClass = ac;
-			result.EntangleId = entangle;
+			result.AbelianClass = abelianClass;
+			result.EntangleId = entangleId;
 			return result;
 		}
 
 		private static Entry ReadEntryV1(BinaryReader br)
 		{
-			long num = br.ReadInt64();
-			int num2 = br.ReadUInt16();
-			string @string = ((num2 > 0) ? Encoding.UTF8.GetString(br.ReadBytes(num2)) : "");
-			int num3 = br.ReadUInt16();
-			string string2 = ((num3 > 0) ? Encoding.UTF8.GetString(br.ReadBytes(num3)) : "");
+			long monoTicks = br.ReadInt64();
+			int keyLength = br.ReadUInt16();
+			string key = ((keyLength > 0) ? Encoding.UTF8.GetString(br.ReadBytes(keyLength)) : "");
+			int labelLength = br.ReadUInt16();
+			string label = ((labelLength > 0) ? Encoding.UTF8.GetString(br.ReadBytes(labelLength)) : "");
 			Entry result = default(Entry);
-			result.Op = new NoopOp<TState>(string2, CoalesceKey.Create(@string));
-			result.MonoTicks = num;
-			result.Key = CoalesceKey.Create(@string);
-			result.Label = string2;
+			result.Op = new NoopOp<TState>(label, CoalesceKey.Create(key));
+			result.MonoTicks = monoTicks;
+			result.Key = CoalesceKey.Create(key);
+			result.Label = label;
 			result.Flags = 0;
 			result.AbelianClass = 0;
 			result.EntangleId = 0;
@@ -642,22 +640,22 @@ namespace QuantumUndo
 			Func<bool> onUndo = delegate
 			{
 				TState state = getter();
-				bool flag = Undo(ref state);
-				if (flag)
+				bool succeeded = Undo(ref state);
+				if (succeeded)
 				{
 					setter(state);
 				}
-				return flag;
+				return succeeded;
 			};
 			Func<bool> onRedo = delegate
 			{
 				TState state = getter();
-				bool flag = Redo(ref state);
-				if (flag)
+				bool succeeded = Redo(ref state);
+				if (succeeded)
 				{
 					setter(state);
 				}
-				return flag;
+				return succeeded;
 			};
 			// Exceptions from afterApply are swallowed here.
 			Action onProject = delegate
@@ -734,15 +732,15 @@ namespace QuantumUndo
 
 		private bool WithinCoalesceWindow(long nowTicks)
 		{
-			long num = nowTicks - _lastApplyTicks;
+			long elapsedTicks = nowTicks - _lastApplyTicks;
 			// A timestamp earlier than the last apply never merges.
-			if (num < 0)
+			if (elapsedTicks < 0)
 			{
 				return false;
 			}
 			// The bound is inclusive. Each merge refreshes _lastApplyTicks, so edits 250 ms apart
 			// under a 300 ms window keep chaining into one entry.
-			return num <= _coalesceWindowTicks;
+			return elapsedTicks <= _coalesceWindowTicks;
 		}
 
 		private bool TryAnnihilateTop(Entry newEntry)
@@ -751,16 +749,16 @@ namespace QuantumUndo
 			{
 				return false;
 			}
-			Entry entry = _undo[_undoCount - 1];
-			IAlgebraicHints algebraicHints = entry.Op as IAlgebraicHints;
-			IAlgebraicHints algebraicHints2 = newEntry.Op as IAlgebraicHints;
-			if (algebraicHints == null || algebraicHints2 == null)
+			Entry top = _undo[_undoCount - 1];
+			IAlgebraicHints topHints = top.Op as IAlgebraicHints;
+			IAlgebraicHints newHints = newEntry.Op as IAlgebraicHints;
+			if (topHints == null || newHints == null)
 			{
 				return false;
 			}
 			// Either op may recognise the other as its inverse. The top is popped and the new
 			// entry is never pushed, so both disappear.
-			if (algebraicHints.IsInverseOf(newEntry.Op) || algebraicHints2.IsInverseOf(entry.Op))
+			if (topHints.IsInverseOf(newEntry.Op) || newHints.IsInverseOf(top.Op))
 			{
 				PopUndo();
 				return true;
@@ -774,12 +772,12 @@ namespace QuantumUndo
 			{
 				return false;
 			}
-			Entry entry = _undo[_undoCount - 1];
-			if (!entry.Key.Equals(newEntry.Key))
+			Entry top = _undo[_undoCount - 1];
+			if (!top.Key.Equals(newEntry.Key))
 			{
 				return false;
 			}
-			if (entry.Op.TryCoalesce(newEntry.Op, out var merged))
+			if (top.Op.TryCoalesce(newEntry.Op, out var merged))
 			{
 				// The merged entry takes the new entry's key and a fresh timestamp. Its flags are
 				// recomputed from the merged operation.
@@ -791,7 +789,7 @@ namespace QuantumUndo
 					Label = merged.Label,
 					Flags = ((merged is IAlgebraicHints) ? 1 : 0) | ((merged is EntangledOp<TState>) ? 2 : 0),
 					AbelianClass = ((merged is IAlgebraicHints) ? ((IAlgebraicHints)merged).AbelianClass : 0),
-					EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)merged).EntangleId : 0)
+					EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)merged).EntangleId : 0)
 				};
 				_lastApplyTicks = nowTicks;
 				Audit("Apply[coalesce-top]", merged.Label);
@@ -840,17 +838,17 @@ namespace QuantumUndo
 			{
 				return;
 			}
-			int num = Math.Min(count, _undoCount - index);
-			int num2 = _undoCount - (index + num);
-			if (num2 > 0)
+			int removeCount = Math.Min(count, _undoCount - index);
+			int tailCount = _undoCount - (index + removeCount);
+			if (tailCount > 0)
 			{
-				Array.Copy(_undo, index + num, _undo, index, num2);
+				Array.Copy(_undo, index + removeCount, _undo, index, tailCount);
 			}
-			for (int i = _undoCount - num; i < _undoCount; i++)
+			for (int i = _undoCount - removeCount; i < _undoCount; i++)
 			{
 				_undo[i] = default(Entry);
 			}
-			_undoCount -= num;
+			_undoCount -= removeCount;
 		}
 
 		private bool TryBraidAndCoalesce(ref Entry newEntry, long nowTicks)
@@ -869,62 +867,62 @@ namespace QuantumUndo
 			}
 			// Looks at most MaxBraidDepth entries down from the top for the nearest entry with
 			// hints and the same AbelianClass.
-			int num = Math.Min(_undoCount, MaxBraidDepth);
-			int num2 = -1;
-			for (int i = 1; i <= num; i++)
+			int searchDepth = Math.Min(_undoCount, MaxBraidDepth);
+			int matchIndex = -1;
+			for (int i = 1; i <= searchDepth; i++)
 			{
-				int num3 = _undoCount - i;
-				Entry entry = _undo[num3];
-				if ((entry.Flags & 1) != 0 && entry.AbelianClass == newEntry.AbelianClass)
+				int candidateIndex = _undoCount - i;
+				Entry candidate = _undo[candidateIndex];
+				if ((candidate.Flags & 1) != 0 && candidate.AbelianClass == newEntry.AbelianClass)
 				{
-					num2 = num3;
+					matchIndex = candidateIndex;
 					break;
 				}
 			}
-			if (num2 < 0)
+			if (matchIndex < 0)
 			{
 				return false;
 			}
 			// The new entry goes just above the match, but never more than MaxBraidSwaps + 1
 			// entries below the top. Example: with 10 entries, a match at 2 and MaxBraidSwaps 2,
 			// position 3 is raised to 10 − 3 = 7.
-			int num4 = num2 + 1;
-			int num5 = Math.Min(_undoCount - 1 - num2, MaxBraidSwaps + 1);
-			int num6 = _undoCount - num5;
-			if (num6 > num4)
+			int insertIndex = matchIndex + 1;
+			int maxBelowTop = Math.Min(_undoCount - 1 - matchIndex, MaxBraidSwaps + 1);
+			int minInsertIndex = _undoCount - maxBelowTop;
+			if (minInsertIndex > insertIndex)
 			{
-				num4 = num6;
+				insertIndex = minInsertIndex;
 			}
-			num4 = InsertEntryAt(num4, newEntry);
+			insertIndex = InsertEntryAt(insertIndex, newEntry);
 			// Only the entry directly below the insertion point is tested. After the clamp above,
 			// it may not be the matched entry.
-			int num7 = num4 - 1;
-			if (num7 >= 0 && num7 < _undoCount)
+			int belowIndex = insertIndex - 1;
+			if (belowIndex >= 0 && belowIndex < _undoCount)
 			{
-				Entry entry2 = _undo[num7];
-				IAlgebraicHints algebraicHints = entry2.Op as IAlgebraicHints;
-				IAlgebraicHints algebraicHints2 = _undo[num4].Op as IAlgebraicHints;
-				if (algebraicHints != null && algebraicHints2 != null && (algebraicHints.IsInverseOf(_undo[num4].Op) || algebraicHints2.IsInverseOf(entry2.Op)))
+				Entry below = _undo[belowIndex];
+				IAlgebraicHints belowHints = below.Op as IAlgebraicHints;
+				IAlgebraicHints insertedHints = _undo[insertIndex].Op as IAlgebraicHints;
+				if (belowHints != null && insertedHints != null && (belowHints.IsInverseOf(_undo[insertIndex].Op) || insertedHints.IsInverseOf(below.Op)))
 				{
-					RemoveRangeAt(num7, 2);
+					RemoveRangeAt(belowIndex, 2);
 					_lastApplyTicks = nowTicks;
 					Audit("Apply[braid-annihilate]", newEntry.Label);
 					return true;
 				}
-				if (entry2.Key.Equals(_undo[num4].Key) && entry2.Op.TryCoalesce(_undo[num4].Op, out var merged))
+				if (below.Key.Equals(_undo[insertIndex].Key) && below.Op.TryCoalesce(_undo[insertIndex].Op, out var merged))
 				{
-					_undo[num7] = new Entry
+					_undo[belowIndex] = new Entry
 					{
 						Op = merged,
 						MonoTicks = nowTicks,
-						Key = _undo[num4].Key,
+						Key = _undo[insertIndex].Key,
 						Label = merged.Label,
 						Flags = ((merged is IAlgebraicHints) ? 1 : 0) | ((merged is EntangledOp<TState>) ? 2 : 0),
 						AbelianClass = ((merged is IAlgebraicHints) ? ((IAlgebraicHints)merged).AbelianClass : 0),
-						EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)(object)merged).EntangleId : 0)
+						EntangleId = ((merged is EntangledOp<TState>) ? ((EntangledOp<TState>)merged).EntangleId : 0)
 					};
 					// The merged op replaces the lower entry, and the inserted copy is removed.
-					RemoveRangeAt(num4, 1);
+					RemoveRangeAt(insertIndex, 1);
 					_lastApplyTicks = nowTicks;
 					Audit("Apply[braid-coalesce]", merged.Label);
 					return true;
