@@ -208,13 +208,13 @@ namespace ElroTec
         /// <param name="path">Pointer to path points.</param>
         /// <param name="length">Number of path points.</param>
         /// <param name="homeAlt">Home altitude above origin (from ENU).</param>
-        /// <param name="maxSlope">Maximum slope percent.</param>
+        /// <param name="maxSlope">Maximum slope as a fraction (0.1 = 10 %).</param>
         /// <returns>Total slope energy.</returns>
         public unsafe double ComputeSlopeEnergy(World9.EnuVector* path, int length, double homeAlt, double maxSlope)
         {
-            // Two squared hinge sums are built: per-segment values from segDeltaAlt and per-point
+            // Two squared hinge sums are built: per-segment slopes from segSlope and per-point
             // ratios relative to home. Each adds (value - maxSlope)² only above maxSlope. For
-            // example, 12 against 10 adds 4, and 9 adds nothing.
+            // example, 0.12 against 0.1 adds 0.0004, and 0.09 adds nothing.
             if (length <= 1)
             {
                 return 0.0;
@@ -224,25 +224,25 @@ namespace ElroTec
 
             // These buffers are sized from length on the stack and are filled by
             // ComputeSegmentsAndHomeSlope before any read.
-            double* segHorDist = stackalloc double[numSegments];
-            double* segDeltaAlt = stackalloc double[numSegments];
-            double* horDistHome = stackalloc double[length];
-            double* deltaAltHome = stackalloc double[length];
+            double* segDist = stackalloc double[numSegments];
+            double* segSlope = stackalloc double[numSegments];
+            double* homeDist = stackalloc double[length];
+            double* homeRelH = stackalloc double[length];
 
             _pathSpace.ComputeSegmentsAndHomeSlope(
                 path,
                 length,
                 homeAlt,
-                segHorDist,
-                segDeltaAlt,
-                horDistHome,
-                deltaAltHome);
+                segDist,
+                segSlope,
+                homeDist,
+                homeRelH);
 
             double energy = 0.0;
 
             for (int i = 0; i < numSegments; i++)
             {
-                double abs = Math.Abs(segDeltaAlt[i]);
+                double abs = Math.Abs(segSlope[i]);
                 double excess = abs - maxSlope;
 
                 if (excess < 0.0)
@@ -253,24 +253,21 @@ namespace ElroTec
                 energy += excess * excess;
             }
 
-            double* slopeHome = stackalloc double[length];
-            _pathSpace.ComputeHomeSlopePercentMP(length, horDistHome, deltaAltHome, slopeHome);
-
             double homeEnergy = 0.0;
 
-            // Index 0 is skipped, as is any point within 1e-6 horizontally of home, which avoids
-            // dividing by near zero. Example: deltaAltHome 30 over horDistHome 100 gives a ratio
-            // of 0.3.
+            // Index 0 is skipped, as is any point within 1e-6 of home along the path (cumulative
+            // 3D distance), which avoids dividing by near zero. Example: homeRelH 30 over
+            // homeDist 100 gives a ratio of 0.3.
             for (int i = 1; i < length; i++)
             {
-                double hor = horDistHome[i];
+                double cumDist = homeDist[i];
 
-                if (hor <= 1e-6)
+                if (cumDist <= 1e-6)
                 {
                     continue;
                 }
 
-                double slopeCalc = Math.Abs(deltaAltHome[i] / hor);
+                double slopeCalc = Math.Abs(homeRelH[i] / cumDist);
                 double excess = slopeCalc - maxSlope;
 
                 if (excess < 0.0)
@@ -296,7 +293,7 @@ namespace ElroTec
         {
             // At least three points are needed for one turn. n points give n - 2 turn angles, each
             // scored by AnglePenalty against [phiMin, phiMax]. ComputeTurnAngles also fills
-            // segVotes, but only turnAngles is read here.
+            // segUnitDirs, but only turnAngles is read here.
             if (length < 3)
             {
                 return 0.0;
@@ -305,10 +302,10 @@ namespace ElroTec
             int numSegments = length - 1;
             int turnCount = numSegments - 1;
 
-            World9.EnuVector* segVotes = stackalloc World9.EnuVector[numSegments];
+            World9.EnuVector* segUnitDirs = stackalloc World9.EnuVector[numSegments];
             double* turnAngles = stackalloc double[turnCount];
 
-            _pathSpace.ComputeTurnAngles(path, length, segVotes, turnAngles);
+            _pathSpace.ComputeTurnAngles(path, length, segUnitDirs, turnAngles);
 
             double energy = 0.0;
 
@@ -465,7 +462,7 @@ namespace ElroTec
                 {
                     // This is strong turns per interior point: 2 strong turns on a 6-point path
                     // give 2/4 = 0.5, adding 0.25.
-                    strongTurnRatio = (double)shape.StrongTurnCount / (double)(length - 2);
+                    strongTurnRatio = (double)shape.StrongTurnCount / (length - 2);
                 }
                 if (strongTurnRatio < 0.0) strongTurnRatio = 0.0;
                 if (strongTurnRatio > 1.0) strongTurnRatio = 1.0;
@@ -585,29 +582,29 @@ namespace ElroTec
                 }
 
 				// --- Energy 9 foliation spacetime term (causal folded cone). ---
-				// Controlled by env->Data[12] (enable flag) and env->Data[13] (vc signal speed).
-				// Optional: env->Data[15] (spaceScale), env->Data[16] (timeOffset).
+				// Controlled by env->Data[12] (enable flag) and env->Data[13] (vRef reference speed).
+				// Optional: env->Data[15] (lambdaUniform weight), env->Data[16] (lambdaAccel weight).
 				double Est = 0.0;
 				// Data[13] here is the same slot ComputeQ93 reads as flight speed. Setting the
 				// flag changes how both interpret it.
 				if (env != null && env->Data != null && env->Dimension > 16 &&
 					env->Data[12] > 0.5)
 				{
-					double factK = env->Data[13];
-					double spaceScaleK = env->Data[15];
-					double timeOffsetK = env->Data[16];
+					double vRefK = env->Data[13];
+					double lambdaUniformK = env->Data[15];
+					double lambdaAccelK = env->Data[16];
 
-					// A non-positive or NaN spaceScale becomes 0.25. A negative or NaN timeOffset
+					// A non-positive or NaN lambdaUniform becomes 0.25. A negative or NaN lambdaAccel
 					// becomes 0. Data[13] is passed on unchecked.
-					if (!(spaceScaleK > 0.0)) spaceScaleK = 0.25;
-					if (!(timeOffsetK >= 0.0)) timeOffsetK = 0.0;
+					if (!(lambdaUniformK > 0.0)) lambdaUniformK = 0.25;
+					if (!(lambdaAccelK >= 0.0)) lambdaAccelK = 0.0;
 
 					Est = Spacetime9.ComputeSpacetimeEnergy(
 						path,
 						length,
-						factK,
-						spaceScaleK,
-						timeOffsetK);
+						vRefK,
+						lambdaUniformK,
+						lambdaAccelK);
 				}
 
 				// --- Energy 9c: Folded structure projection term with structureIndex ---
@@ -722,12 +719,12 @@ namespace ElroTec
 				{
 					double dx = path[i + 1].East - path[i].East;
 					double dy = path[i + 1].North - path[i].North;
-					double segLen = Math.Sqrt(dx * dx + dy * dy) / vEnv;
-					if (segLen < 0.0 || double.IsNaN(segLen) || double.IsInfinity(segLen))
+					double segTime = Math.Sqrt(dx * dx + dy * dy) / vEnv;
+					if (segTime < 0.0 || double.IsNaN(segTime) || double.IsInfinity(segTime))
 					{
-						segLen = 0.0;
+						segTime = 0.0;
 					}
-					tsamp[i + 1] = tsamp[i] + segLen;
+					tsamp[i + 1] = tsamp[i] + segTime;
 					if (tsamp[i + 1] < tsamp[i])
 					{
 						tsamp[i + 1] = tsamp[i];
@@ -955,12 +952,12 @@ namespace ElroTec
 				{
 					double dx = path[i + 1].East - path[i].East;
 					double dy = path[i + 1].North - path[i].North;
-					double segLen = Math.Sqrt(dx * dx + dy * dy) / vEnv;
-					if (segLen < 0.0 || double.IsNaN(segLen) || double.IsInfinity(segLen))
+					double segTime = Math.Sqrt(dx * dx + dy * dy) / vEnv;
+					if (segTime < 0.0 || double.IsNaN(segTime) || double.IsInfinity(segTime))
 					{
-						segLen = 0.0;
+						segTime = 0.0;
 					}
-					tsamp[i + 1] = tsamp[i] + segLen;
+					tsamp[i + 1] = tsamp[i] + segTime;
 					if (tsamp[i + 1] < tsamp[i])
 					{
 						tsamp[i + 1] = tsamp[i];
