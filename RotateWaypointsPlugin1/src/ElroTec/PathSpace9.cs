@@ -121,12 +121,12 @@ namespace ElroTec
             // path gives 5.
             for (int i = 1; i < length; i++)
             {
-                double segHomeDist = homeDist[i];
-                double segRelH = homeRelH[i];
+                double cumDist = homeDist[i];
+                double relH = homeRelH[i];
 
                 // Points reached without any travel from Home, such as duplicates at the start,
                 // get 0 instead of a division by a near-zero distance.
-                if (segHomeDist <= 1e-6)
+                if (cumDist <= 1e-6)
                 {
                     // 距离过小时避免除零，置 0。
                     slopeHomePercent[i] = 0.0;
@@ -134,7 +134,7 @@ namespace ElroTec
                 else
                 {
                     // MATLAB: slopeHomePercent = 100 * (H(i) - H(0)) / distanceTraveled[i]
-                    slopeHomePercent[i] = 100.0 * (segRelH / segHomeDist);
+                    slopeHomePercent[i] = 100.0 * (relH / cumDist);
                 }
             }
         }
