@@ -156,10 +156,8 @@ namespace ElroTec
             //   λ_uniform * 步长不均匀度
             // + λ_accel   * 速度变化剧烈度
             // ---------------------------
-            double totalEnergy = lambdaUniform * uniformIrregularity
-                               + lambdaAccel * accelIrregularity;
-
-            return totalEnergy;
+            return lambdaUniform * uniformIrregularity
+                 + lambdaAccel * accelIrregularity;
         }
     }
 
