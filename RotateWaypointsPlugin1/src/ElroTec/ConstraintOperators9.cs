@@ -25,21 +25,21 @@ namespace ElroTec
         public unsafe double ComputeContinuousSlopeEnergy(World9.EnuVector* path, int length, double homeAlt, double maxSlope)
         {
             if (length <= 1) return 0.0;
-            int segLen = length - 1;
-            double* slopes = stackalloc double[segLen];
-            double* weights = stackalloc double[segLen];
-            double* dist2D = stackalloc double[length];
-            double* homeSlope = stackalloc double[length];
+            int segCount = length - 1;
+            double* slopes = stackalloc double[segCount];
+            double* segLengths = stackalloc double[segCount];
+            double* cumDist = stackalloc double[length];
+            double* heightAboveHome = stackalloc double[length];
 
-            // Each squared excess is scaled by its segment weight. The sign of the slope is
+            // Each squared excess is scaled by its 3D segment length. The sign of the slope is
             // dropped, so descents are treated like climbs.
-            _pathSpace.ComputeSegmentsAndHomeSlope(path, length, homeAlt, weights, slopes, dist2D, homeSlope);
+            _pathSpace.ComputeSegmentsAndHomeSlope(path, length, homeAlt, segLengths, slopes, cumDist, heightAboveHome);
 
             double E = 0.0;
-            for (int i = 0; i < segLen; i++)
+            for (int i = 0; i < segCount; i++)
             {
                 double slope = slopes[i];
-                double w = weights[i];
+                double w = segLengths[i];
                 // With maxSlope 0.3 and a slope of -0.5, the excess is 0.2, which adds 0.04 · w.
                 double excess = Math.Abs(slope) - maxSlope;
                 if (excess < 0) excess = 0;
