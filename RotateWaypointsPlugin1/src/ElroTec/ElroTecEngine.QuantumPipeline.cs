@@ -646,7 +646,7 @@ namespace ElroTec
             double* segLen = stackalloc double[segCount];
             double* segSlope = stackalloc double[segCount];
             double* s0Len = stackalloc double[_pathLength];
-            double* s0Slope = stackalloc double[_pathLength];
+            double* s0RelH = stackalloc double[_pathLength];
 
             _pathSpace.ComputeSegmentsAndHomeSlope(
                 _path,
@@ -655,7 +655,7 @@ namespace ElroTec
                 segLen,
                 segSlope,
                 s0Len,
-                s0Slope);
+                s0RelH);
 
             // 3. Slope energy S* static
             double maxSlope = (*_energyParamsPtr).MaxSlope;
@@ -671,7 +671,7 @@ namespace ElroTec
 
             // Home->E0 only counted from index 1
             double sumH = 0.0;
-            // Index 0 is home itself. Near-zero horizontal lengths are skipped to avoid dividing
+            // Index 0 is home itself. Near-zero cumulative 3D lengths are skipped to avoid dividing
             // by zero. Example: a rise of 15 over 100 gives 0.15, and with maxSlope 0.1 it adds
             // 0.05² = 0.0025.
             for (int i = 1; i < _pathLength; ++i)
@@ -682,7 +682,7 @@ namespace ElroTec
                     continue;
                 }
 
-                double tanRh = s0Slope[i] / len;
+                double tanRh = s0RelH[i] / len;
                 double over = Math.Abs(tanRh) - maxSlope;
                 if (over < 0.0) over = 0.0;
                 sumH += over * over;
