@@ -448,7 +448,7 @@ namespace ElroTec
             bool[] helperGates = new bool[] { true, false };
 
             double[] p2AngleOffsetsDeg = new double[] {
-                 0.0, TERRAIN_CLEAR_MIN93, -15.0, 30.0, -30.0, 45.0, -45.0, 60.0, -60.0,
+                 0.0, 15.0, -15.0, 30.0, -30.0, 45.0, -45.0, 60.0, -60.0,
                 90.0, -90.0, 120.0, -120.0, 150.0, -150.0, 180.0
             };
 
@@ -533,7 +533,7 @@ namespace ElroTec
             // Backup branch: smooth cubic Bezier bridge from P2 to the fixed entry point.
             if (maxPoints >= 8)
             {
-            double[] rotBack = new double[] { 0.0, 5.0, -5.0, 10.0, -10.0, TERRAIN_CLEAR_MIN93, -15.0, 20.0, -20.0, 30.0, -30.0, 40.0, -40.0, 50.0, -50.0, 60.0, -60.0, 75.0, -75.0, 90.0, -90.0, 105.0, -105.0, 120.0, -120.0, 135.0, -135.0, 150.0, -150.0, 165.0, -165.0, 180.0 };
+            double[] rotBack = new double[] { 0.0, 5.0, -5.0, 10.0, -10.0, 15.0, -15.0, 20.0, -20.0, 30.0, -30.0, 40.0, -40.0, 50.0, -50.0, 60.0, -60.0, 75.0, -75.0, 90.0, -90.0, 105.0, -105.0, 120.0, -120.0, 135.0, -135.0, 150.0, -150.0, 165.0, -165.0, 180.0 };
                 int[] subsOpts = new int[] { 3, 4, 5, 6, 8, 10, 12, 16, 20, 24, 28, 31 };
                 double[] handleScales = new double[] { 0.55, 0.75, 1.0, 1.35, 1.8, 2.5, 3.5, 5.0, 7.0, 10.0, 14.0 };
                 double[] asym = new double[] { 1.0, 0.6, 1.65 };

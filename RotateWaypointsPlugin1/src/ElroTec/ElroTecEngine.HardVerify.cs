@@ -9,7 +9,7 @@ namespace ElroTec
     public sealed partial class ElroTecEngine : IDisposable
     {
         private int _lastFocusIndex = -1;
-        private double _terrainClearanceMin93 = 15.0;
+        private double _terrainClearanceMin93 = TERRAIN_CLEAR_MIN93;
         private bool _windLockEnabled93 = true;
         private bool _windLockPreferUpwind93 = true;
         private bool _windLockAllowDownwind93 = true;

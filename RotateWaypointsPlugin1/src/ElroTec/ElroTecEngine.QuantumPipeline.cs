@@ -921,11 +921,11 @@ namespace ElroTec
 
                     // Two-level penalty: the hard part starts below 90.25° and the soft part below
                     // 90.7°. At 90.0° the hard part is 200 × 0.25² = 12.5, plus
-                    // TERRAIN_CLEAR_MIN93 × 0.7². Vertices above 90.7° add 0 but still count
+                    // 15 × 0.7². Vertices above 90.7° add 0 but still count
                     // toward the mean.
                     double hardViol = Math.Max(0.0, 90.25 - aD);
                     double softViol = Math.Max(0.0, 90.7 - aD);
-                    double eVal = 200.0 * hardViol * hardViol + TERRAIN_CLEAR_MIN93 * softViol * softViol;
+                    double eVal = 200.0 * hardViol * hardViol + 15.0 * softViol * softViol;
                     int choose = ChooseFocusIndex(tIdx);
                     if (choose >= 0 && !IsFixedIdx(choose))
                     {

@@ -77,7 +77,7 @@ namespace ElroTec
         }
 
         /// <summary>
-        /// Accepts finite percents from 0 up to, but not including, TERRAIN_CLEAR_MIN93 (15.0). So
+        /// Accepts finite percents from 0 up to, but not including, 15.0. So
         /// 14.9 passes and 15 is rejected.
         /// </summary>
         public static bool IsMode2SlopePercentSupported93(double slopePercent)
@@ -85,7 +85,7 @@ namespace ElroTec
             return !double.IsNaN(slopePercent) &&
                    !double.IsInfinity(slopePercent) &&
                    slopePercent >= 0.0 &&
-                   slopePercent < ElroTecEngine.TERRAIN_CLEAR_MIN93;
+                   slopePercent < 15.0;
         }
 
         /// <summary>
