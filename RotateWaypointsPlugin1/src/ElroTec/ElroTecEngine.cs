@@ -752,8 +752,8 @@ namespace ElroTec
             }
             // The error is how far P2 falls short of the minimum horizontal
             // distance altitudeDelta / slope.
-            double maximumHorizontalDistance = altitudeDelta / requestedSlope;
-            errorMeters = Math.Max(0.0, maximumHorizontalDistance - horizontal);
+            double minimumHorizontalDistance = altitudeDelta / requestedSlope;
+            errorMeters = Math.Max(0.0, minimumHorizontalDistance - horizontal);
             return true;
         }
 
