@@ -137,7 +137,7 @@ namespace MemGeom
             {
                 // The period is stretched by 20% here, capped at 200, outside MaybeTune and
                 // without a cooldown. For example, 50 becomes 60.
-                Interlocked.Exchange(ref this._period, Math.Min(200, (int)(this._period * 1.2)));
+                Interlocked.Exchange(ref this._period, Math.Min(MAX_PERIOD, (int)(this._period * 1.2)));
             }
         }
 
@@ -161,8 +161,8 @@ namespace MemGeom
         {
             double e;
             if (!this._E.TryGetValue(nodeId, out e)) return Temp.Cold;
-            if (e >= 0.6) return Temp.Hot;
-            if (e <= 0.1) return Temp.Cold;
+            if (e >= TH_HOT) return Temp.Hot;
+            if (e <= TH_COLD) return Temp.Cold;
             return Temp.Warm;
         }
 
@@ -182,10 +182,10 @@ namespace MemGeom
             _p99.Observe(sliceMs);
             _p999.Observe(sliceMs);
             double p99 = _p99.Value;
-            double q99 = _p999.Value;
+            double p999 = _p999.Value;
 
             double sample99 = sliceMs > p99 ? sliceMs : p99;
-            double sample999 = sliceMs > q99 ? sliceMs : q99;
+            double sample999 = sliceMs > p999 ? sliceMs : p999;
             // A sample is never below the current quantile. 0.85 plus CVAR_ALPHA sums to 1 only
             // while CVAR_ALPHA is 0.15.
             double lossQ99 = 0.85 * _cvar99 + CVAR_ALPHA * sample99;
@@ -205,19 +205,19 @@ namespace MemGeom
 
         internal void Start()
         {
-            int pr;
-            int scr;
-            int fr;
-            double a;
-            double b;
-            this.LoadProfileSafe(out pr, out scr, out fr, out a, out b);
+            int period;
+            int scan;
+            int free;
+            double alpha;
+            double beta;
+            this.LoadProfileSafe(out period, out scan, out free, out alpha, out beta);
             // Zero means the profile lacked the field or failed to parse, so the default stays.
             // Loaded counts are clamped, but alpha and beta only need to be positive.
-            if (pr > 0) this._period = MicroLearner.Clamp(pr, 10, 200);
-            if (scr > 0) this._scan = MicroLearner.Clamp(scr, 32, 4096);
-            if (fr > 0) this._free = MicroLearner.Clamp(fr, 16, 2048);
-            if (a > 0.0) this._alpha = a;
-            if (b > 0.0) this._beta = b;
+            if (period > 0) this._period = MicroLearner.Clamp(period, MIN_PERIOD, MAX_PERIOD);
+            if (scan > 0) this._scan = MicroLearner.Clamp(scan, MIN_SCAN, MAX_SCAN);
+            if (free > 0) this._free = MicroLearner.Clamp(free, MIN_FREE, MAX_FREE);
+            if (alpha > 0.0) this._alpha = alpha;
+            if (beta > 0.0) this._beta = beta;
             this._cts = new CancellationTokenSource();
             CancellationToken tk = this._cts.Token;
             this._bg = Task.Run(async delegate()
@@ -245,10 +245,10 @@ namespace MemGeom
 
         private void MaybeTune()
         {
-            int longTick = Environment.TickCount;
+            int tickNow = Environment.TickCount;
             // The comparison uses signed TickCount values, so a cooldown deadline set just before
             // the count wraps negative can end early or late.
-            if (unchecked(longTick < this._cooldownUntil)) return;
+            if (unchecked(tickNow < this._cooldownUntil)) return;
 
             int newPeriod = this._period;
             int newScan = this._scan;
@@ -258,9 +258,9 @@ namespace MemGeom
             // Candidates are rebuilt from fixed baselines (256, 128, 50) and the knobs on every
             // tune, not from the current settings, so repeated tunes do not compound. With sigma=1
             // and eta=0, s≈1.2214, which gives scan 312, free 156 and period 40.
-            int candScan = MicroLearner.Clamp((int)(256.0 * s / e), 32, 4096);
-            int candFree = MicroLearner.Clamp((int)(128.0 * s / e), 16, 2048);
-            int candPeriod = MicroLearner.Clamp((int)(50.0 * e / s), 10, 200);
+            int candScan = MicroLearner.Clamp((int)(256.0 * s / e), MIN_SCAN, MAX_SCAN);
+            int candFree = MicroLearner.Clamp((int)(128.0 * s / e), MIN_FREE, MAX_FREE);
+            int candPeriod = MicroLearner.Clamp((int)(50.0 * e / s), MIN_PERIOD, MAX_PERIOD);
 
             double burstStd = Math.Min(4.0, Math.Sqrt(Math.Max(0.0, this._emaQpsVar)));
             // burstStd is capped at 4, so these thresholds shrink to no less than 0.8 of their
@@ -275,32 +275,32 @@ namespace MemGeom
             // This hard limit cuts the budget by 30% and stretches the period by 30%, then returns
             // before the burst trim. For example, 256/128/50 becomes 179/89/65. Tuning then pauses
             // for 1000 ms.
-            if (p999 > 0.6)
+            if (p999 > HARD_P999_LIMIT_MS)
             {
-                candScan = Math.Max(32, (int)((double)candScan * 0.7));
-                candFree = Math.Max(16, (int)((double)candFree * 0.7));
-                candPeriod = Math.Min(200, (int)((double)candPeriod * 1.3));
+                candScan = Math.Max(MIN_SCAN, (int)((double)candScan * HARD_BUDGET_DOWN));
+                candFree = Math.Max(MIN_FREE, (int)((double)candFree * HARD_BUDGET_DOWN));
+                candPeriod = Math.Min(MAX_PERIOD, (int)((double)candPeriod * HARD_PERIOD_UP));
                 this._mm.SetBackgroundGcParams(candPeriod, candScan, candFree);
                 this._period = candPeriod;
                 this._scan = candScan;
                 this._free = candFree;
-                this._cooldownUntil = longTick + 1000;
+                this._cooldownUntil = tickNow + HARD_COOLDOWN_MS;
                 return;
             }
             else if (this._emaSliceMs > this._targetSliceMs * 1.3 || this._cvar99 > cvarBase * 1.1 || this._cvar999 > cvarAlpha * 1.05 || utility < 0.0)
             {
-                newScan = Math.Max(32, (int)((double)candScan * 0.85));
-                newFree = Math.Max(16, (int)((double)candFree * 0.85));
-                newPeriod = Math.Min(200, (int)((double)candPeriod * 1.15));
+                newScan = Math.Max(MIN_SCAN, (int)((double)candScan * 0.85));
+                newFree = Math.Max(MIN_FREE, (int)((double)candFree * 0.85));
+                newPeriod = Math.Min(MAX_PERIOD, (int)((double)candPeriod * 1.15));
                 // Backing off trims the budget by 15% and stretches the period by 15%. It blocks
                 // further tuning for 300 ms.
-                this._cooldownUntil = longTick + 300;
+                this._cooldownUntil = tickNow + 300;
             }
             else if (this._emaSliceMs < this._targetSliceMs * 0.7 && this._cvar99 <= cvarBase && utility >= 0.0)
             {
-                newScan = Math.Min(4096, (int)((double)candScan * 1.1));
-                newFree = Math.Min(2048, (int)((double)candFree * 1.1));
-                newPeriod = Math.Max(10, (int)((double)candPeriod * 0.9));
+                newScan = Math.Min(MAX_SCAN, (int)((double)candScan * 1.1));
+                newFree = Math.Min(MAX_FREE, (int)((double)candFree * 1.1));
+                newPeriod = Math.Max(MIN_PERIOD, (int)((double)candPeriod * 0.9));
             }
             else
             {
@@ -314,9 +314,9 @@ namespace MemGeom
             {
                 double periodBoost = 1.0 + 0.05 * burstStd;
                 double budgetTrim = 1.0 - 0.05 * burstStd;
-                newPeriod = MicroLearner.Clamp((int)((double)newPeriod * periodBoost), 10, 200);
-                newScan = MicroLearner.Clamp((int)((double)newScan * budgetTrim), 32, 4096);
-                newFree = MicroLearner.Clamp((int)((double)newFree * budgetTrim), 16, 2048);
+                newPeriod = MicroLearner.Clamp((int)((double)newPeriod * periodBoost), MIN_PERIOD, MAX_PERIOD);
+                newScan = MicroLearner.Clamp((int)((double)newScan * budgetTrim), MIN_SCAN, MAX_SCAN);
+                newFree = MicroLearner.Clamp((int)((double)newFree * budgetTrim), MIN_FREE, MAX_FREE);
             }
             this._mm.SetBackgroundGcParams(newPeriod, newScan, newFree);
             this._period = newPeriod;
