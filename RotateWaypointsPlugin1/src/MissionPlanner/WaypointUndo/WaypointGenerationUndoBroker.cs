@@ -327,7 +327,7 @@ namespace MissionPlanner.WaypointUndo
                     return;
                 }
 
-                var tmp = new Queue<int>();
+                var notReadyRows = new Queue<int>();
                 var snaps = new List<WaypointRow>();
                 // At most 4096 rows are examined per tick. Rows not yet populated go back to the
                 // end of the queue after the rows left unexamined.
@@ -345,7 +345,7 @@ namespace MissionPlanner.WaypointUndo
                     }
                     else
                     {
-                        tmp.Enqueue(i);
+                        notReadyRows.Enqueue(i);
                     }
                 }
 
@@ -371,7 +371,7 @@ namespace MissionPlanner.WaypointUndo
                 }
 
                 // Rows that were not ready are put back for the next tick.
-                foreach (var idx in tmp) _pendingRows.Enqueue(idx);
+                foreach (var idx in notReadyRows) _pendingRows.Enqueue(idx);
 
                 if (_pendingRows.Count > 0)
                 {
