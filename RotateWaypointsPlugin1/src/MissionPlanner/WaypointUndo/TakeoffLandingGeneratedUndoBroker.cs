@@ -565,8 +565,7 @@ namespace MissionPlanner.WaypointUndo
             // away with the grid.
             RefreshState state = RefreshStates.GetValue(grid, delegate (DataGridView ignored)
             {
-                RefreshState createdState = new RefreshState();
-                return createdState;
+                return new RefreshState();
             });
 
             bool shouldQueue = false;
@@ -1862,8 +1861,7 @@ namespace MissionPlanner.WaypointUndo
 
             LiveOwnershipTrackingState state = LiveOwnershipTrackingStates.GetValue(grid, delegate (DataGridView ignored)
             {
-                LiveOwnershipTrackingState createdState = new LiveOwnershipTrackingState();
-                return createdState;
+                return new LiveOwnershipTrackingState();
             });
 
             lock (state.Sync)
@@ -1937,8 +1935,7 @@ namespace MissionPlanner.WaypointUndo
 
             LiveOwnershipTrackingState state = LiveOwnershipTrackingStates.GetValue(grid, delegate (DataGridView ignored)
             {
-                LiveOwnershipTrackingState createdState = new LiveOwnershipTrackingState();
-                return createdState;
+                return new LiveOwnershipTrackingState();
             });
 
             lock (state.Sync)
@@ -2139,8 +2136,7 @@ namespace MissionPlanner.WaypointUndo
 
             RouteRegistry registry = RouteRegistries.GetValue(grid, delegate (DataGridView ignored)
             {
-                RouteRegistry createdRegistry = new RouteRegistry();
-                return createdRegistry;
+                return new RouteRegistry();
             });
             lock (registry.Sync)
             {
@@ -4106,8 +4102,7 @@ namespace MissionPlanner.WaypointUndo
             {
                 HistoryAbsorbState state = HistoryAbsorbStates.GetValue(grid, delegate (DataGridView ignored)
                 {
-                    HistoryAbsorbState createdState = new HistoryAbsorbState();
-                    return createdState;
+                    return new HistoryAbsorbState();
                 });
                 lock (state.Sync)
                 {
