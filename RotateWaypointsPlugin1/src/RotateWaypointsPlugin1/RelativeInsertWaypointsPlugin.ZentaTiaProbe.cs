@@ -742,9 +742,9 @@ namespace RotateWaypointsPlugin1
         {
             error = null;
             var selected = new HashSet<string>(selectedIds ?? Enumerable.Empty<string>(), StringComparer.OrdinalIgnoreCase);
-            if (selected.Count > 6)
+            if (selected.Count > TopBarManagedToolLimit)
             {
-                error = "顶部栏最多显示 " + 6 + " 个业务工具。";
+                error = "顶部栏最多显示 " + TopBarManagedToolLimit + " 个业务工具。";
                 return false;
             }
 
