@@ -2132,7 +2132,7 @@ namespace RotateWaypointsPlugin1
             // Legs shorter than 1e-12 m get a gradient of 0 rather than a division by a near-zero
             // distance. Example: a rise of 30 m over 300 m gives 0.1, shown as Grad "10.0" and
             // Angle "5.7".
-            if (IsFinite(distanceM) && distanceM > MpMapBoundsEpsilonDegV27 && IsFinite(heightM))
+            if (IsFinite(distanceM) && distanceM > 1e-12 && IsFinite(heightM))
                 grad = heightM / distanceM;
             double angleDeg = IsFinite(grad) ? Math.Atan(grad) * 180.0 / Math.PI : 0.0;
             double displayDistance = MpUnitCompatibility.DistanceMetersToDisplay(distanceM);
@@ -3097,7 +3097,7 @@ namespace RotateWaypointsPlugin1
                 // 2×2 matrix JJᵀ. μ is at least 1e-12 and grows with the matrix trace. A chain
                 // whose legs all point the same way, which makes JJᵀ singular, still gives an
                 // invertible matrix.
-                double mu = Math.Max(MpMapBoundsEpsilonDegV27, (a + d) * 1e-14);
+                double mu = Math.Max(1e-12, (a + d) * 1e-14);
                 a += mu;
                 d += mu;
                 double det = a * d - b * b;
@@ -3220,7 +3220,7 @@ namespace RotateWaypointsPlugin1
                 return false;
             // A chain end within 1e-12 m of the origin counts as closed, which avoids taking a
             // bearing between coincident points.
-            if (rhoM <= MpMapBoundsEpsilonDegV27)
+            if (rhoM <= 1e-12)
             {
                 northResidualM = 0.0;
                 eastResidualM = 0.0;
@@ -4387,7 +4387,7 @@ namespace RotateWaypointsPlugin1
                 return;
 
             // Below 1e-12 m the origin is returned exactly, which also avoids dividing by rho.
-            if (rhoM < MpMapBoundsEpsilonDegV27)
+            if (rhoM < 1e-12)
             {
                 outLatDeg = originLatDeg;
                 outLngDeg = originLngDeg;
@@ -4495,10 +4495,10 @@ namespace RotateWaypointsPlugin1
         {
             if (!IsFinite(latDeg) || !IsFinite(lngDeg))
                 return false;
-            return latDeg >= MpMapMinLatDegV27 - 1e-12 &&
-                   latDeg <= MpMapMaxLatDegV27 + 1e-12 &&
-                   lngDeg >= MpMapMinLngDegV27 - 1e-12 &&
-                   lngDeg <= MpMapMaxLngDegV27 + 1e-12;
+            return latDeg >= MpMapMinLatDegV27 - MpMapBoundsEpsilonDegV27 &&
+                   latDeg <= MpMapMaxLatDegV27 + MpMapBoundsEpsilonDegV27 &&
+                   lngDeg >= MpMapMinLngDegV27 - MpMapBoundsEpsilonDegV27 &&
+                   lngDeg <= MpMapMaxLngDegV27 + MpMapBoundsEpsilonDegV27;
         }
 
         /// <summary>
@@ -4791,7 +4791,7 @@ namespace RotateWaypointsPlugin1
             double lon0 = originLngDeg * DegToRadV23;
             double rho = Math.Sqrt(northM * northM + eastM * eastM);
 
-            if (rho < MpMapBoundsEpsilonDegV27)
+            if (rho < 1e-12)
             {
                 outLatDeg = originLatDeg;
                 outLngDeg = MpWrapLongitudeV20(originLngDeg);
