@@ -99,7 +99,7 @@ namespace RotateWaypointsPlugin1
                         line.Append('=');
                         line.Append(SafeShort(value, 512));
                     }
-                    string safeLine = SafeShort(line.ToString(), 8192);
+                    string safeLine = SafeShort(line.ToString(), MaxStringBytes);
                     rows.Add(safeLine);
                     contentHashSource.Append(safeLine);
                     contentHashSource.Append('\n');
