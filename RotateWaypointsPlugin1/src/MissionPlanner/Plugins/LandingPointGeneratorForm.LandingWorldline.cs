@@ -336,20 +336,20 @@ namespace MissionPlanner.Plugins
 
                     if (enginePtr.ObstacleCapacity > 0)
                     {
-                        var landEnu = new ElroTec.World9.GeoCoordinate(
+                        var landGeo = new ElroTec.World9.GeoCoordinate(
                             ElroTec.World9.DegToRad(last.Lat),
                             ElroTec.World9.DegToRad(last.Lng),
                             homeAlt + zApproach);
 
-                        ElroTec.World9 enginfoo;
-                        enginfoo = enginePtr.GetWorld();
-                        ElroTec.World9.EnuVector L0;
-                        enginfoo.GeoToEnu(&landEnu, &L0);
+                        ElroTec.World9 obstacleWorld;
+                        obstacleWorld = enginePtr.GetWorld();
+                        ElroTec.World9.EnuVector landEnu;
+                        obstacleWorld.GeoToEnu(&landGeo, &landEnu);
 
                         // The obstacle centre sits halfway between home and the landing point in
                         // plan, at half the obstacle height.
                         var center =
-                            new ElroTec.World9.EnuVector(L0.East * 0.5, L0.North * 0.5, mt.Height * 0.5);
+                            new ElroTec.World9.EnuVector(landEnu.East * 0.5, landEnu.North * 0.5, mt.Height * 0.5);
                         // The radius is the larger of half the footprint diagonal and half the
                         // height. For example, 60 × 80 × 120 gives max(50, 60) = 60.
                         double radius = Math.Max(
@@ -367,19 +367,19 @@ namespace MissionPlanner.Plugins
                 }
 
                 var world = enginePtr.GetWorld();
-                var lastGeoEnu = new ElroTec.World9.GeoCoordinate(
+                var lastGeo = new ElroTec.World9.GeoCoordinate(
                     ElroTec.World9.DegToRad(last.Lat),
                     ElroTec.World9.DegToRad(last.Lng),
                     homeAlt + zApproach);
-                ElroTec.World9.EnuVector LlArr;
-                world.GeoToEnu(&lastGeoEnu, &LlArr);
+                ElroTec.World9.EnuVector lastEnu;
+                world.GeoToEnu(&lastGeo, &lastEnu);
 
-                var prevGeoEnu = new ElroTec.World9.GeoCoordinate(
+                var prevGeo = new ElroTec.World9.GeoCoordinate(
                     ElroTec.World9.DegToRad(prev.Lat),
                     ElroTec.World9.DegToRad(prev.Lng),
                     homeAlt + zApproach);
-                ElroTec.World9.EnuVector PrArr;
-                world.GeoToEnu(&prevGeoEnu, &PrArr);
+                ElroTec.World9.EnuVector prevEnu;
+                world.GeoToEnu(&prevGeo, &prevEnu);
 
                 var pathPtr = enginePtr.GetPathPointer();
                 // v1.7.9.34：降落路径必须为 Home/A/P2/P3/Entry/Next 六个结构点预留容量。
@@ -399,24 +399,24 @@ namespace MissionPlanner.Plugins
                 pathPtr[0] = new ElroTec.World9.EnuVector(0.0, 0.0, 0.0);
                 pathPtr[1] = new ElroTec.World9.EnuVector(0.0, 0.0, vtolSwitchAltRelMeters);
 
-                double da = LlArr.East;
-                double db = LlArr.North;
-                double dc = PrArr.East;
-                double dd = PrArr.North;
+                double lastEast = lastEnu.East;
+                double lastNorth = lastEnu.North;
+                double prevEast = prevEnu.East;
+                double prevNorth = prevEnu.North;
 
                 // P4 是 ENV[20] 的自然硬基点：它可以是近距离锚点，
                 // 但最终 P2=P4+Dn 的 V(P1,P2,P3) 和 Entry/P2/Next 夹角
                 // 必须重新由常规 90.25° 下限验收，不再绕开几何角约束。
-                pathPtr[4] = new ElroTec.World9.EnuVector(da, db, zApproach);
-                pathPtr[5] = new ElroTec.World9.EnuVector(dc, dd, zApproach);
+                pathPtr[4] = new ElroTec.World9.EnuVector(lastEast, lastNorth, zApproach);
+                pathPtr[5] = new ElroTec.World9.EnuVector(prevEast, prevNorth, zApproach);
 
-                double dist4 = Math.Sqrt(da * da + db * db);
-                double dist5 = Math.Sqrt((dc - da) * (dc - da) + (dd - db) * (dd - db));
+                double entryDistance = Math.Sqrt(lastEast * lastEast + lastNorth * lastNorth);
+                double entryNextDistance = Math.Sqrt((prevEast - lastEast) * (prevEast - lastEast) + (prevNorth - lastNorth) * (prevNorth - lastNorth));
 
                 LandingDiag93("Geometry",
                     string.Format(CultureInfo.InvariantCulture,
                         "entryRadius={0:F2}m; entryNextDistance={1:F2}m; approachAlt={2:F2}m; taskAlt={3:F2}m; homeAltAbs={4:F2}m",
-                        dist4, dist5, zApproach, zTask, homeAlt));
+                        entryDistance, entryNextDistance, zApproach, zTask, homeAlt));
 
                 if (localActiveMode2Section != null)
                 {
@@ -468,10 +468,10 @@ namespace MissionPlanner.Plugins
 
                     // This is the angle at the last point between the directions to home and to
                     // prev.
-                    double entryNextAngle = AngleDegLanding93(-da, -db, dc - da, dd - db);
+                    double entryNextAngle = AngleDegLanding93(-lastEast, -lastNorth, prevEast - lastEast, prevNorth - lastNorth);
                     var landingPrecheck = BuildLandingPrecheck93(
                         validTaskCount, duplicateLast, trailingNonGeo,
-                        dist4, dist5, entryNextAngle, zApproach, vtolLegMeters,
+                        entryDistance, entryNextDistance, entryNextAngle, zApproach, vtolLegMeters,
                         Dreq, L23, effectiveLandingConstraintRadius, phiMinHardDeg,
                         _homeLatDeg.Value, _homeLonDeg.Value,
                         last.Lat, last.Lng, prev.Lat, prev.Lng);
@@ -484,16 +484,16 @@ namespace MissionPlanner.Plugins
                             precheck + "; 本次未进入最终写回，避免把业务/几何不可行误报成 9.3 硬约束失败。");
                     }
 
-                    double bvx = dc - da;
-                    double bvy = dd - db;
+                    double bvx = prevEast - lastEast;
+                    double bvy = prevNorth - lastNorth;
                     double bLen = Math.Sqrt(bvx * bvx + bvy * bvy);
 
                     // If prev equals last, the home-to-last direction is used. If that is also
                     // zero, east is used.
                     if (bLen < 1e-9)
                     {
-                        bvx = da;
-                        bvy = db;
+                        bvx = lastEast;
+                        bvy = lastNorth;
                         bLen = Math.Sqrt(bvx * bvx + bvy * bvy);
                         if (bLen < 1e-9)
                         {
@@ -513,14 +513,14 @@ namespace MissionPlanner.Plugins
                     // the ray last − y·b, which extends the last leg beyond the last point.
                     // Requiring |last − y·b| = Dside gives y² + 2·dPrev·y + qA = 0, whose roots
                     // are −dPrev ± sqrt(discY).
-                    double dPrev = da * (-bvx) + db * (-bvy);
-                    double qA = da * da + db * db - Dside * Dside;
+                    double dPrev = lastEast * (-bvx) + lastNorth * (-bvy);
+                    double qA = lastEast * lastEast + lastNorth * lastNorth - Dside * Dside;
                     double discY = dPrev * dPrev - qA;
 
-                    double bestRaw = 0.0;
-                    double bestOut = 0.0;
-                    double bestDistX = 0.0;
-                    double bestDistY = 0.0;
+                    double bestP2East = 0.0;
+                    double bestP2North = 0.0;
+                    double bestP3East = 0.0;
+                    double bestP3North = 0.0;
                     double bestScore = 1e300;
                     bool found = false;
 
@@ -559,17 +559,17 @@ namespace MissionPlanner.Plugins
 
                         for (int yi = 0; yi < 2; yi++)
                         {
-                            double yy = (yi == 0) ? y01 : y02;
+                            double p3Extension = (yi == 0) ? y01 : y02;
                             // Roots shorter than L23 are dropped, so P3 always lies at least L23
                             // beyond the last point. A negative root is dropped by the same test.
-                            if (yy < L23) continue;
+                            if (p3Extension < L23) continue;
 
-                            double xx = da + (-bvx) * yy;
-                            double yyy = db + (-bvy) * yy;
+                            double p3East = lastEast + (-bvx) * p3Extension;
+                            double p3North = lastNorth + (-bvy) * p3Extension;
 
                             double inv = 1.0 / Dside;
-                            double un = xx * inv;
-                            double vn = yyy * inv;
+                            double un = p3East * inv;
+                            double vn = p3North * inv;
 
                             // phi is the angle at home between P3 and P2 in that right triangle,
                             // with cos phi = Dreq / Dside. For 500 and 500.1 it is about 1.15°.
@@ -589,35 +589,35 @@ namespace MissionPlanner.Plugins
                                 double ca = Math.Cos(yaw);
                                 double sa = Math.Sin(yaw);
 
-                                double yx = un * ca - vn * sa;
-                                double yy3 = un * sa + vn * ca;
+                                double p2DirEast = un * ca - vn * sa;
+                                double p2DirNorth = un * sa + vn * ca;
 
                                 // P2 lies Dreq from home, turned by yaw away from the P3
                                 // direction. By construction |P2 − P3| equals L23 and the angle
                                 // home–P2–P3 is 90°.
-                                double rawx = Dreq * yx;
-                                double rawy = Dreq * yy3;
+                                double p2East = Dreq * p2DirEast;
+                                double p2North = Dreq * p2DirNorth;
 
-                                double outx = -rawx;
-                                double outy = -rawy;
+                                double p2ToHomeEast = -p2East;
+                                double p2ToHomeNorth = -p2North;
 
-                                double endesx = xx - rawx;
-                                double endesy = yyy - rawy;
+                                double p2ToP3East = p3East - p2East;
+                                double p2ToP3North = p3North - p2North;
 
                                 // newOW is the angle at P2 between home and P3, prevOW is the
                                 // angle at P3 between P2 and the last point, and currentOW is the
                                 // angle at the last point between P3 and prev.
                                 double newOW = AngleDeg(
-                                    outx,
-                                    outy,
-                                    endesx, endesy);
+                                    p2ToHomeEast,
+                                    p2ToHomeNorth,
+                                    p2ToP3East, p2ToP3North);
 
                                 double prevOW = AngleDeg(
-                                    rawx - xx,
-                                    rawy - yyy,
-                                    da - xx, db - yyy);
+                                    p2East - p3East,
+                                    p2North - p3North,
+                                    lastEast - p3East, lastNorth - p3North);
 
-                                double currentOW = AngleDeg(xx - da, yyy - db, dc - da, dd - db);
+                                double currentOW = AngleDeg(p3East - lastEast, p3North - lastNorth, prevEast - lastEast, prevNorth - lastNorth);
                                 double score = 0.0;
 
                                 // Large hard-constraint penalties reject angles below 90.25°.
@@ -655,17 +655,17 @@ namespace MissionPlanner.Plugins
 
                                 if (hasWind)
                                 {
-                                    double outLen = Math.Sqrt(rawx * rawx + rawy * rawy);
-                                    if (outLen > 1e-9)
+                                    double p2Length = Math.Sqrt(p2East * p2East + p2North * p2North);
+                                    if (p2Length > 1e-9)
                                     {
-                                        double inox = rawx / outLen;
-                                        double inoy = rawy / outLen;
+                                        double p2UnitEast = p2East / p2Length;
+                                        double p2UnitNorth = p2North / p2Length;
 
                                         // alignment is the cosine between the home-to-P2 direction
                                         // and the flow direction, with sin as east and cos as
                                         // north, clockwise from north. missWind runs from 0 when
                                         // aligned to 2 when opposite, which adds up to 35·4 = 140.
-                                        double alignment = inox * windSin + inoy * windCos;
+                                        double alignment = p2UnitEast * windSin + p2UnitNorth * windCos;
                                         double missWind = 1.0 - alignment;
                                         score += 35.0 * missWind * missWind;
                                     }
@@ -673,17 +673,17 @@ namespace MissionPlanner.Plugins
 
                                 // This is a mild pull toward the shortest admissible extension: 20
                                 // m beyond L23 adds 0.2.
-                                score += 0.0005 * (yy - L23) * (yy - L23);
+                                score += 0.0005 * (p3Extension - L23) * (p3Extension - L23);
 
                                 // The strict comparison keeps the first candidate among equal
                                 // scores.
                                 if (score < bestScore)
                                 {
                                     bestScore = score;
-                                    bestRaw = rawx;
-                                    bestOut = rawy;
-                                    bestDistX = xx;
-                                    bestDistY = yyy;
+                                    bestP2East = p2East;
+                                    bestP2North = p2North;
+                                    bestP3East = p3East;
+                                    bestP3North = p3North;
                                     found = true;
                                 }
                             }
@@ -695,11 +695,11 @@ namespace MissionPlanner.Plugins
                         LandingDiag93("Seed",
                             string.Format(CultureInfo.InvariantCulture,
                                 "closed-form seed selected; score={0:F3}; P2=({1:F2},{2:F2}); P3=({3:F2},{4:F2})",
-                                bestScore, bestRaw, bestOut, bestDistX, bestDistY));
-                        // bestRaw and bestOut hold P2, and bestDistX and bestDistY hold P3, all at
+                                bestScore, bestP2East, bestP2North, bestP3East, bestP3North));
+                        // bestP2East/bestP2North hold P2 and bestP3East/bestP3North hold P3, both at
                         // the approach altitude.
-                        pathPtr[2] = new ElroTec.World9.EnuVector(bestRaw, bestOut, zApproach);
-                        pathPtr[3] = new ElroTec.World9.EnuVector(bestDistX, bestDistY, zApproach);
+                        pathPtr[2] = new ElroTec.World9.EnuVector(bestP2East, bestP2North, zApproach);
+                        pathPtr[3] = new ElroTec.World9.EnuVector(bestP3East, bestP3North, zApproach);
                     }
                     else
                     {
@@ -708,23 +708,23 @@ namespace MissionPlanner.Plugins
                         LandingDiag93("SeedFallback",
                             string.Format(CultureInfo.InvariantCulture,
                                 "closed-form seed failed; using legacy fallback. disc={0:F3}; Dreq={1:F2}; minLen={2:F2}; entryRadius={3:F2}; entryNextDistance={4:F2}",
-                                discY, Dreq, L23, dist4, dist5));
+                                discY, Dreq, L23, entryDistance, entryNextDistance));
 
-                        double da1 = da;
-                        double db1 = db;
-                        double L1 = Math.Sqrt(da1 * da1 + db1 * db1);
+                        double lastDirEast = lastEast;
+                        double lastDirNorth = lastNorth;
+                        double lastLength = Math.Sqrt(lastDirEast * lastDirEast + lastDirNorth * lastDirNorth);
                         // In the fallback, P2 goes Dreq from home toward the last point, and P3
                         // goes L23 from P2 turned 90° counter-clockwise, again giving a right
                         // angle at P2. If the last point coincides with home, east is used.
-                        if (L1 < 1e-6) { da1 = 1.0; db1 = 0.0; L1 = 1.0; }
-                        da1 /= L1;
-                        db1 /= L1;
+                        if (lastLength < 1e-6) { lastDirEast = 1.0; lastDirNorth = 0.0; lastLength = 1.0; }
+                        lastDirEast /= lastLength;
+                        lastDirNorth /= lastLength;
 
-                        double p2x = Dreq * da1;
-                        double p2y = Dreq * db1;
+                        double p2x = Dreq * lastDirEast;
+                        double p2y = Dreq * lastDirNorth;
 
-                        double outX0 = -db1;
-                        double outY0 = da1;
+                        double outX0 = -lastDirNorth;
+                        double outY0 = lastDirEast;
 
                         pathPtr[2] = new ElroTec.World9.EnuVector(p2x, p2y, zApproach);
                         pathPtr[3] = new ElroTec.World9.EnuVector(
@@ -748,8 +748,8 @@ namespace MissionPlanner.Plugins
                         double seedDirLength = Math.Sqrt(seedDirEast * seedDirEast + seedDirNorth * seedDirNorth);
                         if (seedDirLength < 1e-9)
                         {
-                            seedDirEast = da;
-                            seedDirNorth = db;
+                            seedDirEast = lastEast;
+                            seedDirNorth = lastNorth;
                         }
 
                         // Without wind, P1 takes the bearing of P2 from home, clockwise from north
