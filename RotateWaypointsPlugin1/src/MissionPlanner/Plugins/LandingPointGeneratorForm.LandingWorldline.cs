@@ -19,9 +19,8 @@ namespace MissionPlanner.Plugins
         {
             double Q(double v) => v;
 
-            // Returns the unsigned angle between two 2D vectors, or 0 when either is shorter than
-            // 1e-9. The result is in degrees while HardVertexAngleMaxDeg holds 180; the same
-            // constant converts radians elsewhere in this method.
+            // Returns the unsigned angle between two 2D vectors in degrees, or 0 when either is
+            // shorter than 1e-9.
             double AngleDeg(double aX, double aY, double bX, double bY)
             {
                 double na = Math.Sqrt(aX * aX + aY * aY);
@@ -32,7 +31,7 @@ namespace MissionPlanner.Plugins
                 // Rounding can push the cosine slightly past ±1, where Acos would return NaN.
                 if (c < -1.0) c = -1.0;
                 if (c > 1.0) c = 1.0;
-                return Math.Acos(c) * HardVertexAngleMaxDeg / Math.PI;
+                return Math.Acos(c) * 180.0 / Math.PI;
             }
             // Cancellation is checked before any engine is created, so an early cancel leaves
             // nothing to dispose.
@@ -289,7 +288,7 @@ namespace MissionPlanner.Plugins
                     env[6] = 1.0;
                     // The wind direction is turned by half a turn, so 270 gives 90. C# % keeps the
                     // sign, so −200 gives −20, which becomes 340.
-                    double flowDirDeg = (windDirectionDegOpt.Value + HardVertexAngleMaxDeg) % 360.0;
+                    double flowDirDeg = (windDirectionDegOpt.Value + 180.0) % 360.0;
                     if (flowDirDeg < 0.0) flowDirDeg += 360.0;
                     env[7] = ElroTec.World9.DegToRad(flowDirDeg);
                     windRad = env[7];
@@ -738,7 +737,7 @@ namespace MissionPlanner.Plugins
                     {
                         // Preserve the old geometric wind convention exactly:
                         // directionFromNorth = (wind + 180) % 360.
-                        distanceBearing = (windDirectionDegOpt.Value + HardVertexAngleMaxDeg) % 360.0;
+                        distanceBearing = (windDirectionDegOpt.Value + 180.0) % 360.0;
                         if (distanceBearing < 0.0) distanceBearing += 360.0;
                     }
                     else
@@ -756,11 +755,11 @@ namespace MissionPlanner.Plugins
                         // (Atan2 of east over north). If P2 sits at home it uses the last point
                         // instead; if both sit at home, Atan2 gives 0, i.e. north.
                         distanceBearing = Math.Atan2(seedDirEast, seedDirNorth)
-                            * HardVertexAngleMaxDeg / Math.PI;
+                            * 180.0 / Math.PI;
                         if (distanceBearing < 0.0) distanceBearing += 360.0;
                     }
 
-                    double distanceOffsetRad = distanceBearing * Math.PI / HardVertexAngleMaxDeg;
+                    double distanceOffsetRad = distanceBearing * Math.PI / 180.0;
                     // P1 is placed vtolLegMeters from home along that bearing at the switch
                     // altitude, replacing the straight-up placeholder.
                     pathPtr[1] = new ElroTec.World9.EnuVector(
