@@ -89,7 +89,7 @@ namespace MissionPlanner.Plugins
 
 
             // 底层 ENU 转换
-            var w9 = _engine.GetWorld();
+            var world = _engine.GetWorld();
 
             // Home 航点的 ENU 坐标，作为临时路径的首点
             var refEnu = new ElroTec.World9.EnuVector(0, 0, 0);
@@ -100,7 +100,7 @@ namespace MissionPlanner.Plugins
                 home.Alt);
             // refEnu uses the Home waypoint's own Alt, while the virtual VTOL point below uses the
             // stored Home state plus the takeoff height.
-            w9.GeoToEnu(&geo0, &refEnu);
+            world.GeoToEnu(&geo0, &refEnu);
 
             // 虚拟 VTOL 点：Home + 起飞高度
             double homeAlt = _homeAltMeters.Value;
@@ -110,7 +110,7 @@ namespace MissionPlanner.Plugins
                 ElroTec.World9.DegToRad(_homeLonDeg.Value),
                 vtolAlt);
             var vtolEnu = new ElroTec.World9.EnuVector(0, 0, 0);
-            w9.GeoToEnu(&geoVTOL, &vtolEnu);
+            world.GeoToEnu(&geoVTOL, &vtolEnu);
 
             var entry = _waypoints[entryIdx];
             var entryEnu = new ElroTec.World9.EnuVector(0, 0, 0);
@@ -119,7 +119,7 @@ namespace MissionPlanner.Plugins
                 ElroTec.World9.DegToRad(entry.Lat),
                 ElroTec.World9.DegToRad(entry.Lng),
                 entry.Alt);
-            w9.GeoToEnu(&geoEntry, &entryEnu);
+            world.GeoToEnu(&geoEntry, &entryEnu);
 
             var nextEnu = new ElroTec.World9.EnuVector(0, 0, 0);
             bool hasNext = false;
@@ -130,7 +130,7 @@ namespace MissionPlanner.Plugins
                     ElroTec.World9.DegToRad(next.Lat),
                     ElroTec.World9.DegToRad(next.Lng),
                     next.Alt);
-                w9.GeoToEnu(&geoNext, &nextEnu);
+                world.GeoToEnu(&geoNext, &nextEnu);
                 hasNext = true;
             }
 
@@ -305,7 +305,7 @@ namespace MissionPlanner.Plugins
 
             // 用 [Home, VTOL, Takeoff_1] 三点临时路径调用 ComputeSegmentsAndHomeSlope，
             // 得到 Home→Takeoff_1 在 MP 定义下的累积水平距离与坡度 Slope%。
-            var tmpPath = new ElroTec.PathSpace9(w9);
+            var pathSpace = new ElroTec.PathSpace9(world);
             // The buffer sizes must match the point count of 3 passed below: 3 points, 2 segments,
             // 3 cumulative values. stackalloc has no bounds checks, and the buffers only live
             // until this method returns.
@@ -314,16 +314,16 @@ namespace MissionPlanner.Plugins
             pEnuPath[1] = vtolEnu;
             pEnuPath[2] = takeoff1Enu;
             double* seg = stackalloc double[2];
-            double* segRise = stackalloc double[2];
+            double* segSlope = stackalloc double[2];
             double* cum = stackalloc double[3];
             double* cumRise = stackalloc double[3];
 
-            tmpPath.ComputeSegmentsAndHomeSlope(
+            pathSpace.ComputeSegmentsAndHomeSlope(
                 pEnuPath,
                 3,
                 homeAlt,
                 seg,
-                segRise,
+                segSlope,
                 cum,
                 cumRise);
 
@@ -348,7 +348,7 @@ namespace MissionPlanner.Plugins
 
             // 将 ENU 坐标反算回经纬度和高度，用于直接展示绕路航点坐标
             var geoP1 = new ElroTec.World9.GeoCoordinate();
-            w9.EnuToGeo(&takeoff1Enu, &geoP1);
+            world.EnuToGeo(&takeoff1Enu, &geoP1);
             double p1Lat = ElroTec.World9.RadToDeg(geoP1.LatitudeRad);
             double p1Lng = ElroTec.World9.RadToDeg(geoP1.LongitudeRad);
             double p1GroundAlt = geoP1.AltitudeMeters;
