@@ -146,10 +146,10 @@ namespace MissionPlanner.Plugins
 
                 PlanResult plan = PlanTakeoffWorldline(windFrom, mountainForDll);
 
-                var f9 = QuantumModelDebugForm.Current;
+                var debugForm = QuantumModelDebugForm.Current;
                 if (!plan.Success)
                 {
-                    if (f9 != null) f9.LogMessage("【起飞规划】数学大脑未能生成起飞航线（约束过严或场景异常）。"
+                    if (debugForm != null) debugForm.LogMessage("【起飞规划】数学大脑未能生成起飞航线（约束过严或场景异常）。"
                         + (string.IsNullOrWhiteSpace(plan.FailureDetail) ? string.Empty : " " + plan.FailureDetail));
 
                     // The planner's own failure text reaches the operator only when a mode-two
@@ -163,16 +163,16 @@ namespace MissionPlanner.Plugins
                     return;
                 }
 
-                if (f9 != null)
+                if (debugForm != null)
                 {
-                    f9.LogMessage("【起飞规划】9.3 数学大脑给出的建议起飞点（将写入任务表）：");
+                    debugForm.LogMessage("【起飞规划】9.3 数学大脑给出的建议起飞点（将写入任务表）：");
                     int ix = 0;
                     foreach (var p in plan.TakeoffPoints)
                     {
                         // Untagged points are named by position in the list, e.g. Takeoff_0,
                         // Takeoff_1.
                         string tag = string.IsNullOrEmpty(p.Tag) ? $"Takeoff_{ix}" : p.Tag;
-                        f9.LogMessage($"    建议点 {tag}: Lat={p.Lat:F7}, Lng={p.Lng:F7}, Alt={p.Alt:F1}m");
+                        debugForm.LogMessage($"    建议点 {tag}: Lat={p.Lat:F7}, Lng={p.Lng:F7}, Alt={p.Alt:F1}m");
                         ix++;
                     }
                     // Q9 evaluation errors are swallowed so that debug logging can never block the
@@ -180,7 +180,7 @@ namespace MissionPlanner.Plugins
                     try
                     {
                         double tot = _engine != null ? _engine.EvaluateQ9() : 0;
-                        f9.LogMessage($"【起飞规划】当前起飞世界线的总能量 Q9 = {tot:F6}");
+                        debugForm.LogMessage($"【起飞规划】当前起飞世界线的总能量 Q9 = {tot:F6}");
                     }
                     catch { }
                 }
@@ -308,25 +308,25 @@ namespace MissionPlanner.Plugins
                     HardVertexAngleMinDeg,
                     PreferredVertexAngleDeg);
 
-                var f9 = QuantumModelDebugForm.Current;
+                var debugForm = QuantumModelDebugForm.Current;
                 if (!plan.Success)
                 {
                     string userMsg = FormatLandingFailureForUser93(plan);
-                    if (f9 != null)
-                        f9.LogMessage("【降落规划】" + userMsg.Replace("\r", " ").Replace("\n", " "));
+                    if (debugForm != null)
+                        debugForm.LogMessage("【降落规划】" + userMsg.Replace("\r", " ").Replace("\n", " "));
                     MessageBox.Show(userMsg,
                         "降落规划失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
                     return;
                 }
 
-                if (f9 != null)
+                if (debugForm != null)
                 {
-                    f9.LogMessage("【降落规划】9.3 数学大脑给出的建议降落点（将追加到任务末点之后）：");
+                    debugForm.LogMessage("【降落规划】9.3 数学大脑给出的建议降落点（将追加到任务末点之后）：");
                     int ix = 0;
                     foreach (var p in plan.LandingPoints)
                     {
                         string tag = string.IsNullOrEmpty(p.Tag) ? $"Land_{ix}" : p.Tag;
-                        f9.LogMessage($"    建议点 {tag}: Lat={p.Lat:F7}, Lng={p.Lng:F7}, Alt={p.Alt:F1}m");
+                        debugForm.LogMessage($"    建议点 {tag}: Lat={p.Lat:F7}, Lng={p.Lng:F7}, Alt={p.Alt:F1}m");
                         ix++;
                     }
                 }
