@@ -350,7 +350,7 @@ namespace MissionPlanner.Plugins
                         "AUTO_LANDING",
                         wp.Tag,
                         false,
-                        16);
+                        MavCmdNavWaypoint);
                     mathInsertedRows.Add(inserted);
                     // Advancing the index keeps the landing points in plan order in the grid.
                     insertAt++;

@@ -90,7 +90,7 @@ namespace MissionPlanner.Plugins
                         Alt=takeoffConstraint.AltitudeMeters,
                         Tag="Avoidance_Takeoff",
                         HasMissionCommand=false,
-                        MissionCommand=16
+                        MissionCommand=MavCmdNavWaypoint
                     };
                     context.TakeoffWaypoints=BuildTakeoffAvoidanceWaypoints(
                         snapshot.Waypoints,
@@ -141,7 +141,7 @@ namespace MissionPlanner.Plugins
                         Alt=landingConstraint.AltitudeMeters,
                         Tag="Avoidance_Landing",
                         HasMissionCommand=false,
-                        MissionCommand=16
+                        MissionCommand=MavCmdNavWaypoint
                     };
                     context.LandingWaypoints=BuildLandingAvoidanceWaypoints(
                         snapshot.Waypoints,
@@ -453,7 +453,7 @@ namespace MissionPlanner.Plugins
                         Alt=profile.TakeoffHeightMeters,
                         Tag="Airspace_Exit",
                         HasMissionCommand=false,
-                        MissionCommand=16
+                        MissionCommand=MavCmdNavWaypoint
                     },
                     ContinuationHomeLat=exitLat,
                     ContinuationHomeLon=exitLon,
@@ -499,7 +499,7 @@ namespace MissionPlanner.Plugins
                 Alt=context.LoiterPoint.Alt,
                 Tag="A",
                 HasMissionCommand=false,
-                MissionCommand=16
+                MissionCommand=MavCmdNavWaypoint
             };
             if(continuationPlan.TakeoffPoints!=null)
             {
@@ -513,7 +513,7 @@ namespace MissionPlanner.Plugins
                         entry.Lat=0.0;
                         entry.Lng=0.0;
                         entry.HasMissionCommand=false;
-                        entry.MissionCommand=16;
+                        entry.MissionCommand=MavCmdNavWaypoint;
                         break;
                     }
                 }
@@ -991,7 +991,7 @@ namespace MissionPlanner.Plugins
                             p.HasMissionCommand
                             ?p.MissionCommand.ToString(
                                 CultureInfo.InvariantCulture)
-                            :16.ToString(
+                            :MavCmdNavWaypoint.ToString(
                                 CultureInfo.InvariantCulture));
                         if(p.HasMissionCommand)
                         {
