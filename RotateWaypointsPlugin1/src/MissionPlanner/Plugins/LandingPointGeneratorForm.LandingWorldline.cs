@@ -14,7 +14,7 @@ namespace MissionPlanner.Plugins
             double vtolSwitchAltRelMeters = 50.0,
             double vtolLegMeters = 200.0,
             int maxPoints = 64,
-            double phiMinHardDeg = 90.25,
+            double phiMinHardDeg = HardVertexAngleMinDeg,
             double phiPrefDeg = 125.0)
         {
             double Q(double v) => v;
@@ -242,7 +242,7 @@ namespace MissionPlanner.Plugins
                 var energyParams = new ElroTec.Energy9.Parameters
                 {
                     MaxSlope = landingSlopeFraction,
-                    PhiMin = 90.25 * Math.PI / 180.0,
+                    PhiMin = HardVertexAngleMinDeg * Math.PI / 180.0,
                     PhiMax = Math.PI,
                     LambdaSlope = 1.0,
                     LambdaAngle = 0.16,

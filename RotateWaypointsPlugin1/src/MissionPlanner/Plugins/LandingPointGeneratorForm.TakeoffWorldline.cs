@@ -203,10 +203,10 @@ ThrowIfMode2CalculationCancelled();
                 MaxSlope = mode2CoordinationForBlackBox != null
                     ? ElroTecEngine.ResolveMode2HardSlopeFraction93(mode2CoordinationForBlackBox.MaxSlopePercent)
                     : FixedWingMaxSlope,
-                PhiMin = 90.25 * (3.14159265358979323846 / 180.0),
-                PhiMax = 3.14159265358979323846,
+                PhiMin = HardVertexAngleMinDeg * (Math.PI / 180.0),
+                PhiMax = Math.PI,
                 LambdaSlope = 1.0,
-                LambdaAngle = FixedWingMaxSlope,
+                LambdaAngle = 0.1,
                 LambdaLength = 0.01,
                 LambdaPot = 0.0,
                 LambdaDisc = 0.0,

@@ -530,7 +530,7 @@ private ElroTec.ElroTecEngine _engine;
                 PhiMin = 1.5751596499248823,
                 PhiMax = Math.PI,
                 LambdaSlope = 1.0,
-                LambdaAngle = FixedWingMaxSlope,
+                LambdaAngle = 0.1,
                 LambdaLength = 0.01,
                 LambdaPot = 0.0,
                 LambdaDisc = 0.0,
