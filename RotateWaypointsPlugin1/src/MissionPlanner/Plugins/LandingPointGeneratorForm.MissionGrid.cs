@@ -1004,7 +1004,7 @@ namespace MissionPlanner.Plugins
             double cos = (aX * bX + aY * bY) / (m1 * m2);
             if (cos < -1.0) cos = -1.0;
             if (cos > 1.0) cos = 1.0;
-            return Math.Acos(cos) * HardVertexAngleMaxDeg / Math.PI;
+            return Math.Acos(cos) * 180.0 / Math.PI;
         }
         internal static double PassThroughDegrees(double v) => v;
         private static unsafe void GetPathPointLatLon(int idx, out double latDeg, out double lonDeg, ref PathAccess state)

@@ -23,7 +23,7 @@ namespace MissionPlanner.Plugins
         internal static double NormalizeAngleDeg(double deg)
         {
             double d = deg % 360.0;
-            if (d > HardVertexAngleMaxDeg)
+            if (d > 180.0)
             {
                 d -= 360.0;
             }
