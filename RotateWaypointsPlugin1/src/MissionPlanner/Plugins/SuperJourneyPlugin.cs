@@ -201,7 +201,7 @@ namespace MissionPlanner.Plugins
             int baseOffset = candidate * pointCount * 3;
             double score = 0.0;
             int violations = 0;
-            double xySum = 0.0;
+            double totalLength = 0.0;
             double segmentSquareSum = 0.0;
             int segmentCount = pointCount - 1;
 
@@ -227,7 +227,7 @@ namespace MissionPlanner.Plugins
                 else
                 {
                     double length = Math.Sqrt(length2);
-                    xySum += length;
+                    totalLength += length;
                     segmentSquareSum += length2;
                 }
             }
@@ -289,18 +289,18 @@ namespace MissionPlanner.Plugins
                 }
             }
 
-            if (segmentCount > 0 && xySum > 0.0)
+            if (segmentCount > 0 && totalLength > 0.0)
             {
-                double meanLength = xySum / segmentCount;
+                double meanLength = totalLength / segmentCount;
                 // This is the mean of squares minus the square of the mean; rounding can make it
-                // slightly negative, hence the check. xySum holds 3D leg lengths, not XY
+                // slightly negative, hence the check. totalLength holds 3D leg lengths, not XY
                 // projections.
                 double lengthVariance = segmentSquareSum / segmentCount - meanLength * meanLength;
                 if (lengthVariance > 0.0)
                     score += lengthVariance * 0.01;
                 // Total length adds 1e-6 per unit, which acts as a tie-breaker between otherwise
                 // equal routes.
-                score += xySum * 0.000001;
+                score += totalLength * 0.000001;
             }
             // NaN fails both comparisons in IsFinite. Forcing 1e300 and a million extra violations
             // sorts such a candidate behind every normally scored one.
@@ -515,10 +515,10 @@ namespace MissionPlanner.Plugins
                 gpuSamples = _gpuSamples;
             }
 
-            // Despite its name, gpuCount holds the CPU share. The plan below gives candidates [0,
-            // gpuCount) to the CPU and the remainder to the GPU, and the GpuOnly and CpuOnly
-            // returns follow the same meaning.
-            int gpuCount;
+            // cpuCount holds the CPU share. The plan below gives candidates [0, cpuCount) to the
+            // CPU and the remainder to the GPU, and the GpuOnly and CpuOnly returns follow the
+            // same meaning.
+            int cpuCount;
             if (cpuSamples < 1 || gpuSamples < 1 || cpuRate <= 0.0 || gpuRate <= 0.0)
             {
                 // 首个吞吐样本：派发一小份 GPU 切片用于测速，其余工作由 CPU 立即处理。
@@ -528,7 +528,7 @@ namespace MissionPlanner.Plugins
                 // With 40 candidates, min(64, 10) = 10 is raised to 16, so the CPU gets 24 and the
                 // GPU gets 16.
                 if (sample > candidateCount) sample = candidateCount;
-                gpuCount = candidateCount - sample;
+                cpuCount = candidateCount - sample;
             }
             else
             {
@@ -540,26 +540,26 @@ namespace MissionPlanner.Plugins
                 // The CPU gets a share in proportion to its own rate. For example, cpuRate 100 and
                 // gpuRate 300 over 1000 candidates gives 250 to the CPU and 750 to the GPU.
                 double cpuFraction = totalRate > 0.0 ? cpuRate / totalRate : 1.0;
-                gpuCount = (int)Math.Round(candidateCount * cpuFraction,
+                cpuCount = (int)Math.Round(candidateCount * cpuFraction,
                     MidpointRounding.AwayFromZero);
             }
 
             // 保护最小并行度和零切片。这样一个预算只会生成至少 16 个候选的一份 GPU
             // 任务；当 CPU 权重之后变为零时，分片长度会自动退化为整批 GPU。
-            if (gpuCount < MinimumParallelSliceCandidates) gpuCount = 0;
+            if (cpuCount < MinimumParallelSliceCandidates) cpuCount = 0;
             // Each side ends up with at least 16 candidates or none. A CPU share under 16 sends
             // everything to the GPU, and a GPU remainder under 16 keeps everything on the CPU.
-            if (candidateCount - gpuCount < MinimumParallelSliceCandidates) gpuCount = candidateCount;
+            if (candidateCount - cpuCount < MinimumParallelSliceCandidates) cpuCount = candidateCount;
 
-            if (gpuCount <= 0)
+            if (cpuCount <= 0)
                 return QuantumCandidateExecutionPlan93.GpuOnly(candidateCount, perCandidate);
-            if (gpuCount >= candidateCount)
+            if (cpuCount >= candidateCount)
                 return QuantumCandidateExecutionPlan93.CpuOnly(candidateCount, perCandidate);
             return new QuantumCandidateExecutionPlan93{
                 CpuStart = 0,
-                CpuCount = gpuCount,
-                GpuStart = gpuCount,
-                GpuCount = candidateCount - gpuCount,
+                CpuCount = cpuCount,
+                GpuStart = cpuCount,
+                GpuCount = candidateCount - cpuCount,
                 WorkUnitsPerCandidate = perCandidate,
                 Description = "CPU/GPU equilibrium"
             };
