@@ -123,16 +123,16 @@ namespace MissionPlanner.Plugins
                 MountainUI? mountainForDll = null;
                 if (_chkHasMountain.Checked)
                 {
-                    double ax=0, ay=0, az=0;
+                    double obstacleLength=0, obstacleWidth=0, obstacleHeight=0;
                     // A failed parse leaves 0, so blank or unreadable text falls into the
                     // no-obstacle branch. NaN also fails the > 0 test. A comma is read as a
                     // decimal point, so "1,5" reads as 1.5.
-                    TryParseTextBoxDouble(_txtMountain1, out ax);
-                    TryParseTextBoxDouble(_txtMountain2, out ay);
-                    TryParseTextBoxDouble(_txtMountain3, out az);
-                    if (ax>0 && ay>0 && az>0)
+                    TryParseTextBoxDouble(_txtMountain1, out obstacleLength);
+                    TryParseTextBoxDouble(_txtMountain2, out obstacleWidth);
+                    TryParseTextBoxDouble(_txtMountain3, out obstacleHeight);
+                    if (obstacleLength>0 && obstacleWidth>0 && obstacleHeight>0)
                     {
-                        mountainForDll = new MountainUI { Length = ax, Width = ay, Height = az };
+                        mountainForDll = new MountainUI { Length = obstacleLength, Width = obstacleWidth, Height = obstacleHeight };
                     }
                     else
                     {
@@ -283,13 +283,13 @@ namespace MissionPlanner.Plugins
                 // with no obstacle.
                 if (_chkHasMountain.Checked)
                 {
-                    double ax=0, ay=0, az=0;
-                    TryParseTextBoxDouble(_txtMountain1, out ax);
-                    TryParseTextBoxDouble(_txtMountain2, out ay);
-                    TryParseTextBoxDouble(_txtMountain3, out az);
-                    if (ax>0 && ay>0 && az>0)
+                    double obstacleLength=0, obstacleWidth=0, obstacleHeight=0;
+                    TryParseTextBoxDouble(_txtMountain1, out obstacleLength);
+                    TryParseTextBoxDouble(_txtMountain2, out obstacleWidth);
+                    TryParseTextBoxDouble(_txtMountain3, out obstacleHeight);
+                    if (obstacleLength>0 && obstacleWidth>0 && obstacleHeight>0)
                     {
-                        mountainForDll = new MountainUI { Length = ax, Width = ay, Height = az };
+                        mountainForDll = new MountainUI { Length = obstacleLength, Width = obstacleWidth, Height = obstacleHeight };
                     }
                     else
                     {
