@@ -977,12 +977,12 @@ namespace MissionPlanner.Plugins
 
                 for (int i = bridgeStart - 1; i >= 2; i--)
                 {
-                    var ecEnu2 = pathPtr[i];
-                    ElroTec.World9.GeoCoordinate ecGeo2;
-                    world.EnuToGeo(&ecEnu2, &ecGeo2);
+                    var bridgeEnu = pathPtr[i];
+                    ElroTec.World9.GeoCoordinate bridgeGeo;
+                    world.EnuToGeo(&bridgeEnu, &bridgeGeo);
 
-                    double bridgeLat = ElroTec.World9.RadToDeg(ecGeo2.LatitudeRad);
-                    double bridgeLng = ElroTec.World9.RadToDeg(ecGeo2.LongitudeRad);
+                    double bridgeLat = ElroTec.World9.RadToDeg(bridgeGeo.LatitudeRad);
+                    double bridgeLng = ElroTec.World9.RadToDeg(bridgeGeo.LongitudeRad);
                     // A point whose conversion is not finite is skipped without advancing row, so
                     // the row numbers in the tags stay consecutive.
                     if (double.IsNaN(bridgeLat) || double.IsInfinity(bridgeLat) ||
@@ -993,7 +993,7 @@ namespace MissionPlanner.Plugins
                     {
                         Lat = bridgeLat,
                         Lng = bridgeLng,
-                        Alt = ecEnu2.Up,
+                        Alt = bridgeEnu.Up,
                         Tag = BuildMode2GeneratedPointTag(false, i, landingVariationSeed, row)
                     });
                     row++;
