@@ -253,6 +253,9 @@ namespace ElroTec
                 energy += excess * excess;
             }
 
+            double* slopeHome = stackalloc double[length];
+            _pathSpace.ComputeHomeSlopePercentMP(length, homeDist, homeRelH, slopeHome);
+
             double homeEnergy = 0.0;
 
             // Index 0 is skipped, as is any point within 1e-6 of home along the path (cumulative
