@@ -34,6 +34,7 @@ namespace SaDeviceProbeWorker
         {
             IntPtr module = IntPtr.Zero;
             IntPtr bindingBuffer = IntPtr.Zero;
+            FileStream nativeDllLock = null;
             string resultPath = null;
 
             try
@@ -83,6 +84,9 @@ namespace SaDeviceProbeWorker
                     return 66;
                 }
 
+                // The library is held open without write or delete sharing from the hash until the
+                // end, so it cannot be replaced between the check and the load.
+                nativeDllLock = new FileStream(nativeDllPath, FileMode.Open, FileAccess.Read, FileShare.Read);
                 string actualSha256 = ComputeSha256Hex(nativeDllPath);
                 // Both sides are lowercase hex, so the case-insensitive comparison only matters if
                 // this line's inputs change.
@@ -93,7 +97,7 @@ namespace SaDeviceProbeWorker
                 }
 
                 // The hash is checked before loading, so the bytes loaded are the ones that
-                // matched; the file could still change between the two steps.
+                // matched.
                 module = LoadLibraryExW(
                     nativeDllPath,
                     IntPtr.Zero,
@@ -195,6 +199,9 @@ namespace SaDeviceProbeWorker
                     {
                     }
                 }
+
+                if (nativeDllLock != null)
+                    nativeDllLock.Dispose();
             }
         }
 
