@@ -42,7 +42,7 @@ namespace ElroTec
         /// <summary>
         /// 计算动能梯度 ∂det_kin/∂p_i。
         /// 采用解析表达式而非有限差分：
-        ///   ∂E/∂p_i ≈ 2(2p_i - p_{i-1} - p_{i+1})
+        ///   ∂E/∂p_i = 2(s_{i-1} - 2s_i + s_{i+1})，其中 s_i = p_{i+1} - 2p_i + p_{i-1}，两端 s 取 0
         ///
         /// 当 i=0 或 i=length-1 时，梯度置 0。
         /// </summary>
@@ -71,13 +71,26 @@ namespace ElroTec
                 World9.EnuVector* pI = path + i;
                 World9.EnuVector* pIp1 = path + (i + 1);
 
-                // Only the two neighbours enter here. For East values 0, 1, 2 the result is 2 * (2
-                // - 0 - 2) = 0.
-                double gx = 2.0 * (2.0 * pI->East - pIm1->East - pIp1->East);
-                double gy = 2.0 * (2.0 * pI->North - pIm1->North - pIp1->North);
-                double gz = 2.0 * (2.0 * pI->Up - pIm1->Up - pIp1->Up);
+                // First pass: the second difference s_i, as in ComputeKineticEnergy.
+                double gx = pIp1->East - 2.0 * pI->East + pIm1->East;
+                double gy = pIp1->North - 2.0 * pI->North + pIm1->North;
+                double gz = pIp1->Up - 2.0 * pI->Up + pIm1->Up;
 
                 gradient[i] = new World9.EnuVector(gx, gy, gz);
+            }
+
+            // Second pass: each point enters s_{i-1}, s_i and s_{i+1}. For East values 0, 1, 3, 7, 8
+            // the s values are 1, 2, -3 and the gradient at index 2 is 2 * (1 - 4 - 3) = -12.
+            World9.EnuVector prev = gradient[0];
+            for (int i = 1; i < length - 1; i++)
+            {
+                World9.EnuVector s = gradient[i];
+                World9.EnuVector next = gradient[i + 1];
+                gradient[i] = new World9.EnuVector(
+                    2.0 * (prev.East - 2.0 * s.East + next.East),
+                    2.0 * (prev.North - 2.0 * s.North + next.North),
+                    2.0 * (prev.Up - 2.0 * s.Up + next.Up));
+                prev = s;
             }
         }
     }
