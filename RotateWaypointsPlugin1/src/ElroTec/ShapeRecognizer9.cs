@@ -394,13 +394,14 @@ namespace ElroTec
 
             var sorted = (double[])segLen.Clone();
             Array.Sort(sorted);
-            // This is the upper median for an even count. If that is under 1 mm, the longest
-            // segment is used instead.
-            double median = sorted[sorted.Length / 2];
-            if (median < 0.001) median = sorted[sorted.Length - 1];
-            // Long means at least max(1.3 x median, median + 10). Example: median 20 gives 30, and
-            // median 100 gives 130.
-            double longThresh = Math.Max(median * 1.3, median + 10.0);
+            // The lower quartile stands for the short connecting legs: passes are about as many
+            // as the legs between them, so the median can be a pass. If that is under 1 mm, the
+            // longest segment is used instead.
+            double quartile = sorted[sorted.Length / 4];
+            if (quartile < 0.001) quartile = sorted[sorted.Length - 1];
+            // Long means at least max(1.3 x quartile, quartile + 10). Example: quartile 20 gives
+            // 30, and quartile 100 gives 130.
+            double longThresh = Math.Max(quartile * 1.3, quartile + 10.0);
 
             var longList = new List<int>();
             for (int i = 0; i < segCount; ++i)
@@ -472,13 +473,13 @@ namespace ElroTec
             res.StripCount = projs.Count;
             res.StripDirectionDeg = res.DominantDirectionDeg;
 
-            // Segments within 20 degrees of the strip heading must cover at least 60% of the total
-            // path length.
+            // Segments within 20 degrees of the strip heading, flown either way, must cover at
+            // least 60% of the total path length.
             double stripLenSum = 0.0;
             for (int i = 0; i < segCount; ++i)
             {
                 double d = SmallestAngleDiff(segDir[i], dir0);
-                if (Math.Abs(d) < (20.0 * Math.PI / 180.0))
+                if (Math.Abs(d) < (20.0 * Math.PI / 180.0) || Math.Abs(d) > (160.0 * Math.PI / 180.0))
                     stripLenSum += segLen[i];
             }
 
