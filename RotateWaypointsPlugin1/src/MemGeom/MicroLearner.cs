@@ -49,6 +49,7 @@ namespace MemGeom
         private int _scan;
         private int _free;
         private readonly ConcurrentDictionary<long, double> _E;
+        private readonly ConcurrentDictionary<long, double> _lastAccess;
         private double _emaSliceMs;
         private double _emaBytesPerMs;
         private double _emaRisk;
@@ -58,6 +59,8 @@ namespace MemGeom
         private double _beta;
         private double _emaQpsVar;
         private double _emaQps;
+        private double _qpsSecondStart;
+        private int _accessesThisSecond;
         private double _cvar99;
         private double _cvar999;
         private const double CVAR_ALPHA = 0.15;
@@ -92,6 +95,7 @@ namespace MemGeom
             this._scan = 256;
             this._free = 128;
             this._E = new ConcurrentDictionary<long, double>();
+            this._lastAccess = new ConcurrentDictionary<long, double>();
             this._lambda = 0.25;
             this._alpha = 0.3;
             this._alphaTail = 0.2;
@@ -119,8 +123,14 @@ namespace MemGeom
         {
             if (type == 2)
             {
+                // Accesses are counted per second of tap time, and each finished second's count is
+                // one rate sample.
+                this._accessesThisSecond++;
+                if (time - this._qpsSecondStart < 1.0) return;
+                this._qpsSecondStart = time;
                 double prevQps = this._emaQps;
-                this._emaQps = MicroLearner.Ewma(this._emaQps, 1.0, 0.05);
+                this._emaQps = MicroLearner.Ewma(this._emaQps, this._accessesThisSecond, 0.05);
+                this._accessesThisSecond = 0;
                 double dQps = this._emaQps - prevQps;
                 this._emaQpsVar = MicroLearner.Ewma(this._emaQpsVar, dQps * dQps, 0.05);
                 int tickNow = Environment.TickCount;
@@ -151,16 +161,20 @@ namespace MemGeom
 
         internal void ObserveAccess(long nodeId, double now)
         {
-            // The first access stores 1.0, and each later access multiplies the value by exp(-0.25
-            // * 0.001) ≈ 0.99975 and adds 1. A stored value is therefore at least 1.0. Values only
-            // change on access; nothing here decays them over time.
-            this._E.AddOrUpdate(nodeId, 1.0, (long id, double old) => Math.Exp(-this._lambda * 0.001) * old + 1.0);
+            // The first access stores 1.0, and each later access multiplies the value by
+            // exp(-0.25 * seconds since the last access) and adds 1. GetTemp applies the same decay
+            // up to the present, so a node left alone for about 2 s drops below Hot.
+            double last;
+            double dt = this._lastAccess.TryGetValue(nodeId, out last) ? now - last : 0.0;
+            this._E.AddOrUpdate(nodeId, 1.0, (long id, double old) => Math.Exp(-this._lambda * dt) * old + 1.0);
+            this._lastAccess[nodeId] = now;
         }
 
         internal Temp GetTemp(long nodeId)
         {
-            double e;
+            double e, last;
             if (!this._E.TryGetValue(nodeId, out e)) return Temp.Cold;
+            if (this._lastAccess.TryGetValue(nodeId, out last)) e *= Math.Exp(-this._lambda * (MemoryContext.NowSeconds() - last));
             if (e >= TH_HOT) return Temp.Hot;
             if (e <= TH_COLD) return Temp.Cold;
             return Temp.Warm;
