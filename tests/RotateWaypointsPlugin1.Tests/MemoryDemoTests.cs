@@ -66,5 +66,29 @@ namespace RotateWaypointsPlugin1.Tests
             held.Dispose();
             mm.TryCollect();
         }
+
+        // The tuner reads accesses from the binary-log tap: a jump from 10 to 1000 accesses a second
+        // must lift the burst score past its 1.5 kick level.
+        [Fact]
+        public void AnAccessBurstLiftsTheBurstScore()
+        {
+            var learner = new MemGeom.MicroLearner(MemGeom.MemoryManager.Instance);
+            double t = 1000.0;
+            for (int i = 0; i < 100; i++, t += 0.1) learner.OnBinLogTap(2, 1, 0, 0.0, t);
+            for (int i = 0; i < 1500; i++, t += 0.001) learner.OnBinLogTap(2, 1, 0, 0.0, t);
+            Assert.True(learner.BurstScore >= 1.5, learner.BurstScore.ToString());
+        }
+
+        // Node temperature decays with the time since the last access.
+        [Fact]
+        public void ANodeLeftAloneForSecondsCoolsFromHotToWarm()
+        {
+            var learner = new MemGeom.MicroLearner(MemGeom.MemoryManager.Instance);
+            double now = MemGeom.MemoryContext.NowSeconds();
+            learner.ObserveAccess(1, now - 5.0);
+            learner.ObserveAccess(2, now);
+            Assert.Equal(MemGeom.MicroLearner.Temp.Warm, learner.GetTemp(1));
+            Assert.Equal(MemGeom.MicroLearner.Temp.Hot, learner.GetTemp(2));
+        }
     }
 }

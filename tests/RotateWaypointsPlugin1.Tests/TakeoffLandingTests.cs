@@ -241,6 +241,44 @@ namespace RotateWaypointsPlugin1.Tests
             }
         }
 
+        // The path correction steps against the kinetic gradient, so it must be the slope of the
+        // second-difference energy PathKinetic9 reports.
+        [Fact]
+        public unsafe void KineticGradientIsTheSlopeOfTheKineticEnergy()
+        {
+            var kinetic = new PathKinetic9();
+            World9.EnuVector* p = stackalloc World9.EnuVector[5];
+            World9.EnuVector* g = stackalloc World9.EnuVector[5];
+            double[] east = { 0, 1, 3, 7, 8 };
+            for (int i = 0; i < 5; i++) p[i] = new World9.EnuVector(east[i], 0, 0);
+            kinetic.ComputeKineticGradient(p, 5, g);
+            for (int i = 1; i < 4; i++)
+            {
+                p[i].East += 0.5;
+                double up = kinetic.ComputeKineticEnergy(p, 5);
+                p[i].East -= 1.0;
+                double down = kinetic.ComputeKineticEnergy(p, 5);
+                p[i].East += 0.5;
+                Assert.Equal(up - down, g[i].East, 6);
+            }
+        }
+
+        // A boustrophedon survey over a trapezoid (six passes of 200 to 300 m, short legs between
+        // them) is recognised as a strip pattern.
+        [Fact]
+        public unsafe void SurveyPassesWithShortLegsAreAStripPattern()
+        {
+            World9.EnuVector* p = stackalloc World9.EnuVector[12];
+            for (int k = 0; k < 6; k++)
+            {
+                double far = 200.0 + 20.0 * k;
+                p[2 * k] = new World9.EnuVector(k % 2 == 0 ? 0.0 : far, 40.0 * k, 0);
+                p[2 * k + 1] = new World9.EnuVector(k % 2 == 0 ? far : 0.0, 40.0 * k, 0);
+            }
+            ShapeResult9 res = new ShapeRecognizer9().Analyze(p, 12);
+            Assert.Equal(ShapeCategory9.StripPattern, res.Category);
+        }
+
         // Specified mode ranks its candidate routes before the deep solve: a route with a hairpin
         // under the 90.25° hard turn ranks behind a smooth one. No GPU here, so the processor scores.
         [Fact]
