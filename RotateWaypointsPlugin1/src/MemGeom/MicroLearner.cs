@@ -48,8 +48,7 @@ namespace MemGeom
         private int _period;
         private int _scan;
         private int _free;
-        private readonly ConcurrentDictionary<long, double> _E;
-        private readonly ConcurrentDictionary<long, double> _lastAccess;
+        private readonly ConcurrentDictionary<long, (double Value, double Time)> _E;
         private double _emaSliceMs;
         private double _emaBytesPerMs;
         private double _emaRisk;
@@ -94,8 +93,7 @@ namespace MemGeom
             this._period = 50;
             this._scan = 256;
             this._free = 128;
-            this._E = new ConcurrentDictionary<long, double>();
-            this._lastAccess = new ConcurrentDictionary<long, double>();
+            this._E = new ConcurrentDictionary<long, (double Value, double Time)>();
             this._lambda = 0.25;
             this._alpha = 0.3;
             this._alphaTail = 0.2;
@@ -164,17 +162,14 @@ namespace MemGeom
             // The first access stores 1.0, and each later access multiplies the value by
             // exp(-0.25 * seconds since the last access) and adds 1. GetTemp applies the same decay
             // up to the present, so a node left alone for about 2 s drops below Hot.
-            double last;
-            double dt = this._lastAccess.TryGetValue(nodeId, out last) ? now - last : 0.0;
-            this._E.AddOrUpdate(nodeId, 1.0, (long id, double old) => Math.Exp(-this._lambda * dt) * old + 1.0);
-            this._lastAccess[nodeId] = now;
+            this._E.AddOrUpdate(nodeId, (1.0, now), (long id, (double Value, double Time) old) => (Math.Exp(-this._lambda * (now - old.Time)) * old.Value + 1.0, now));
         }
 
         internal Temp GetTemp(long nodeId)
         {
-            double e, last;
-            if (!this._E.TryGetValue(nodeId, out e)) return Temp.Cold;
-            if (this._lastAccess.TryGetValue(nodeId, out last)) e *= Math.Exp(-this._lambda * (MemoryContext.NowSeconds() - last));
+            (double Value, double Time) stored;
+            if (!this._E.TryGetValue(nodeId, out stored)) return Temp.Cold;
+            double e = stored.Value * Math.Exp(-this._lambda * (MemoryContext.NowSeconds() - stored.Time));
             if (e >= TH_HOT) return Temp.Hot;
             if (e <= TH_COLD) return Temp.Cold;
             return Temp.Warm;
